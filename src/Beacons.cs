@@ -28,7 +28,7 @@ namespace NaturalLight
 	/// lamps LateUpdate left enabled. OnDestroy unhooks Face and destroys the lamps, which hang
 	/// under the facilities rather than under this object.
 	/// </summary>
-	[KSPAddon(KSPAddon.Startup.PSystemSpawn, false)]
+	[KSPAddon(KSPAddon.Startup.EveryScene, false)]
 	public sealed class Beacons : MonoBehaviour
 	{
 		/// <summary>How tall a thing must be before it is worth lighting.</summary>

@@ -17,7 +17,7 @@ namespace NaturalLight
 {
     // Bodies and craft too far or too small for the game to show well, drawn as points of light
     // over the sky at the brightness they would have. Not drawn in the map view.
-    [KSPAddon(KSPAddon.Startup.PSystemSpawn, false), DefaultExecutionOrder(150)]
+    [KSPAddon(KSPAddon.Startup.EveryScene, false), DefaultExecutionOrder(150)]
     public sealed class FarLights : MonoBehaviour
     {
         // The picture: a soft spot on a grid of squares, each one brightness-doubling up from the last.

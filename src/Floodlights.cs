@@ -218,7 +218,7 @@ namespace NaturalLight
             }
         }
 
-        static Material Glow()
+        internal static Material Glow()
         {
             if (glow != null) return glow;
             var s = Shader.Find("KSP/Particles/Additive")
@@ -247,7 +247,7 @@ namespace NaturalLight
         }
 
         // the beam's texture: bright at the fixture end, fading along its length
-        static Material Shaft()
+        internal static Material Shaft()
         {
             if (shaft != null) return shaft;
             var s = Shader.Find("KSP/Particles/Additive")
@@ -273,7 +273,7 @@ namespace NaturalLight
             return shaft;
         }
 
-        static Mesh Card()
+        internal static Mesh Card()
         {
             if (card != null) return card;
             card = new Mesh();
@@ -376,7 +376,7 @@ namespace NaturalLight
                 var o = bulb.AddComponent<Light>();
                 o.type = LightType.Spot;
                 o.shadows = LightShadows.None;
-                o.renderMode = LightRenderMode.ForceVertexLit;
+                o.renderMode = LightRenderMode.ForceVertex;
                 o.cullingMask = Daylight.Lit;
                 o.color = Lamplight;
                 o.range = 120;
@@ -466,7 +466,7 @@ namespace NaturalLight
             site.Haze = hangs.AddComponent<Light>();
             site.Haze.type = LightType.Point;
             site.Haze.shadows = LightShadows.None;
-            site.Haze.renderMode = LightRenderMode.ForceVertexLit;
+            site.Haze.renderMode = LightRenderMode.ForceVertex;
             site.Haze.cullingMask = Daylight.Lit;
             site.Haze.color = Color.Lerp(Lamplight, Color.white, 0.5f);
             site.Haze.range = 260;
@@ -917,7 +917,7 @@ namespace NaturalLight
                 var o = l.AddComponent<Light>();
                 o.type = LightType.Point;
                 o.shadows = LightShadows.None;
-                o.renderMode = LightRenderMode.ForceVertexLit;
+                o.renderMode = LightRenderMode.ForceVertex;
                 // not on the scenery layer
                 o.cullingMask = Daylight.Lit & ~Scenery;
                 o.range = 26;

@@ -1,0 +1,31 @@
+// A small working replacement of Keystone's camera names, written from the plug-in's calls.
+using UnityEngine;
+
+namespace Keystone
+{
+    /// <summary>Finds the game's cameras by their names.</summary>
+    public static class Names
+    {
+        /// <summary>
+        /// The first camera among Camera.allCameras with this name; with activeOnly, only an
+        /// enabled camera on an active object counts. Null when there is none.
+        /// </summary>
+        public static Camera CameraNamed(string name, bool activeOnly)
+        {
+            if (name == null) return null;
+            foreach (Camera cam in Camera.allCameras)
+            {
+                if (cam == null || cam.name != name) continue;
+                if (activeOnly && !(cam.enabled && cam.gameObject.activeInHierarchy)) continue;
+                return cam;
+            }
+            return null;
+        }
+
+        /// <summary>True when the camera is there and has this name.</summary>
+        public static bool Is(Camera camera, string name)
+        {
+            return camera != null && camera.name == name;
+        }
+    }
+}

@@ -1,0 +1,276 @@
+// Stand-in for Unity's Quaternion: a plain managed rotation with Unity's conventions: (x, y, z, w)
+// with w the real part, Euler angles in degrees applied about Z, then X, then Y, LookRotation with
+// +Z forward and +Y up, and == meaning "the same rotation within 1e-6 of the dot product".
+using System;
+using System.Globalization;
+
+namespace UnityEngine
+{
+    /// <summary>A rotation as a unit quaternion.</summary>
+    public struct Quaternion : IEquatable<Quaternion>
+    {
+        public const float kEpsilon = 0.000001f;
+
+        public float x;
+        public float y;
+        public float z;
+        public float w;
+
+        public Quaternion(float x, float y, float z, float w)
+        {
+            this.x = x;
+            this.y = y;
+            this.z = z;
+            this.w = w;
+        }
+
+        public static Quaternion identity { get { return new Quaternion(0f, 0f, 0f, 1f); } }
+
+        public static Quaternion operator *(Quaternion lhs, Quaternion rhs)
+        {
+            return new Quaternion(
+                lhs.w * rhs.x + lhs.x * rhs.w + lhs.y * rhs.z - lhs.z * rhs.y,
+                lhs.w * rhs.y + lhs.y * rhs.w + lhs.z * rhs.x - lhs.x * rhs.z,
+                lhs.w * rhs.z + lhs.z * rhs.w + lhs.x * rhs.y - lhs.y * rhs.x,
+                lhs.w * rhs.w - lhs.x * rhs.x - lhs.y * rhs.y - lhs.z * rhs.z);
+        }
+
+        /// <summary>The point turned by the rotation.</summary>
+        public static Vector3 operator *(Quaternion rotation, Vector3 point)
+        {
+            float x2 = rotation.x * 2f, y2 = rotation.y * 2f, z2 = rotation.z * 2f;
+            float xx = rotation.x * x2, yy = rotation.y * y2, zz = rotation.z * z2;
+            float xy = rotation.x * y2, xz = rotation.x * z2, yz = rotation.y * z2;
+            float wx = rotation.w * x2, wy = rotation.w * y2, wz = rotation.w * z2;
+            return new Vector3(
+                (1f - (yy + zz)) * point.x + (xy - wz) * point.y + (xz + wy) * point.z,
+                (xy + wz) * point.x + (1f - (xx + zz)) * point.y + (yz - wx) * point.z,
+                (xz - wy) * point.x + (yz + wx) * point.y + (1f - (xx + yy)) * point.z);
+        }
+
+        public static float Dot(Quaternion a, Quaternion b) { return a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w; }
+
+        static bool IsEqualUsingDot(float dot) { return dot > 1f - kEpsilon; }
+
+        /// <summary>True when the two give the same rotation (q and -q are the same).</summary>
+        public static bool operator ==(Quaternion lhs, Quaternion rhs) { return IsEqualUsingDot(Dot(lhs, rhs)); }
+        public static bool operator !=(Quaternion lhs, Quaternion rhs) { return !(lhs == rhs); }
+
+        /// <summary>The angle in degrees between two rotations.</summary>
+        public static float Angle(Quaternion a, Quaternion b)
+        {
+            float dot = Math.Min(Math.Abs(Dot(a, b)), 1f);
+            return IsEqualUsingDot(dot) ? 0f : (float)Math.Acos(dot) * 2f * Mathf.Rad2Deg;
+        }
+
+        public static Quaternion Inverse(Quaternion rotation)
+        {
+            return new Quaternion(-rotation.x, -rotation.y, -rotation.z, rotation.w);
+        }
+
+        internal static Quaternion Normalize(Quaternion q)
+        {
+            float mag = (float)Math.Sqrt(Dot(q, q));
+            if (mag < float.Epsilon) return identity;
+            return new Quaternion(q.x / mag, q.y / mag, q.z / mag, q.w / mag);
+        }
+
+        public Quaternion normalized { get { return Normalize(this); } }
+
+        /// <summary>A turn of 'angle' degrees about 'axis'.</summary>
+        public static Quaternion AngleAxis(float angle, Vector3 axis)
+        {
+            float mag = axis.magnitude;
+            if (mag < 0.000001f) return identity;
+            float half = angle * Mathf.Deg2Rad * 0.5f;
+            float s = (float)Math.Sin(half) / mag;
+            return new Quaternion(axis.x * s, axis.y * s, axis.z * s, (float)Math.Cos(half));
+        }
+
+        /// <summary>
+        /// z degrees about the z axis, then x degrees about the x axis, then y degrees about the
+        /// y axis (Unity's order).
+        /// </summary>
+        public static Quaternion Euler(float x, float y, float z)
+        {
+            double hx = x * Mathf.Deg2Rad * 0.5, hy = y * Mathf.Deg2Rad * 0.5, hz = z * Mathf.Deg2Rad * 0.5;
+            double sx = Math.Sin(hx), cx = Math.Cos(hx);
+            double sy = Math.Sin(hy), cy = Math.Cos(hy);
+            double sz = Math.Sin(hz), cz = Math.Cos(hz);
+            // qy * qx * qz
+            return new Quaternion(
+                (float)(cy * sx * cz + sy * cx * sz),
+                (float)(sy * cx * cz - cy * sx * sz),
+                (float)(cy * cx * sz - sy * sx * cz),
+                (float)(cy * cx * cz + sy * sx * sz));
+        }
+
+        public static Quaternion Euler(Vector3 euler) { return Euler(euler.x, euler.y, euler.z); }
+
+        /// <summary>The Euler angles (degrees, each in 0..360) that Euler turns back into this rotation.</summary>
+        public Vector3 eulerAngles
+        {
+            get
+            {
+                Quaternion q = Normalize(this);
+                double qx = q.x, qy = q.y, qz = q.z, qw = q.w;
+                // Elements of the rotation matrix R = Ry * Rx * Rz.
+                double m12 = 2.0 * (qy * qz - qw * qx);
+                double m02 = 2.0 * (qx * qz + qw * qy);
+                double m22 = 1.0 - 2.0 * (qx * qx + qy * qy);
+                double m10 = 2.0 * (qx * qy + qw * qz);
+                double m11 = 1.0 - 2.0 * (qx * qx + qz * qz);
+                double ex, ey, ez;
+                if (m12 < 0.999999 && m12 > -0.999999)
+                {
+                    ex = Math.Asin(-m12);
+                    ey = Math.Atan2(m02, m22);
+                    ez = Math.Atan2(m10, m11);
+                }
+                else
+                {
+                    // Looking straight up or down: the z turn is folded into the y turn.
+                    double m00 = 1.0 - 2.0 * (qy * qy + qz * qz);
+                    double m20 = 2.0 * (qx * qz - qw * qy);
+                    ex = m12 <= -0.999999 ? Math.PI * 0.5 : -Math.PI * 0.5;
+                    ey = Math.Atan2(-m20, m00);
+                    ez = 0.0;
+                }
+                return new Vector3(Degrees(ex), Degrees(ey), Degrees(ez));
+            }
+            set { this = Euler(value.x, value.y, value.z); }
+        }
+
+        static float Degrees(double radians)
+        {
+            double d = radians * (180.0 / Math.PI);
+            d %= 360.0;
+            if (d < 0.0) d += 360.0;
+            float f = (float)d;
+            return f >= 360f ? 0f : f;
+        }
+
+        /// <summary>The rotation that turns 'fromDirection' onto 'toDirection' by the shortest arc.</summary>
+        public static Quaternion FromToRotation(Vector3 fromDirection, Vector3 toDirection)
+        {
+            Vector3 a = fromDirection.normalized, b = toDirection.normalized;
+            if (a == Vector3.zero || b == Vector3.zero) return identity;
+            float dot = Vector3.Dot(a, b);
+            if (dot >= 1f - kEpsilon) return identity;
+            if (dot <= -1f + kEpsilon)
+            {
+                Vector3 axis = Vector3.SquareTo(a);
+                return new Quaternion(axis.x, axis.y, axis.z, 0f);
+            }
+            Vector3 c = Vector3.Cross(a, b);
+            return Normalize(new Quaternion(c.x, c.y, c.z, 1f + dot));
+        }
+
+        public static Quaternion LookRotation(Vector3 forward) { return LookRotation(forward, Vector3.up); }
+
+        /// <summary>
+        /// The rotation whose +Z looks along 'forward' and whose +Y is as near 'upwards' as it can
+        /// be. A zero forward gives identity; an upwards along forward gives the shortest turn
+        /// from +Z to forward.
+        /// </summary>
+        public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
+        {
+            Vector3 z = forward.normalized;
+            if (z == Vector3.zero) return identity;
+            Vector3 x = Vector3.Cross(upwards, z);
+            float xm = x.magnitude;
+            if (xm < Vector3.kEpsilon) return FromToRotation(Vector3.forward, z);
+            x /= xm;
+            Vector3 y = Vector3.Cross(z, x);
+            return FromAxes(x, y, z);
+        }
+
+        /// <summary>The rotation whose columns are the given orthonormal axes.</summary>
+        internal static Quaternion FromAxes(Vector3 x, Vector3 y, Vector3 z)
+        {
+            float m00 = x.x, m10 = x.y, m20 = x.z;
+            float m01 = y.x, m11 = y.y, m21 = y.z;
+            float m02 = z.x, m12 = z.y, m22 = z.z;
+            float trace = m00 + m11 + m22;
+            Quaternion q;
+            if (trace > 0f)
+            {
+                float s = (float)Math.Sqrt(trace + 1f) * 2f;
+                q = new Quaternion((m21 - m12) / s, (m02 - m20) / s, (m10 - m01) / s, 0.25f * s);
+            }
+            else if (m00 > m11 && m00 > m22)
+            {
+                float s = (float)Math.Sqrt(1f + m00 - m11 - m22) * 2f;
+                q = new Quaternion(0.25f * s, (m01 + m10) / s, (m02 + m20) / s, (m21 - m12) / s);
+            }
+            else if (m11 > m22)
+            {
+                float s = (float)Math.Sqrt(1f + m11 - m00 - m22) * 2f;
+                q = new Quaternion((m01 + m10) / s, 0.25f * s, (m12 + m21) / s, (m02 - m20) / s);
+            }
+            else
+            {
+                float s = (float)Math.Sqrt(1f + m22 - m00 - m11) * 2f;
+                q = new Quaternion((m02 + m20) / s, (m12 + m21) / s, 0.25f * s, (m10 - m01) / s);
+            }
+            return Normalize(q);
+        }
+
+        /// <summary>Spherical interpolation by t clamped to 0..1, along the shorter way.</summary>
+        public static Quaternion Slerp(Quaternion a, Quaternion b, float t)
+        {
+            return SlerpUnclamped(a, b, Mathf.Clamp01(t));
+        }
+
+        static Quaternion SlerpUnclamped(Quaternion a, Quaternion b, float t)
+        {
+            float dot = Dot(a, b);
+            if (dot < 0f)
+            {
+                dot = -dot;
+                b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
+            }
+            float wa, wb;
+            if (dot < 0.9995f)
+            {
+                float angle = (float)Math.Acos(dot);
+                float sin = (float)Math.Sin(angle);
+                wa = (float)Math.Sin((1f - t) * angle) / sin;
+                wb = (float)Math.Sin(t * angle) / sin;
+            }
+            else
+            {
+                wa = 1f - t;
+                wb = t;
+            }
+            return Normalize(new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb));
+        }
+
+        /// <summary>Normalised linear interpolation by t clamped to 0..1, along the shorter way.</summary>
+        public static Quaternion Lerp(Quaternion a, Quaternion b, float t)
+        {
+            t = Mathf.Clamp01(t);
+            if (Dot(a, b) < 0f) b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
+            return Normalize(new Quaternion(
+                a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t));
+        }
+
+        public bool Equals(Quaternion other) { return x == other.x && y == other.y && z == other.z && w == other.w; }
+        public override bool Equals(object other) { return other is Quaternion q && Equals(q); }
+
+        public override int GetHashCode()
+        {
+            return x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2) ^ (w.GetHashCode() >> 1);
+        }
+
+        public override string ToString() { return ToString(null); }
+
+        public string ToString(string format)
+        {
+            if (string.IsNullOrEmpty(format)) format = "F1";
+            IFormatProvider inv = CultureInfo.InvariantCulture;
+            return "(" + x.ToString(format, inv) + ", " + y.ToString(format, inv) + ", " + z.ToString(format, inv)
+                + ", " + w.ToString(format, inv) + ")";
+        }
+    }
+}
