@@ -542,7 +542,7 @@ namespace NaturalLight
             if (running == this) running = null;
             // The panel is cleared only if it is still this instance's Readout, so a newer
             // instance's panel stays.
-            if (mod != null && (Delegate)mod.Panel == (Action)Readout) mod.Panel = null;
+            if (mod != null && mod.Panel == (Action)Readout) mod.Panel = null;
         }
 
         /// <summary>
