@@ -144,12 +144,12 @@ namespace Keystone
     {
         private static GUIStyle small;
 
-        /// <summary>A small label style.</summary>
+        /// <summary>A small label style (11 points, wrapping).</summary>
         public static GUIStyle Small
         {
             get
             {
-                if (small == null) small = new GUIStyle();
+                if (small == null) small = new GUIStyle { fontSize = 11, wordWrap = true };
                 return small;
             }
         }

@@ -7,8 +7,9 @@ namespace Keystone
     public static class Names
     {
         /// <summary>
-        /// The first camera among Camera.allCameras with this name; with activeOnly, only an
-        /// enabled camera on an active object counts. Null when there is none.
+        /// The first camera with this name among Camera.allCameras (enabled cameras on active
+        /// objects, by depth). Without activeOnly a disabled camera on an active object counts
+        /// too, after those. Null when there is none.
         /// </summary>
         public static Camera CameraNamed(string name, bool activeOnly)
         {
@@ -18,6 +19,11 @@ namespace Keystone
                 if (cam == null || cam.name != name) continue;
                 if (activeOnly && !(cam.enabled && cam.gameObject.activeInHierarchy)) continue;
                 return cam;
+            }
+            if (activeOnly) return null;
+            foreach (Camera cam in UnityEngine.Object.FindObjectsOfType<Camera>())
+            {
+                if (cam != null && cam.name == name) return cam;
             }
             return null;
         }
