@@ -74,6 +74,17 @@ namespace NaturalLight
 			Report = "";
 		}
 
+		/// <summary>
+		/// Whether t is one of this mod's objects (named "Natural Light ..."), or under one,
+		/// below the facility.
+		/// </summary>
+		static bool Ours(Transform t, Transform face)
+		{
+			for (; t != null && t != face; t = t.parent)
+				if (t.name.StartsWith("Natural Light")) return true;
+			return false;
+		}
+
 		void Look()
 		{
 			PSystemSetup d = PSystemSetup.Instance;
@@ -100,9 +111,10 @@ namespace NaturalLight
 				{
 					Mesh mesh = (u != null) ? u.sharedMesh : null;
 					Renderer seen = (u != null) ? u.GetComponent<Renderer>() : null;
-					// Meshes without a renderer, with a disabled one, or drawn as particles do not
-					// count towards the roof or the height.
-					if (mesh == null || seen == null || !seen.enabled || seen is ParticleSystemRenderer) continue;
+					// Meshes without a renderer, with a disabled one, drawn as particles, or of this
+					// mod's own lamps and rigs hung under the facility do not count towards the roof
+					// or the height.
+					if (mesh == null || seen == null || !seen.enabled || seen is ParticleSystemRenderer || Ours(u.transform, face)) continue;
 
 					// Maps mesh space into the facility's own space, so all heights are measured
 					// in one frame.

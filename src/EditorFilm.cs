@@ -57,9 +57,8 @@ namespace NaturalLight
             // No film is sought when filming is off; the two early returns below tell the two
             // cases apart.
             Keystone.IFilm film = filming ? Keystone.Film.Best : null;
-            // The panel is claimed only when it is free, so a page already showing another panel
-            // is not taken over.
-            if (Daylight.Page != null && Daylight.Page.Panel == null) Daylight.Page.Panel = Readout;
+            // The panel is claimed from Daylight too, which has nothing to say in the editors.
+            if (Daylight.Page != null && Daylight.Page.Panel != new Action(Readout)) Daylight.Page.Panel = Readout;
             if (!filming) { said = "In the editors the mod is the film look alone, and that is switched off."; return; }
             if (film == null) { said = "In the editors the mod is the film look alone. " + Keystone.Film.WhyNot; return; }
             // The look is asked for anew on every frame, with both extra arguments held at zero

@@ -373,6 +373,7 @@ namespace NaturalLight
                 var bulb = new GameObject("light");
                 bulb.transform.SetParent(lamp.transform, true);
                 bulb.transform.position = mast + aim * (ready ? 1.2f : 0);
+                bulb.transform.rotation = Quaternion.LookRotation(aim, up);
                 var o = bulb.AddComponent<Light>();
                 o.type = LightType.Spot;
                 o.shadows = LightShadows.None;
@@ -729,7 +730,8 @@ namespace NaturalLight
             // nothing burns in the map view
             bool lit = near && !MapView.MapIsEnabled;
             var camAt = (Vector3)Daylight.Here;
-            if (near && looks < 6 && Time.timeSinceLevelLoad > nextLook)
+            // Look gathers the buildings for their windows as well as the sites, so it runs with the floods off too.
+            if (Daylight.Near && Daylight.Body != null && looks < 6 && Time.timeSinceLevelLoad > nextLook)
             {
                 nextLook = Time.timeSinceLevelLoad + 5;
                 looks++;

@@ -8,13 +8,152 @@ using System.Reflection;
 using System.Text;
 using Keystone;
 using NaturalLight;
+using NaturalLight.Example;
 using UnityEngine;
 using Xunit;
 
 namespace NaturalLight.Tests
 {
-    public class SpaceCentreTests
+    public class SpaceCentreTests : IDisposable
     {
+        public void Dispose() { Player.Reset(); }
+
+        // --- The jobs, through the start's world ---------------------------------------------------
+
+        [Theory]
+        [InlineData("runway=true", true)]
+        [InlineData("runway=false", false)]
+        public void RunwayLampsLightTheGroundByTheirOwnClockAndTheCraftNearThem(string runway, bool lit)
+        {
+            // At sunset the centre's clocks say 3/7 lit (the sun alone would say 0.6).
+            Program.Run(new[] { "flight", "sun=0", "frames=140", runway }, out _, out _);
+
+            Assert.Empty(Player.Errors);
+            var rig = Find("Natural Light runway lamps at Runway/runway_lights");
+            var near = Find("Natural Light runway lamp 0");
+            if (!lit)
+            {
+                Assert.Equal("", RunwayLamps.Report);
+                Assert.Null(rig);
+                Assert.True(near == null || !near.GetComponent<Light>().enabled);
+                return;
+            }
+            Assert.Equal("Runway lamps lighting the ground: 162.", RunwayLamps.Report);
+            // The pools lie on the ground (the runway's top at 0.1 m, the grass at 0), lifted 0.35 m.
+            var pools = rig.Find("Natural Light runway lamps' pools").GetComponent<MeshFilter>().sharedMesh;
+            Assert.NotEmpty(pools.vertices);
+            for (int i = 0; i < pools.vertices.Length; i++)
+                if (pools.colors[i].a > 0) Assert.InRange(rig.TransformPoint(pools.vertices[i]).y, 0.3f, 0.5f);
+            // Each halo card is turned to the camera: its sides along the camera's right and up.
+            var halo = rig.Find("Natural Light runway lamps' glow").GetComponent<MeshFilter>().sharedMesh.vertices;
+            var eye = World.Near.transform;
+            Assert.Equal(1f, Vector3.Dot((halo[1] - halo[0]).normalized, eye.right), 3);
+            Assert.Equal(1f, Vector3.Dot((halo[3] - halo[0]).normalized, eye.up), 3);
+            // The lamps by the craft give real light, as bright as the clock says.
+            var light = near.GetComponent<Light>();
+            Assert.True(light.enabled);
+            Assert.Equal(1.1f * 3f / 7f, light.intensity, 2);
+            Assert.InRange((near.position - World.Craft.CoM).magnitude, 0f, 50f);
+        }
+
+        [Theory]
+        [InlineData("redlamps=true", true)]
+        [InlineData("redlamps=false", false)]
+        public void RedLampsStandOnTheCornersOfTheTallBuildingsRoofsAtNight(string redlamps, bool lit)
+        {
+            Program.Run(new[] { "spacecentre", "sun=-20", "frames=160", redlamps }, out _, out _);
+
+            Assert.Empty(Player.Errors);
+            var vab = Find("VehicleAssemblyBuilding");
+            var lamps = Enumerable.Range(0, vab.childCount).Select(i => vab.GetChild(i))
+                .Where(c => c.name == "Natural Light beacon on VehicleAssemblyBuilding").ToList();
+            if (!lit)
+            {
+                Assert.Equal("", Beacons.Report);
+                Assert.Empty(lamps);
+                return;
+            }
+            Assert.StartsWith("Buildings: VehicleAssemblyBuilding 80 m: 4 flashing; Administration 45 m: 4 steady; TrackingStation 25 m;", Beacons.Report);
+            // The building is 60 x 80 x 40 m: a lamp on each corner of its roof.
+            Assert.Equal(4, lamps.Count);
+            foreach (var x in new[] { -30f, 30f })
+                foreach (var z in new[] { -20f, 20f })
+                    Assert.Contains(lamps, l => (l.localPosition - new Vector3(x, 80.4f, z)).magnitude < 0.01f);
+            // The steady lamps burn red.
+            var admin = Find("Natural Light beacon on Administration").GetComponent<MeshRenderer>();
+            Assert.True(admin.enabled);
+            var block = new MaterialPropertyBlock();
+            admin.GetPropertyBlock(block);
+            var red = block.GetColor("_TintColor");
+            Assert.True(red.r > 0.5f && red.g < 0.1f && red.b < 0.1f, "tint " + red);
+        }
+
+        [Theory]
+        [InlineData("floods=true", true)]
+        [InlineData("floods=false", false)]
+        public void FloodlightMastsLightThePadsAtNightAndTheWindowsTheGround(string floods, bool lit)
+        {
+            Program.Run(new[] { "spacecentre", "sun=-20", "frames=160", floods }, out _, out _);
+
+            Assert.Empty(Player.Errors);
+            var rig = Find("Natural Light floodlights at LaunchPad");
+            if (!lit)
+            {
+                Assert.Equal("", Floodlights.Report);
+                Assert.Null(rig);
+                return;
+            }
+            Assert.Equal("Floodlights on at 3 launch sites.  Windows lit in 3 buildings.", Floodlights.Report);
+            Assert.DoesNotContain(Kit.Lines, l => l.Contains("could not be read"));
+            // The masts: floodlight.mesh's stand and head in their paint, and each head's reflector,
+            // bulb and glass, the bulb burning.
+            var masts = rig.Find("searchlights").GetComponent<MeshRenderer>();
+            Assert.Equal("KSP/Bumped Specular", masts.sharedMaterial.shader.name);
+            // four stands (two boxes) and heads (a box open at the front), 34 painted triangles each
+            Assert.Equal(4u * (24 + 10) * 3, masts.GetComponent<MeshFilter>().sharedMesh.GetIndexCount(0));
+            var heads = rig.Find("searchlight lamp 0").GetComponent<MeshRenderer>();
+            Assert.Equal(new[] { "KSP/Emissive/Specular", "KSP/Emissive/Specular", "KSP/Alpha/Translucent Specular" },
+                heads.sharedMaterials.Select(m => m.shader.name));
+            var shine = new MaterialPropertyBlock();
+            heads.GetPropertyBlock(shine, 1);
+            Assert.True(shine.GetColor("_EmissiveColor").r > 1f);
+            // Four spot lights on the pad, and a beam from each in the air.
+            var pad = Find("pad_spawn").position;
+            var spots = rig.GetComponentsInChildren<Light>(true).Where(l => l.type == LightType.Spot).ToList();
+            Assert.Equal(4, spots.Count);
+            foreach (var l in spots)
+            {
+                Assert.True(l.enabled && l.intensity > 0f);
+                var across = Vector3.ProjectOnPlane(pad - l.transform.position, Vector3.up).normalized;
+                Assert.True(Vector3.Dot(Vector3.ProjectOnPlane(l.transform.forward, Vector3.up).normalized, across) > 0.99f, "a lamp looks away from the pad");
+            }
+            foreach (var beam in rig.GetComponentsInChildren<MeshRenderer>(true).Where(r => r.name == "beam"))
+            {
+                Assert.True(beam.enabled);
+                Assert.True(beam.GetComponent<MeshFilter>().sharedMesh.bounds.size.magnitude > 100f);
+            }
+            // The windows' light on the ground before them.
+            var windows = Find("Natural Light window light at VehicleAssemblyBuilding");
+            Assert.True(windows.Find("Natural Light window light").GetComponent<MeshRenderer>().enabled);
+            Assert.True(windows.Find("window light 0").GetComponent<Light>().enabled);
+        }
+
+        [Fact]
+        public void ByDayTheCentresLampsAreDark()
+        {
+            Program.Run(new[] { "spacecentre", "sun=30", "frames=160" }, out _, out _);
+
+            Assert.Empty(Player.Errors);
+            Assert.Equal("", RunwayLamps.Report);
+            Assert.Equal("", Floodlights.Report);
+            Assert.StartsWith("Buildings: VehicleAssemblyBuilding 80 m: 4 flashing;", Beacons.Report);
+            var ours = UnityEngine.Object.FindObjectsOfType<Renderer>().Where(r => r.name.StartsWith("Natural Light beacon")
+                || r.name == "lamp" || r.name == "beam" || r.name.StartsWith("Natural Light runway lamps")).ToList();
+            Assert.NotEmpty(ours);
+            Assert.DoesNotContain(ours, r => r.enabled);
+            Assert.DoesNotContain(UnityEngine.Object.FindObjectsOfType<Light>(), l => l.enabled && l.name == "light");
+        }
+
         // --- The rules ------------------------------------------------------------------------
 
         [Fact]
@@ -138,6 +277,11 @@ namespace NaturalLight.Tests
         }
 
         // --- Helpers --------------------------------------------------------------------------
+
+        static Transform Find(string name)
+        {
+            return UnityEngine.Object.FindObjectsOfType<Transform>().FirstOrDefault(t => t.name == name);
+        }
 
         static void Near(Vector3 wanted, Vector3 got, float within)
         {
