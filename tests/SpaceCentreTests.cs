@@ -73,7 +73,8 @@ namespace NaturalLight.Tests
                 Assert.Empty(lamps);
                 return;
             }
-            Assert.StartsWith("Buildings: VehicleAssemblyBuilding 80 m: 4 flashing; Administration 45 m: 4 steady; TrackingStation 25 m;", Beacons.Report);
+            // The mod's own lamps and rigs under the runway and the pad are not measured as theirs.
+            Assert.Equal("Buildings: VehicleAssemblyBuilding 80 m: 4 flashing; Administration 45 m: 4 steady; TrackingStation 25 m; Runway 1 m; LaunchPad 49 m: 1 steady", Beacons.Report);
             // The building is 60 x 80 x 40 m: a lamp on each corner of its roof.
             Assert.Equal(4, lamps.Count);
             foreach (var x in new[] { -30f, 30f })
@@ -99,7 +100,8 @@ namespace NaturalLight.Tests
             var rig = Find("Natural Light floodlights at LaunchPad");
             if (!lit)
             {
-                Assert.Equal("", Floodlights.Report);
+                // The windows light all the same.
+                Assert.Equal("Windows lit in 3 buildings.", Floodlights.Report);
                 Assert.Null(rig);
                 return;
             }
