@@ -2,7 +2,7 @@
 // the weather, the film and the Natural Light settings from the command line, makes the world
 // (World.cs), starts the plug-in for the scene, runs the frames and prints what a player would see.
 //
-//   dotnet run --project example -- flight sun=-4 frames=300 fog=0.4 post=none floods=false eye=0.5
+//   dotnet run --project example -- flight sun=-4 frames=300 fog=0.4 post=none view=iva floods=false eye=0.5
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -33,6 +33,8 @@ namespace NaturalLight.Example
                 return s.Key + ": " + s.Value.Mode + (s.Value.Mode == UnityEngine.Rendering.AmbientMode.Custom
                     ? ", up " + Show(ud[0]) + ", down " + Show(ud[1]) : "");
             }));
+            Print("The sky", new[] { "Galaxy cube colour: " + World.CubeColour(),
+                "Deep sky drawn over " + Graphics.Drawn.Count(d => d.camera == World.GalaxyCamera) + " faces for GalaxyCamera this frame" });
             Print("The grade asked of the film", new[] { Film.AskedBy == null ? "none asked" : Film.AskedBy + " (" + Film.Asks + " times): " + Film.Asked });
             Print("Errors", Player.Errors.Select(e => e.GetType().Name + ": " + e.Message + " " + Where(e)));
             return Player.Errors.Count == 0 ? 0 : 1;
@@ -50,7 +52,7 @@ namespace NaturalLight.Example
             string scene = "flight";
             sun = -4f;
             frames = 300;
-            string post = "tufx";
+            string post = "tufx", view = "flight";
             Dictionary<string, float> weather = new Dictionary<string, float>();
             foreach (string arg in args)
             {
@@ -60,6 +62,7 @@ namespace NaturalLight.Example
                 if (key == "sun") sun = Number(value);
                 else if (key == "frames") frames = (int)Number(value);
                 else if (key == "post") post = value.ToLowerInvariant();
+                else if (key == "view") view = value.ToLowerInvariant();
                 else if (WeatherKeys.Contains(key)) weather[key] = Number(value);
                 else Kit.Keep("Natural Light", key, value);
             }
@@ -68,6 +71,11 @@ namespace NaturalLight.Example
             Film.Offer(post == "none" ? null : new Post(post == "ldr" ? "TUFX" : post.ToUpperInvariant(), post != "ldr"), null);
 
             World.Start(scene, sun);
+            if (view == "iva" && World.Inside != null)
+            {
+                World.Inside.enabled = true;
+                CameraManager.Instance.currentCameraMode = CameraManager.CameraMode.IVA;
+            }
             for (int i = 0; i < frames; i++) Player.Frame();
         }
 

@@ -42,7 +42,7 @@ namespace NaturalLight.Example
         public static GameScenes Scene;
         public static float SunHeight;
         public static Camera Near, Far, Inside, Portrait, EditorCamera;
-        public static Vessel Craft, Walker;
+        public static Vessel Craft, Walker, Relay;
         public static Transform Centre;
 
         /// <summary>The place the scene is about (the space centre, or the craft in flight).</summary>
@@ -321,6 +321,24 @@ namespace NaturalLight.Example
             MakeCentre();
             if (scene == GameScenes.FLIGHT) MakeFlight();
             else MakeCentreCameras();
+            Relay = MakeRelay();
+            FlightGlobals.Vessels.Add(Relay);
+        }
+
+        /// <summary>A far craft, unloaded, 400 km up and 150 km east of the centre: a point of light.</summary>
+        static Vessel MakeRelay()
+        {
+            GameObject go = new GameObject("Relay 1");
+            go.transform.position = HomeCentre + Vector3.up * (float)(HomeRadius + 400000.0) + East * 150000f;
+            Vessel relay = go.AddComponent<Vessel>();
+            relay.vesselName = "Relay 1";
+            relay.vesselType = VesselType.Ship;
+            relay.mainBody = Home;
+            relay.loaded = false;
+            relay.protoVessel = new ProtoVessel();
+            for (int i = 0; i < 3; i++) relay.protoVessel.protoPartSnapshots.Add(new ProtoPartSnapshot());
+            relay.protoVessel.protoPartSnapshots[2].modules.Add(new ProtoPartModuleSnapshot { moduleName = "ModuleDeployableSolarPanel" });
+            return relay;
         }
 
         /// <summary>Clears the game's scene singletons the last scene set.</summary>
@@ -1052,6 +1070,14 @@ namespace NaturalLight.Example
         }
 
         /// <summary>The plug-in's add-on objects alive now, by type name.</summary>
+        /// <summary>The galaxy cube's colour as its faces are drawn: the plug-in's, or the game's own.</summary>
+        public static string CubeColour()
+        {
+            MaterialPropertyBlock block = new MaterialPropertyBlock();
+            Cube.transform.Find("GalaxyCube_PX").GetComponent<Renderer>().GetPropertyBlock(block);
+            return block.isEmpty ? "the game's own (max " + Cube.maxGalaxyColor + ")" : block.GetColor("_Color").ToString();
+        }
+
         public static List<string> AddonsAlive()
         {
             Assembly plugin = typeof(Daylight).Assembly;
