@@ -103,7 +103,7 @@ namespace NaturalLight.Example
                 High = new CloudLayer { Cover = Get(w, "high"), Base = 8000f, Top = 9000f, Kind = CloudKind.Cirrus },
                 Fog = fog,
                 FogDeep = fog > 0f ? 30f + 170f * fog : 0f,
-                Rain = rain,
+                Rain = Mathf.Max(rain, snow),
                 Snow = snow,
                 Dust = dust,
                 Seeing = Mathf.Max(30f, seeing),

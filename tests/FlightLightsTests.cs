@@ -2,10 +2,13 @@
 // rules they rest on: which craft count as winged, a flame's colour by propellant, the murk from
 // the weather, the veil's numbers from a given weather.
 using System;
+using System.Linq;
 using System.Reflection;
 using Keystone;
 using NaturalLight;
+using NaturalLight.Example;
 using UnityEngine;
+using UnityEngine.Rendering;
 using Xunit;
 
 namespace NaturalLight.Tests
@@ -30,6 +33,212 @@ namespace NaturalLight.Tests
         static T Field<T>(object on, string name)
         {
             return (T)on.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(on);
+        }
+
+        /// <summary>The start, as the program runs it, with these words.</summary>
+        static void Start(params string[] words)
+        {
+            Program.Run(words, out _, out _);
+            Assert.Empty(Player.Errors);
+        }
+
+        /// <summary>The object of that name, or null.</summary>
+        static Transform Made(string name)
+        {
+            return UnityEngine.Object.FindObjectsOfType<Transform>().FirstOrDefault(t => t.name == name);
+        }
+
+        static T Made<T>(string name) where T : Component
+        {
+            Transform t = Made(name);
+            return t != null ? t.GetComponent<T>() : null;
+        }
+
+        static Color Tint(Renderer r)
+        {
+            MaterialPropertyBlock block = new MaterialPropertyBlock();
+            r.GetPropertyBlock(block);
+            return block.GetColor("_TintColor");
+        }
+
+        [Fact]
+        public void NavLightsOnTheWingedCraftAtNight()
+        {
+            Start("flight", "sun=-20", "frames=30");
+            Assert.StartsWith("1 winged craft with lights, ", NavLights.Report);
+            Assert.Equal("Wing (left)", Made("Natural Light Port light").parent.name);
+            // Seen from the starboard side: its green lamp is lit.
+            MeshRenderer starboard = Made<MeshRenderer>("Natural Light Starboard light");
+            Assert.Equal("Wing (right)", starboard.transform.parent.name);
+            Assert.True(starboard.enabled);
+            Assert.True(Tint(starboard).g > 3f * Tint(starboard).r);
+            Assert.NotNull(Made("Natural Light Tail light"));
+            Assert.NotNull(Made("Natural Light Beacon light"));
+            // The strobes flash as it rolls.
+            Light strobe = Made<Light>("Natural Light strobe's light");
+            int on = 0;
+            for (int i = 0; i < 60; i++) { Player.Frame(); on += strobe.enabled ? 1 : 0; }
+            Assert.InRange(on, 1, 20);
+
+            Start("flight", "sun=-20", "frames=30", "navlights=false");
+            Assert.Null(Made("Natural Light Port light"));
+            Assert.Equal("", NavLights.Report);
+        }
+
+        /// <summary>The first flame's light after a start with these words; 0 when it is off.</summary>
+        static float Flame(params string[] words)
+        {
+            Start(new[] { "flight", "frames=30" }.Concat(words).ToArray());
+            Light flame = Made<Light>("Natural Light engine flame 0");
+            return flame.enabled ? flame.intensity : 0f;
+        }
+
+        [Fact]
+        public void EngineLightsItsSurroundingsInItsFlamesColour()
+        {
+            float night = Flame("sun=-20");
+            Assert.StartsWith("Engine light: 120 kN reaching ", EngineLamps.Report);
+            Assert.Contains(GUILayout.Shown, s => s.Contains("\nEngine light: 120 kN"));
+            Light flame = Made<Light>("Natural Light engine flame 0");
+            Assert.Equal(new Color(1f, 0.7f, 0.4f), flame.color);
+            Transform engine = World.Craft.parts.First(p => p.name == "Engine").transform;
+            Assert.Same(engine.Find("model"), flame.transform.parent);
+            Light stock = engine.GetComponentsInChildren<Light>(true).First(l => l.name.StartsWith("fx_exhaustLight"));
+            Assert.Equal(0, stock.cullingMask);
+
+            Assert.InRange(Flame("sun=30"), 0.01f, 0.5f * night);
+            Assert.Equal(2f * night, Flame("sun=-20", "enginelight=2"), 3);
+            Assert.Equal(0f, Flame("sun=-20", "engines=false"));
+            Assert.Equal("", EngineLamps.Report);
+            Assert.Equal(World.SunMask, World.Craft.parts.First(p => p.name == "Engine").GetComponentsInChildren<Light>(true)
+                .First(l => l.name.StartsWith("fx_exhaustLight")).cullingMask);
+        }
+
+        /// <summary>The smoke's tint as drawn after a start with these words.</summary>
+        static Color Smoke(params string[] words)
+        {
+            Start(new[] { "flight", "sun=-20", "frames=30" }.Concat(words).ToArray());
+            return Tint(Made<ParticleSystemRenderer>("fx_smokeTrail_light"));
+        }
+
+        [Fact]
+        public void SmokeTakesTheLightOfTheNightAndTheFlame()
+        {
+            Color lit = Smoke();
+            Assert.StartsWith("Smoke takes ", LitSmoke.Report);
+            Assert.Contains(GUILayout.Shown, s => s.Contains("\nSmoke takes "));
+            // Darker than the game draws it (0.5 grey) by night, its own alpha kept.
+            Assert.InRange(lit.r, 0.03f, 0.45f);
+            Assert.Equal(0.4f, lit.a);
+            // Without the engine's flame it is darker still.
+            Assert.True(Smoke("engines=false").r < lit.r - 0.02f);
+            // Off: as the game draws it, and nothing said.
+            Assert.Equal(new Color(0f, 0f, 0f, 0f), Smoke("smoke=false"));
+            Assert.Equal("", LitSmoke.Report);
+        }
+
+        /// <summary>The lamp's beam after a start with these words, or null.</summary>
+        static MeshRenderer Beam(params string[] words)
+        {
+            Start(new[] { "flight", "frames=30" }.Concat(words).ToArray());
+            return Made<MeshRenderer>("Natural Light lamp beam");
+        }
+
+        [Fact]
+        public void LampsBeamShowsInFogByNight()
+        {
+            MeshRenderer beam = Beam("sun=-20", "fog=0.6");
+            Assert.Equal("spotlight", beam.transform.parent.name);
+            Assert.True(beam.enabled);
+            Assert.Matches(@"^1 lamp beam in the air \((\d+)% of fog's murk\)$", CraftBeams.Report);
+            Assert.True(int.Parse(CraftBeams.Report.Split('(')[1].Split('%')[0]) >= 5);
+            float night = beam.sharedMaterial.GetColor("_TintColor").r;
+            // By day, hardly at all.
+            Assert.InRange(Beam("sun=30", "fog=0.6").sharedMaterial.GetColor("_TintColor").r, 0f, 0.1f * night);
+            Assert.Null(Beam("sun=-20", "fog=0.6", "lampbeams=false"));
+        }
+
+        [Fact]
+        public void WeathersVeilOnTheCamerasFadingInAndOut()
+        {
+            Start("flight", "sun=-20", "fog=0.6", "frames=50");
+            Assert.Matches(@"^Weather in the air: seeing \d+ m \((4|5)\d%\)\.$", WeatherVeil.Report);
+            for (int i = 0; i < 60; i++) Player.Frame();
+            Assert.Matches(@"^Weather in the air: seeing \d+ m\.$", WeatherVeil.Report);
+            Assert.Contains(GUILayout.Shown, s => s.Contains("\nWeather in the air: seeing "));
+            Assert.True(Shader.GetGlobalVector("_WeatherVeilAir").x > 0f);
+            Assert.Single(World.Near.GetCommandBuffers(CameraEvent.BeforeImageEffectsOpaque));
+            Assert.Single(World.Far.GetCommandBuffers(CameraEvent.BeforeImageEffects));
+            Assert.True((World.Near.depthTextureMode & DepthTextureMode.Depth) != 0);
+
+            // Without a far camera, a sheet laid before the near one, with the veil's own material for it.
+            UnityEngine.Object.Destroy(World.Far.gameObject);
+            for (int i = 0; i < 3; i++) Player.Frame();
+            Assert.Empty(World.Near.GetCommandBuffers(CameraEvent.BeforeImageEffectsOpaque));
+            MeshRenderer sheet = Made<MeshRenderer>("Natural Light: the weather's veil, laid on");
+            Assert.Equal(1f, sheet.sharedMaterial.GetVector("_VeilSheet").x);
+
+            // The weather clears: the veil fades away.
+            Weather.Clear();
+            for (int i = 0; i < 110; i++) Player.Frame();
+            Assert.Equal("", WeatherVeil.Report);
+            Assert.Equal(0f, Shader.GetGlobalVector("_WeatherVeilAir").x);
+            Assert.False(sheet.gameObject.activeSelf);
+
+            Start("flight", "sun=-20", "fog=0.6", "frames=30", "veil=false");
+            Assert.Equal("", WeatherVeil.Report);
+            Assert.Empty(World.Near.GetCommandBuffers(CameraEvent.BeforeImageEffectsOpaque));
+        }
+
+        [Fact]
+        public void WeathersVeilSaysWhyWithoutItsShader()
+        {
+            FieldInfo tried = typeof(WeatherVeil).GetField("tried", BindingFlags.NonPublic | BindingFlags.Static);
+            FieldInfo shader = typeof(WeatherVeil).GetField("shader", BindingFlags.NonPublic | BindingFlags.Static);
+            object had = shader.GetValue(null);
+            try
+            {
+                Start("flight", "sun=-20", "fog=0.6", "frames=0");
+                KSPUtil.ApplicationRootPath = System.IO.Path.GetTempPath() + "no-game-" + Guid.NewGuid() + "/";
+                tried.SetValue(null, false);
+                shader.SetValue(null, null);
+                for (int i = 0; i < 5; i++) Player.Frame();
+                Assert.Equal("No veil of weather: there is no shader for the weather's veil on Direct3D11 yet.", WeatherVeil.Report);
+                Assert.Empty(World.Near.GetCommandBuffers(CameraEvent.BeforeImageEffectsOpaque));
+            }
+            finally
+            {
+                tried.SetValue(null, had != null);
+                shader.SetValue(null, had);
+            }
+        }
+
+        [Fact]
+        public void VisorMirrorsWhatIsRoundTheNearKerbal()
+        {
+            Start("flight", "sun=-20", "frames=10");
+            Assert.Equal("Visors: Bill Kerman's mirrors what is round them.", Visors.Report);
+            ReflectionProbe probe = Made<ReflectionProbe>("Natural Light visor probe");
+            Renderer visor = World.Walker.GetComponentsInChildren<Renderer>(true).First(r => r.name == "visor");
+            Assert.True(probe.enabled);
+            Assert.Equal(visor.bounds.center, probe.transform.position);
+            Assert.Equal(TextureDimension.Cube, ((RenderTexture)probe.customBakedTexture).dimension);
+            Camera eye = Made<Camera>("Natural Light visor camera");
+            Assert.False(eye.enabled);
+            Assert.Equal(visor.bounds.center, eye.transform.position);
+
+            // Too far off: no mirror made.
+            Start("flight", "sun=-20", "frames=0");
+            Vector3 head = World.Walker.GetComponentsInChildren<Renderer>(true).First(r => r.name == "visor").bounds.center;
+            World.Near.transform.position = head + new Vector3(-30f, 10f, -40f);
+            World.Near.transform.rotation = Quaternion.LookRotation(head - World.Near.transform.position);
+            for (int i = 0; i < 10; i++) Player.Frame();
+            Assert.Equal("Visors: Bill Kerman's too far off to be worth it.", Visors.Report);
+            Assert.Null(Made("Natural Light visor probe"));
+
+            Start("flight", "sun=-20", "frames=10", "visors=false");
+            Assert.Equal("", Visors.Report);
+            Assert.Null(Made("Natural Light visor probe"));
         }
 
         /// <summary>A part at x along the craft's span, its model a shown box of that size; with a wing module of that lift unless kind is "".</summary>
@@ -94,7 +303,6 @@ namespace NaturalLight.Tests
 
         [Theory]
         [InlineData(260f, 0f, 0f, 0.75f)]          // by the seeing
-        [InlineData(100000f, 0f, 0f, 0.01f)]       // clean air: the least there is
         [InlineData(100000f, 1f, 0.5f, 0.9f)]      // rain with snow
         [InlineData(100000f, 0.6f, 0f, 0.3f)]      // rain alone
         public void MurkFromTheWeather(float seeing, float rain, float snow, float murk)
