@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Text;
 
 namespace Keystone
 {
@@ -15,7 +14,6 @@ namespace Keystone
     {
         private readonly List<Setting> entries = new List<Setting>();
         private readonly Dictionary<string, Setting> byKey = new Dictionary<string, Setting>(StringComparer.Ordinal);
-        private readonly List<string> headings = new List<string>();
         private string heading = "";
         private bool advanced;
         private Action panel;
@@ -41,9 +39,6 @@ namespace Keystone
 
         /// <summary>The settings, in the order they were made (stand-in only).</summary>
         public IReadOnlyList<Setting> Entries => entries;
-
-        /// <summary>The headings, in the order they were given (stand-in only).</summary>
-        public IReadOnlyList<string> Headings => headings;
 
         /// <summary>
         /// The readout, called while the panel is drawn in the IMGUI pass. Null shows nothing.
@@ -87,7 +82,6 @@ namespace Keystone
         public void Heading(string text)
         {
             heading = text ?? "";
-            headings.Add(heading);
         }
 
         /// <summary>Marks the settings made after it as advanced.</summary>
@@ -120,27 +114,6 @@ namespace Keystone
         public Setting Find(string key)
         {
             return key != null && byKey.TryGetValue(key, out Setting setting) ? setting : null;
-        }
-
-        /// <summary>
-        /// The page as text: name and version, then each heading and the settings under it, one
-        /// a line, advanced ones marked (stand-in only).
-        /// </summary>
-        public string Listing()
-        {
-            StringBuilder text = new StringBuilder();
-            text.Append(Name).Append(' ').Append(Version).Append('\n');
-            string under = "";
-            foreach (Setting s in entries)
-            {
-                if (s.Heading != under)
-                {
-                    under = s.Heading;
-                    text.Append("== ").Append(under).Append(" ==\n");
-                }
-                text.Append("  ").Append(s.ToString()).Append('\n');
-            }
-            return text.ToString();
         }
 
         public override string ToString()
@@ -353,8 +326,6 @@ namespace Keystone
         /// <summary>The default index, clamped (stand-in only).</summary>
         public int Default { get; }
 
-        /// <summary>The options' texts (stand-in only).</summary>
-        public IReadOnlyList<string> Options => options;
 
         public override string Kind => "choice";
 

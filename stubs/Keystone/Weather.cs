@@ -83,27 +83,6 @@ namespace Keystone
 
         /// <summary>Time.frameCount of the frame the flash is in; -1 for none (settable in the stand-in).</summary>
         public static int FlashLightFrame { get; set; } = -1;
-
-        /// <summary>
-        /// Sets a flash in the frame now being played (stand-in only).
-        /// </summary>
-        public static void Flash(Color light, Vector3 from, float round)
-        {
-            FlashLight = light;
-            FlashLightFrom = from;
-            FlashLightRound = round;
-            FlashLightFrame = Time.frameCount;
-        }
-
-        /// <summary>
-        /// Sets the light under the cloud deck, as read now (stand-in only).
-        /// </summary>
-        public static void Deck(Color light, float cover)
-        {
-            CloudLight = light;
-            CloudLightCover = cover;
-            CloudLightAt = Time.unscaledTime;
-        }
     }
 
     /// <summary>How clouds shade a place from the sun and the sky.</summary>
