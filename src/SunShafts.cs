@@ -118,7 +118,7 @@ namespace NaturalLight
             int w = cam.pixelWidth, h = cam.pixelHeight;
             if (w < 32 || h < 32) return;
 
-            RenderTextureFormat hdr = cam.allowHDR ? RenderTextureFormat.DefaultHDR : RenderTextureFormat.Default;
+            RenderTextureFormat hdr = cam.allowHDR ? RenderTextureFormat.ARGBHalf : RenderTextureFormat.ARGB32;
             if (bright == null || bright.width != w / 2 || bright.height != h / 2 || bright.format != hdr)
             {
                 Release();

@@ -38,7 +38,7 @@ namespace NaturalLight.Tests
         /// <summary>The start, as the program runs it, with these words.</summary>
         static void Start(params string[] words)
         {
-            Program.Run(words, out _, out _);
+            Program.Run(words.Append("deep=false").ToArray(), out _, out _);
             Assert.Empty(Player.Errors);
         }
 

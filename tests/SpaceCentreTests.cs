@@ -26,7 +26,7 @@ namespace NaturalLight.Tests
         public void RunwayLampsLightTheGroundByTheirOwnClockAndTheCraftNearThem(string runway, bool lit)
         {
             // At sunset the centre's clocks say 3/7 lit (the sun alone would say 0.6).
-            Program.Run(new[] { "flight", "sun=0", "frames=140", runway }, out _, out _);
+            Program.Run(new[] { "flight", "deep=false", "sun=0", "frames=140", runway }, out _, out _);
 
             Assert.Empty(Player.Errors);
             var rig = Find("Natural Light runway lamps at Runway/runway_lights");
@@ -61,7 +61,7 @@ namespace NaturalLight.Tests
         [InlineData("redlamps=false", false)]
         public void RedLampsStandOnTheCornersOfTheTallBuildingsRoofsAtNight(string redlamps, bool lit)
         {
-            Program.Run(new[] { "spacecentre", "sun=-20", "frames=160", redlamps }, out _, out _);
+            Program.Run(new[] { "spacecentre", "deep=false", "sun=-20", "frames=160", redlamps }, out _, out _);
 
             Assert.Empty(Player.Errors);
             var vab = Find("VehicleAssemblyBuilding");
@@ -94,7 +94,7 @@ namespace NaturalLight.Tests
         [InlineData("floods=false", false)]
         public void FloodlightMastsLightThePadsAtNightAndTheWindowsTheGround(string floods, bool lit)
         {
-            Program.Run(new[] { "spacecentre", "sun=-20", "frames=160", floods }, out _, out _);
+            Program.Run(new[] { "spacecentre", "deep=false", "sun=-20", "frames=160", floods }, out _, out _);
 
             Assert.Empty(Player.Errors);
             var rig = Find("Natural Light floodlights at LaunchPad");
@@ -143,7 +143,7 @@ namespace NaturalLight.Tests
         [Fact]
         public void ByDayTheCentresLampsAreDark()
         {
-            Program.Run(new[] { "spacecentre", "sun=30", "frames=160" }, out _, out _);
+            Program.Run(new[] { "spacecentre", "deep=false", "sun=30", "frames=160" }, out _, out _);
 
             Assert.Empty(Player.Errors);
             Assert.Equal("", RunwayLamps.Report);

@@ -12,17 +12,15 @@ namespace Keystone
     /// </summary>
     public sealed class Readback
     {
-        private readonly int width, height;
         private readonly bool floats;
         private byte[] bytes = new byte[0];
         private bool ready;
         private long marker;
         private bool freed;
 
+        /// <summary>Made for a rectangle of this size; each Ask gives its rectangle again.</summary>
         public Readback(int width, int height, bool floats)
         {
-            this.width = Math.Max(0, width);
-            this.height = Math.Max(0, height);
             this.floats = floats;
         }
 
@@ -83,11 +81,6 @@ namespace Keystone
             ready = false;
             bytes = new byte[0];
         }
-
-        /// <summary>The width and height it was made for (stand-in only).</summary>
-        public int Width => width;
-
-        public int Height => height;
 
         /// <summary>The whole texture's pixels, row by row from the bottom.</summary>
         private static Color[] Pixels(RenderTexture from, int tw, int th)
