@@ -730,7 +730,7 @@ namespace NaturalLight
             // nothing burns in the map view
             bool lit = near && !MapView.MapIsEnabled;
             var camAt = (Vector3)Daylight.Here;
-            // Look gathers the buildings for their windows as well as the sites, so it runs with the floods off too.
+            // looks for the buildings' windows as well as the sites, so it runs with the floods off too
             if (Daylight.Near && Daylight.Body != null && looks < 6 && Time.timeSinceLevelLoad > nextLook)
             {
                 nextLook = Time.timeSinceLevelLoad + 5;
