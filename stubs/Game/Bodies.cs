@@ -66,15 +66,6 @@ public class CelestialBody : MonoBehaviour
         alt = GetAltitude(worldPos);
     }
 
-    /// <summary>The world position at a latitude, longitude (degrees) and height above sea level.</summary>
-    public Vector3d GetWorldSurfacePosition(double lat, double lon, double alt)
-    {
-        double la = lat * Math.PI / 180.0, lo = lon * Math.PI / 180.0;
-        Vector3 local = new Vector3((float)(Math.Cos(la) * Math.Cos(lo)), (float)Math.Sin(la), (float)(Math.Cos(la) * Math.Sin(lo)));
-        Vector3d up = transform.rotation * local;
-        return position + up * (Radius + alt);
-    }
-
     /// <summary>
     /// Height of the ground above sea level at a latitude and longitude (degrees), from the PQS;
     /// 0 without one. Below sea level is given as 0 unless allowNegative.

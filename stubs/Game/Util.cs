@@ -24,8 +24,6 @@ public struct Vector3d
 
     public static Vector3d zero => new Vector3d(0.0, 0.0, 0.0);
 
-    public double sqrMagnitude => x * x + y * y + z * z;
-
     public double magnitude => Math.Sqrt(x * x + y * y + z * z);
 
     /// <summary>This vector with length one, or zero when it is (almost) zero.</summary>
@@ -41,16 +39,6 @@ public struct Vector3d
     public static double Dot(Vector3d a, Vector3d b)
     {
         return a.x * b.x + a.y * b.y + a.z * b.z;
-    }
-
-    public static Vector3d Cross(Vector3d a, Vector3d b)
-    {
-        return new Vector3d(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
-    }
-
-    public static double Distance(Vector3d a, Vector3d b)
-    {
-        return (a - b).magnitude;
     }
 
     public static Vector3d operator +(Vector3d a, Vector3d b)
@@ -69,11 +57,6 @@ public struct Vector3d
     }
 
     public static Vector3d operator *(Vector3d a, double d)
-    {
-        return new Vector3d(a.x * d, a.y * d, a.z * d);
-    }
-
-    public static Vector3d operator *(double d, Vector3d a)
     {
         return new Vector3d(a.x * d, a.y * d, a.z * d);
     }
@@ -136,10 +119,6 @@ public static class AssemblyLoader
         public Assembly assembly;
         /// <summary>The file it was loaded from ("" when none).</summary>
         public string path;
-
-        public LoadedAssembly()
-        {
-        }
 
         public LoadedAssembly(Assembly assembly)
         {

@@ -153,6 +153,5 @@ namespace Keystone
         Cirrus,
         CirrusCleared,
         Stratus,
-        Cumulonimbus,
     }
 }

@@ -1,6 +1,6 @@
-// Stand-in for Unity's box and rectangle maths (Bounds, Rect, Ray): plain managed structs with
-// Unity's documented behaviour: an axis-aligned box kept as centre and half-size, a rectangle kept
-// as corner and size, and a ray whose direction is normalised.
+// Stand-in for Unity's box and rectangle maths (Bounds, Rect): plain managed structs with Unity's
+// documented behaviour: an axis-aligned box kept as centre and half-size, and a rectangle kept as
+// corner and size.
 using System;
 using System.Globalization;
 
@@ -74,11 +74,6 @@ namespace UnityEngine
             m_Extents += new Vector3(amount, amount, amount);
         }
 
-        public void Expand(Vector3 amount)
-        {
-            m_Extents += amount * 0.5f;
-        }
-
         /// <summary>True when the point is inside the box or on its faces.</summary>
         public bool Contains(Vector3 point)
         {
@@ -96,9 +91,6 @@ namespace UnityEngine
                 && lo.y <= bhi.y && hi.y >= blo.y
                 && lo.z <= bhi.z && hi.z >= blo.z;
         }
-
-        public static bool operator ==(Bounds lhs, Bounds rhs) { return lhs.center == rhs.center && lhs.extents == rhs.extents; }
-        public static bool operator !=(Bounds lhs, Bounds rhs) { return !(lhs == rhs); }
 
         public bool Equals(Bounds other) { return m_Center.Equals(other.m_Center) && m_Extents.Equals(other.m_Extents); }
         public override bool Equals(object other) { return other is Bounds b && Equals(b); }
@@ -128,14 +120,6 @@ namespace UnityEngine
             m_Height = height;
         }
 
-        public Rect(Vector2 position, Vector2 size)
-        {
-            m_XMin = position.x;
-            m_YMin = position.y;
-            m_Width = size.x;
-            m_Height = size.y;
-        }
-
         public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax)
         {
             return new Rect(xmin, ymin, xmax - xmin, ymax - ymin);
@@ -163,18 +147,6 @@ namespace UnityEngine
         {
             get { return m_Height; }
             set { m_Height = value; }
-        }
-
-        public Vector2 position
-        {
-            get { return new Vector2(m_XMin, m_YMin); }
-            set { m_XMin = value.x; m_YMin = value.y; }
-        }
-
-        public Vector2 size
-        {
-            get { return new Vector2(m_Width, m_Height); }
-            set { m_Width = value.x; m_Height = value.y; }
         }
 
         public Vector2 center
@@ -208,25 +180,6 @@ namespace UnityEngine
             set { m_Height = value - m_YMin; }
         }
 
-        public Vector2 min
-        {
-            get { return new Vector2(xMin, yMin); }
-            set { xMin = value.x; yMin = value.y; }
-        }
-
-        public Vector2 max
-        {
-            get { return new Vector2(xMax, yMax); }
-            set { xMax = value.x; yMax = value.y; }
-        }
-
-        public static bool operator ==(Rect lhs, Rect rhs)
-        {
-            return lhs.x == rhs.x && lhs.y == rhs.y && lhs.width == rhs.width && lhs.height == rhs.height;
-        }
-
-        public static bool operator !=(Rect lhs, Rect rhs) { return !(lhs == rhs); }
-
         public bool Equals(Rect other) { return x.Equals(other.x) && y.Equals(other.y) && width.Equals(other.width) && height.Equals(other.height); }
         public override bool Equals(object other) { return other is Rect r && Equals(r); }
 
@@ -244,40 +197,6 @@ namespace UnityEngine
             IFormatProvider inv = CultureInfo.InvariantCulture;
             return "(x:" + x.ToString(format, inv) + ", y:" + y.ToString(format, inv) + ", width:" + width.ToString(format, inv)
                 + ", height:" + height.ToString(format, inv) + ")";
-        }
-    }
-
-    /// <summary>A half-line from an origin along a unit direction.</summary>
-    public struct Ray
-    {
-        Vector3 m_Origin;
-        Vector3 m_Direction;
-
-        /// <summary>The direction is normalised.</summary>
-        public Ray(Vector3 origin, Vector3 direction)
-        {
-            m_Origin = origin;
-            m_Direction = direction.normalized;
-        }
-
-        public Vector3 origin
-        {
-            get { return m_Origin; }
-            set { m_Origin = value; }
-        }
-
-        public Vector3 direction
-        {
-            get { return m_Direction; }
-            set { m_Direction = value.normalized; }
-        }
-
-        /// <summary>The point 'distance' units along the ray.</summary>
-        public Vector3 GetPoint(float distance) { return m_Origin + m_Direction * distance; }
-
-        public override string ToString()
-        {
-            return "Origin: " + m_Origin.ToString() + ", Dir: " + m_Direction.ToString();
         }
     }
 }

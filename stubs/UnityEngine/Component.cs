@@ -92,8 +92,6 @@ namespace UnityEngine
             owner?.Detached(this);
             OnDestroyed();
         }
-
-        internal static void ResetSeq() { lastSeq = 0; }
     }
 
     /// <summary>A component that can be switched on and off.</summary>

@@ -9,7 +9,6 @@ namespace UnityEngine
         Skybox = 1,
         SolidColor = 2,
         Depth = 3,
-        Nothing = 4,
     }
 
     [Flags]
@@ -29,7 +28,6 @@ namespace UnityEngine
     [Flags]
     public enum HideFlags
     {
-        None = 0,
         DontUnloadUnusedAsset = 32,
     }
 
@@ -44,7 +42,6 @@ namespace UnityEngine
     public enum LightShadows
     {
         None = 0,
-        Hard = 1,
         Soft = 2,
     }
 
@@ -62,7 +59,6 @@ namespace UnityEngine
 
     public enum MotionVectorGenerationMode
     {
-        Camera = 0,
         Object = 1,
         ForceNoMotion = 2,
     }
@@ -71,7 +67,6 @@ namespace UnityEngine
     {
         UseGlobal = 0,
         Ignore = 1,
-        Collide = 2,
     }
 
     public enum RenderTextureFormat
@@ -97,7 +92,6 @@ namespace UnityEngine
 
     public enum RuntimePlatform
     {
-        OSXPlayer = 1,
         WindowsPlayer = 2,
         LinuxPlayer = 13,
     }
@@ -124,8 +118,6 @@ namespace UnityEngine.Rendering
     public enum AmbientMode
     {
         Skybox = 0,
-        Trilight = 1,
-        Flat = 3,
         Custom = 4,
     }
 
@@ -163,7 +155,6 @@ namespace UnityEngine.Rendering
     public enum ReflectionProbeMode
     {
         Baked = 0,
-        Realtime = 1,
         Custom = 2,
     }
 

@@ -21,19 +21,9 @@ namespace UnityEngine
     {
         public GUIStyle() { }
 
-        public GUIStyle(GUIStyle other)
-        {
-            if (other == null) return;
-            fontSize = other.fontSize;
-            wordWrap = other.wordWrap;
-            richText = other.richText;
-        }
-
         public int fontSize { get; set; }
 
         public bool wordWrap { get; set; }
-
-        public bool richText { get; set; } = true;
     }
 
     /// <summary>A layout option (width, height ...), held not used.</summary>

@@ -15,8 +15,6 @@ namespace UnityEngine
         bool selfActive = true;
         internal bool kept;
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name)
         {
             this.name = name;
@@ -34,8 +32,6 @@ namespace UnityEngine
         internal static void ForgetAll() { all.Clear(); }
 
         public Transform transform { get { return ownTransform; } }
-
-        public GameObject gameObject { get { return this; } }
 
         /// <summary>Layer 0 to 31.</summary>
         public int layer { get; set; }

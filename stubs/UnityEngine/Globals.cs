@@ -53,8 +53,6 @@ namespace UnityEngine
         /// <summary>The platform (settable, stand-in only; the Windows player unless set).</summary>
         public static RuntimePlatform platform { get; set; } = RuntimePlatform.WindowsPlayer;
 
-        public static bool isPlaying { get { return true; } }
-
         public static int targetFrameRate { get; set; } = -1;
 
         internal static void Reset()
@@ -138,12 +136,6 @@ namespace UnityEngine
         public static int width { get; private set; } = 1920;
 
         public static int height { get; private set; } = 1080;
-
-        public static void SetResolution(int width, int height, bool fullscreen)
-        {
-            Screen.width = width;
-            Screen.height = height;
-        }
 
         internal static void Reset()
         {

@@ -120,45 +120,19 @@ namespace UnityEngine
 
         public void SetFloat(string name, float value) { sheet.floats[Shader.PropertyToID(name)] = value; }
 
-        public void SetFloat(int nameID, float value) { sheet.floats[nameID] = value; }
-
         public float GetFloat(string name) { return sheet.Float(Shader.PropertyToID(name)); }
-
-        public float GetFloat(int nameID) { return sheet.Float(nameID); }
 
         public void SetVector(string name, Vector4 value) { sheet.vectors[Shader.PropertyToID(name)] = value; }
 
-        public void SetVector(int nameID, Vector4 value) { sheet.vectors[nameID] = value; }
-
         public Vector4 GetVector(string name) { return sheet.Vector(Shader.PropertyToID(name)); }
-
-        public Vector4 GetVector(int nameID) { return sheet.Vector(nameID); }
 
         public void SetTexture(string name, Texture value) { sheet.textures[Shader.PropertyToID(name)] = value; }
 
-        public void SetTexture(int nameID, Texture value) { sheet.textures[nameID] = value; }
-
         public Texture GetTexture(string name) { return sheet.Texture(Shader.PropertyToID(name)); }
-
-        public Texture GetTexture(int nameID) { return sheet.Texture(nameID); }
 
         public Vector2 GetTextureOffset(string name) { Vector4 st = sheet.ScaleOffset(Shader.PropertyToID(name)); return new Vector2(st.z, st.w); }
 
         public Vector2 GetTextureScale(string name) { Vector4 st = sheet.ScaleOffset(Shader.PropertyToID(name)); return new Vector2(st.x, st.y); }
-
-        public void SetTextureOffset(string name, Vector2 value)
-        {
-            int id = Shader.PropertyToID(name);
-            Vector4 st = sheet.ScaleOffset(id);
-            sheet.scaleOffsets[id] = new Vector4(st.x, st.y, value.x, value.y);
-        }
-
-        public void SetTextureScale(string name, Vector2 value)
-        {
-            int id = Shader.PropertyToID(name);
-            Vector4 st = sheet.ScaleOffset(id);
-            sheet.scaleOffsets[id] = new Vector4(value.x, value.y, st.z, st.w);
-        }
     }
 
     /// <summary>Per-renderer property values laid over the materials'.</summary>
@@ -178,28 +152,10 @@ namespace UnityEngine
 
         public Color GetColor(int nameID) { return sheet.Colour(nameID); }
 
-        public void SetFloat(string name, float value) { sheet.floats[Shader.PropertyToID(name)] = value; }
-
         public void SetFloat(int nameID, float value) { sheet.floats[nameID] = value; }
-
-        public float GetFloat(string name) { return sheet.Float(Shader.PropertyToID(name)); }
-
-        public float GetFloat(int nameID) { return sheet.Float(nameID); }
-
-        public void SetVector(string name, Vector4 value) { sheet.vectors[Shader.PropertyToID(name)] = value; }
-
-        public void SetVector(int nameID, Vector4 value) { sheet.vectors[nameID] = value; }
-
-        public Vector4 GetVector(string name) { return sheet.Vector(Shader.PropertyToID(name)); }
-
-        public Vector4 GetVector(int nameID) { return sheet.Vector(nameID); }
 
         public void SetTexture(string name, Texture value) { sheet.textures[Shader.PropertyToID(name)] = value; }
 
-        public void SetTexture(int nameID, Texture value) { sheet.textures[nameID] = value; }
-
         public Texture GetTexture(string name) { return sheet.Texture(Shader.PropertyToID(name)); }
-
-        public Texture GetTexture(int nameID) { return sheet.Texture(nameID); }
     }
 }

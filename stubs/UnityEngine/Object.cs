@@ -124,15 +124,11 @@ namespace UnityEngine
 
         /// <summary>Marks the object destroyed; subclasses free what they hold.</summary>
         internal virtual void OnDestroyed() { destroyed = true; }
-
-        internal static void ResetIds() { lastId = 0; }
     }
 
     /// <summary>Exception Unity throws for engine-side misuse (e.g. reading a non-readable texture).</summary>
     public class UnityException : Exception
     {
-        public UnityException() { }
-
         public UnityException(string message) : base(message) { }
     }
 

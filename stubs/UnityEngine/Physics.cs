@@ -17,8 +17,6 @@ namespace UnityEngine
         public float distance { get; set; }
 
         public Collider collider { get; internal set; }
-
-        public Transform transform { get { return collider != null ? collider.transform : null; } }
     }
 
     /// <summary>A shape the physics queries see; the stand-in's shapes are BoxCollider, SphereCollider and MeshCollider.</summary>

@@ -1,6 +1,6 @@
 // Stand-in for Unity's Quaternion: a plain managed rotation with Unity's conventions: (x, y, z, w)
 // with w the real part, Euler angles in degrees applied about Z, then X, then Y, LookRotation with
-// +Z forward and +Y up, and == meaning "the same rotation within 1e-6 of the dot product".
+// +Z forward and +Y up.
 using System;
 using System.Globalization;
 
@@ -50,19 +50,6 @@ namespace UnityEngine
 
         public static float Dot(Quaternion a, Quaternion b) { return a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w; }
 
-        static bool IsEqualUsingDot(float dot) { return dot > 1f - kEpsilon; }
-
-        /// <summary>True when the two give the same rotation (q and -q are the same).</summary>
-        public static bool operator ==(Quaternion lhs, Quaternion rhs) { return IsEqualUsingDot(Dot(lhs, rhs)); }
-        public static bool operator !=(Quaternion lhs, Quaternion rhs) { return !(lhs == rhs); }
-
-        /// <summary>The angle in degrees between two rotations.</summary>
-        public static float Angle(Quaternion a, Quaternion b)
-        {
-            float dot = Math.Min(Math.Abs(Dot(a, b)), 1f);
-            return IsEqualUsingDot(dot) ? 0f : (float)Math.Acos(dot) * 2f * Mathf.Rad2Deg;
-        }
-
         public static Quaternion Inverse(Quaternion rotation)
         {
             return new Quaternion(-rotation.x, -rotation.y, -rotation.z, rotation.w);
@@ -73,18 +60,6 @@ namespace UnityEngine
             float mag = (float)Math.Sqrt(Dot(q, q));
             if (mag < float.Epsilon) return identity;
             return new Quaternion(q.x / mag, q.y / mag, q.z / mag, q.w / mag);
-        }
-
-        public Quaternion normalized { get { return Normalize(this); } }
-
-        /// <summary>A turn of 'angle' degrees about 'axis'.</summary>
-        public static Quaternion AngleAxis(float angle, Vector3 axis)
-        {
-            float mag = axis.magnitude;
-            if (mag < 0.000001f) return identity;
-            float half = angle * Mathf.Deg2Rad * 0.5f;
-            float s = (float)Math.Sin(half) / mag;
-            return new Quaternion(axis.x * s, axis.y * s, axis.z * s, (float)Math.Cos(half));
         }
 
         /// <summary>
@@ -103,51 +78,6 @@ namespace UnityEngine
                 (float)(sy * cx * cz - cy * sx * sz),
                 (float)(cy * cx * sz - sy * sx * cz),
                 (float)(cy * cx * cz + sy * sx * sz));
-        }
-
-        public static Quaternion Euler(Vector3 euler) { return Euler(euler.x, euler.y, euler.z); }
-
-        /// <summary>The Euler angles (degrees, each in 0..360) that Euler turns back into this rotation.</summary>
-        public Vector3 eulerAngles
-        {
-            get
-            {
-                Quaternion q = Normalize(this);
-                double qx = q.x, qy = q.y, qz = q.z, qw = q.w;
-                // Elements of the rotation matrix R = Ry * Rx * Rz.
-                double m12 = 2.0 * (qy * qz - qw * qx);
-                double m02 = 2.0 * (qx * qz + qw * qy);
-                double m22 = 1.0 - 2.0 * (qx * qx + qy * qy);
-                double m10 = 2.0 * (qx * qy + qw * qz);
-                double m11 = 1.0 - 2.0 * (qx * qx + qz * qz);
-                double ex, ey, ez;
-                if (m12 < 0.999999 && m12 > -0.999999)
-                {
-                    ex = Math.Asin(-m12);
-                    ey = Math.Atan2(m02, m22);
-                    ez = Math.Atan2(m10, m11);
-                }
-                else
-                {
-                    // Looking straight up or down: the z turn is folded into the y turn.
-                    double m00 = 1.0 - 2.0 * (qy * qy + qz * qz);
-                    double m20 = 2.0 * (qx * qz - qw * qy);
-                    ex = m12 <= -0.999999 ? Math.PI * 0.5 : -Math.PI * 0.5;
-                    ey = Math.Atan2(-m20, m00);
-                    ez = 0.0;
-                }
-                return new Vector3(Degrees(ex), Degrees(ey), Degrees(ez));
-            }
-            set { this = Euler(value.x, value.y, value.z); }
-        }
-
-        static float Degrees(double radians)
-        {
-            double d = radians * (180.0 / Math.PI);
-            d %= 360.0;
-            if (d < 0.0) d += 360.0;
-            float f = (float)d;
-            return f >= 360f ? 0f : f;
         }
 
         /// <summary>The rotation that turns 'fromDirection' onto 'toDirection' by the shortest arc.</summary>
@@ -214,45 +144,6 @@ namespace UnityEngine
                 q = new Quaternion((m02 + m20) / s, (m12 + m21) / s, 0.25f * s, (m10 - m01) / s);
             }
             return Normalize(q);
-        }
-
-        /// <summary>Spherical interpolation by t clamped to 0..1, along the shorter way.</summary>
-        public static Quaternion Slerp(Quaternion a, Quaternion b, float t)
-        {
-            return SlerpUnclamped(a, b, Mathf.Clamp01(t));
-        }
-
-        static Quaternion SlerpUnclamped(Quaternion a, Quaternion b, float t)
-        {
-            float dot = Dot(a, b);
-            if (dot < 0f)
-            {
-                dot = -dot;
-                b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
-            }
-            float wa, wb;
-            if (dot < 0.9995f)
-            {
-                float angle = (float)Math.Acos(dot);
-                float sin = (float)Math.Sin(angle);
-                wa = (float)Math.Sin((1f - t) * angle) / sin;
-                wb = (float)Math.Sin(t * angle) / sin;
-            }
-            else
-            {
-                wa = 1f - t;
-                wb = t;
-            }
-            return Normalize(new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb));
-        }
-
-        /// <summary>Normalised linear interpolation by t clamped to 0..1, along the shorter way.</summary>
-        public static Quaternion Lerp(Quaternion a, Quaternion b, float t)
-        {
-            t = Mathf.Clamp01(t);
-            if (Dot(a, b) < 0f) b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
-            return Normalize(new Quaternion(
-                a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t));
         }
 
         public bool Equals(Quaternion other) { return x == other.x && y == other.y && z == other.z && w == other.w; }

@@ -19,14 +19,5 @@ namespace UnityEngine
                 }
             }
         }
-
-        /// <summary>Starts the sequence again from the seed (for the stand-in's resets).</summary>
-        internal static void Seed(int seed)
-        {
-            lock (gate)
-            {
-                source = new System.Random(seed);
-            }
-        }
     }
 }

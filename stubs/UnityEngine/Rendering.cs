@@ -92,8 +92,6 @@ namespace UnityEngine.Rendering
 
         internal Job Of { get { return job; } }
 
-        public bool done { get { return job == null || job.done; } }
-
         public bool hasError { get { return job == null || job.error; } }
 
         /// <summary>The read pixels as T (e.g. ushort halves, four a pixel, for RGBAHalf).</summary>

@@ -121,15 +121,11 @@ namespace UnityEngine
 
         public static void SetGlobalFloat(int nameID, float value) { lock (globals) globals.floats[nameID] = value; }
 
-        public static void SetGlobalFloat(string name, float value) { SetGlobalFloat(PropertyToID(name), value); }
-
         public static float GetGlobalFloat(int nameID) { lock (globals) return globals.Float(nameID); }
 
         public static float GetGlobalFloat(string name) { return GetGlobalFloat(PropertyToID(name)); }
 
         public static void SetGlobalVector(int nameID, Vector4 value) { lock (globals) globals.vectors[nameID] = value; }
-
-        public static void SetGlobalVector(string name, Vector4 value) { SetGlobalVector(PropertyToID(name), value); }
 
         public static Vector4 GetGlobalVector(int nameID) { lock (globals) return globals.Vector(nameID); }
 

@@ -125,12 +125,6 @@ namespace UnityEngine.Rendering
             return rgb * 9 + coefficient;
         }
 
-        /// <summary>Sets every coefficient to zero.</summary>
-        public void Clear()
-        {
-            this = default(SphericalHarmonicsL2);
-        }
-
         /// <summary>Adds light of the colour from every direction alike (alpha is ignored).</summary>
         public void AddAmbientLight(Color color)
         {
@@ -197,74 +191,6 @@ namespace UnityEngine.Rendering
                 results[d] = new Color(r, g, b, 1f);
             }
         }
-
-        public static SphericalHarmonicsL2 operator +(SphericalHarmonicsL2 lhs, SphericalHarmonicsL2 rhs)
-        {
-            SphericalHarmonicsL2 r = default(SphericalHarmonicsL2);
-            r.shr0 = lhs.shr0 + rhs.shr0;
-            r.shr1 = lhs.shr1 + rhs.shr1;
-            r.shr2 = lhs.shr2 + rhs.shr2;
-            r.shr3 = lhs.shr3 + rhs.shr3;
-            r.shr4 = lhs.shr4 + rhs.shr4;
-            r.shr5 = lhs.shr5 + rhs.shr5;
-            r.shr6 = lhs.shr6 + rhs.shr6;
-            r.shr7 = lhs.shr7 + rhs.shr7;
-            r.shr8 = lhs.shr8 + rhs.shr8;
-            r.shg0 = lhs.shg0 + rhs.shg0;
-            r.shg1 = lhs.shg1 + rhs.shg1;
-            r.shg2 = lhs.shg2 + rhs.shg2;
-            r.shg3 = lhs.shg3 + rhs.shg3;
-            r.shg4 = lhs.shg4 + rhs.shg4;
-            r.shg5 = lhs.shg5 + rhs.shg5;
-            r.shg6 = lhs.shg6 + rhs.shg6;
-            r.shg7 = lhs.shg7 + rhs.shg7;
-            r.shg8 = lhs.shg8 + rhs.shg8;
-            r.shb0 = lhs.shb0 + rhs.shb0;
-            r.shb1 = lhs.shb1 + rhs.shb1;
-            r.shb2 = lhs.shb2 + rhs.shb2;
-            r.shb3 = lhs.shb3 + rhs.shb3;
-            r.shb4 = lhs.shb4 + rhs.shb4;
-            r.shb5 = lhs.shb5 + rhs.shb5;
-            r.shb6 = lhs.shb6 + rhs.shb6;
-            r.shb7 = lhs.shb7 + rhs.shb7;
-            r.shb8 = lhs.shb8 + rhs.shb8;
-            return r;
-        }
-
-        public static SphericalHarmonicsL2 operator *(SphericalHarmonicsL2 lhs, float rhs)
-        {
-            SphericalHarmonicsL2 r = default(SphericalHarmonicsL2);
-            r.shr0 = lhs.shr0 * rhs;
-            r.shr1 = lhs.shr1 * rhs;
-            r.shr2 = lhs.shr2 * rhs;
-            r.shr3 = lhs.shr3 * rhs;
-            r.shr4 = lhs.shr4 * rhs;
-            r.shr5 = lhs.shr5 * rhs;
-            r.shr6 = lhs.shr6 * rhs;
-            r.shr7 = lhs.shr7 * rhs;
-            r.shr8 = lhs.shr8 * rhs;
-            r.shg0 = lhs.shg0 * rhs;
-            r.shg1 = lhs.shg1 * rhs;
-            r.shg2 = lhs.shg2 * rhs;
-            r.shg3 = lhs.shg3 * rhs;
-            r.shg4 = lhs.shg4 * rhs;
-            r.shg5 = lhs.shg5 * rhs;
-            r.shg6 = lhs.shg6 * rhs;
-            r.shg7 = lhs.shg7 * rhs;
-            r.shg8 = lhs.shg8 * rhs;
-            r.shb0 = lhs.shb0 * rhs;
-            r.shb1 = lhs.shb1 * rhs;
-            r.shb2 = lhs.shb2 * rhs;
-            r.shb3 = lhs.shb3 * rhs;
-            r.shb4 = lhs.shb4 * rhs;
-            r.shb5 = lhs.shb5 * rhs;
-            r.shb6 = lhs.shb6 * rhs;
-            r.shb7 = lhs.shb7 * rhs;
-            r.shb8 = lhs.shb8 * rhs;
-            return r;
-        }
-
-        public static SphericalHarmonicsL2 operator *(float lhs, SphericalHarmonicsL2 rhs) { return rhs * lhs; }
 
         /// <summary>Exact comparison of all 27 coefficients.</summary>
         public static bool operator ==(SphericalHarmonicsL2 lhs, SphericalHarmonicsL2 rhs)

@@ -30,22 +30,6 @@ namespace UnityEngine
         /// <summary>The child at the given index.</summary>
         public Transform GetChild(int index) { return children[index]; }
 
-        /// <summary>The top of this transform's hierarchy.</summary>
-        public Transform root
-        {
-            get
-            {
-                Transform t = this;
-                while (t.above != null) t = t.above;
-                return t;
-            }
-        }
-
-        public void SetParent(Transform p)
-        {
-            SetParent(p, true);
-        }
-
         /// <summary>Moves under p; with worldPositionStays the world pose is kept, else the local one.</summary>
         public void SetParent(Transform p, bool worldPositionStays)
         {
