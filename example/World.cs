@@ -1069,7 +1069,6 @@ namespace NaturalLight.Example
             };
         }
 
-        /// <summary>The plug-in's add-on objects alive now, by type name.</summary>
         /// <summary>The galaxy cube's colour as its faces are drawn: the plug-in's, or the game's own.</summary>
         public static string CubeColour()
         {
@@ -1078,6 +1077,7 @@ namespace NaturalLight.Example
             return block.isEmpty ? "the game's own (max " + Cube.maxGalaxyColor + ")" : block.GetColor("_Color").ToString();
         }
 
+        /// <summary>The plug-in's add-on objects alive now, by type name.</summary>
         public static List<string> AddonsAlive()
         {
             Assembly plugin = typeof(Daylight).Assembly;
