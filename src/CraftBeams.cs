@@ -119,7 +119,7 @@ namespace NaturalLight {
     private float Murk(Vector3 at) {
       // Time.time keeps the one-second cache tied to game time.
       if (Time.time - murkAt < 1f) return murk;
-      murkAt = Time.time; murk = 0.01f;
+      murkAt = Time.time; murk = 0f;
       try {
         if (Keystone.Weather.There) {
           CelestialBody b = FlightGlobals.currentMainBody;
@@ -128,7 +128,7 @@ namespace NaturalLight {
             // Seeing is floored at 40, where 3.9 / 40 / 0.02 = 4.875 clamps to the 1.5 maximum; a
             // Seeing of 260 gives 0.75.
             float seeing = Mathf.Max(w.Seeing, 40f);
-            murk = Mathf.Clamp(3.9f / seeing / 0.02f, 0.01f, 1.5f);
+            murk = Mathf.Clamp(3.9f / seeing / 0.02f, 0f, 1.5f);
             // Rain can only raise the murk: full rain gives 0.9 with snow above 0.3 and 0.5
             // without.
             murk = Mathf.Max(murk, Mathf.Clamp01(w.Rain) * (w.Snow > 0.3f ? 0.9f : 0.5f));
@@ -142,7 +142,7 @@ namespace NaturalLight {
       Camera cam = FlightCamera.fetch != null ? FlightCamera.fetch.mainCamera : null;
       // When switched off, in map view or with no camera, every shaft is hidden and no rescan
       // happens.
-      if (Daylight.LampBeams == null || !Daylight.LampBeams || cam == null || MapView.MapIsEnabled) {
+      if (!Daylight.On || Daylight.LampBeams == null || !Daylight.LampBeams || cam == null || MapView.MapIsEnabled) {
         foreach (Beam h in beams) if (h.Shows != null && h.Shows.enabled) h.Shows.enabled = false;
         return;
       }

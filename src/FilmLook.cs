@@ -17,7 +17,7 @@ namespace NaturalLight
 {
   // Reads how bright the picture is, where it is, and tells Film what to do about it.
   // One copy of the picture, a few times smaller, and its brightness averaged, every so often.
-  [KSPAddon(KSPAddon.Startup.FlightAndEditor, false)]
+  [KSPAddon(KSPAddon.Startup.FlightEditorAndKSC, false)]
   public sealed class FilmLook : MonoBehaviour
   {
     /// <summary>
@@ -69,7 +69,7 @@ namespace NaturalLight
     static Vector4 mark = new Vector4(0f, 0f, 0f, 1f);
     /// <summary>
     /// Brightest top reading allowed before the eye must close while inside the cockpit; outside it
-    /// is 0.35 in flight and 2.2 in the editor.
+    /// is 0.35 in flight and 2.2 at the space centre.
     /// </summary>
     internal static float CockpitBears = 1.4f;
 

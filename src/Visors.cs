@@ -165,7 +165,7 @@ namespace NaturalLight
             // The mask selects faces: 0x3f draws all six, otherwise one bit is set, for example
             // face 3 gives 8.
             Draw(head, filled ? 1 << face : 0x3f);
-            face = (face + 1) % 6;
+            if (filled) face = (face + 1) % 6;
             // The swap happens straight after the first full draw and then each time face 5 has
             // just been drawn, so each face drawn in between goes into the texture that is not
             // being shown.

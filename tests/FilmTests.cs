@@ -49,6 +49,11 @@ namespace NaturalLight.Tests
             Frames(5);
             Assert.Equal(asks, Film.Asks);
             Assert.DoesNotContain("Film look", FilmLook.Report);
+
+            // At the space centre too, the grade asked each frame.
+            Program.Run(new[] { "spacecentre", "deep=false", "sun=-10", "frames=20" }, out _, out _);
+            Assert.Equal(20, Film.Asks);
+            Assert.Contains(GUILayout.Shown, s => s.Contains("Film look by TUFX"));
         }
 
         [Theory]

@@ -2,6 +2,7 @@
 // rules they rest on: which craft count as winged, a flame's colour by propellant, the murk from
 // the weather, the veil's numbers from a given weather.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using Keystone;
@@ -156,6 +157,10 @@ namespace NaturalLight.Tests
             // By day, hardly at all.
             Assert.InRange(Beam("sun=30", "fog=0.6").sharedMaterial.GetColor("_TintColor").r, 0f, 0.1f * night);
             Assert.Null(Beam("sun=-20", "fog=0.6", "lampbeams=false"));
+            Assert.Null(Beam("sun=-20", "fog=0.6", "on=false"));
+            // Clean air: no beam, nothing said.
+            Assert.False(Beam("sun=-20").enabled);
+            Assert.Equal("", CraftBeams.Report);
         }
 
         [Fact]
@@ -226,6 +231,27 @@ namespace NaturalLight.Tests
             Camera eye = Made<Camera>("Natural Light visor camera");
             Assert.False(eye.enabled);
             Assert.Equal(visor.bounds.center, eye.transform.position);
+
+            // A cube is shown only once every face has been drawn into it since it was last shown.
+            Start("flight", "sun=-20", "frames=0");
+            var into = new Dictionary<Texture, int>();
+            Camera.CameraCallback count = c => { if (c.name == "Natural Light visor camera") into[c.targetTexture] = into.GetValueOrDefault(c.targetTexture) + 1; };
+            Texture showing = null;
+            int full = 0, swaps = 0;
+            Camera.onPreCull += count;
+            try
+            {
+                for (int i = 0; i < 150; i++)
+                {
+                    Player.Frame();
+                    Texture now = Made<ReflectionProbe>("Natural Light visor probe")?.customBakedTexture;
+                    if (now == showing) continue;
+                    if (full == 0) full = into[now]; else Assert.Equal(full, into[now]);
+                    into[now] = 0; showing = now; swaps++;
+                }
+            }
+            finally { Camera.onPreCull -= count; }
+            Assert.True(swaps >= 3);
 
             // Too far off: no mirror made.
             Start("flight", "sun=-20", "frames=0");
@@ -318,9 +344,9 @@ namespace NaturalLight.Tests
         {
             Airy();
             CraftBeams beams = new GameObject("beams").AddComponent<CraftBeams>();
-            Assert.Equal(0.01f, (float)Run(beams, "Murk", Vector3.zero));
+            Assert.Equal(0f, (float)Run(beams, "Murk", Vector3.zero));
             Weather.Set(new WeatherHere { Seeing = 260f }, WeatherShade.Clear);
-            Assert.Equal(0.01f, (float)Run(beams, "Murk", Vector3.zero));
+            Assert.Equal(0f, (float)Run(beams, "Murk", Vector3.zero));
             for (int i = 0; i < 51; i++) Player.Frame();
             Assert.Equal(0.75f, (float)Run(beams, "Murk", Vector3.zero), 4);
         }
