@@ -51,6 +51,7 @@ namespace NaturalLight.Example
             Kit.Reset();
             string scene = "flight";
             sun = -4f;
+            float mun = float.NaN;
             frames = 300;
             string post = "tufx", view = "flight";
             Dictionary<string, float> weather = new Dictionary<string, float>();
@@ -63,6 +64,7 @@ namespace NaturalLight.Example
                 else if (key == "frames") frames = (int)Number(value);
                 else if (key == "post") post = value.ToLowerInvariant();
                 else if (key == "view") view = value.ToLowerInvariant();
+                else if (key == "mun") mun = Number(value);
                 else if (WeatherKeys.Contains(key)) weather[key] = Number(value);
                 else Kit.Keep("Natural Light", key, value);
             }
@@ -71,6 +73,7 @@ namespace NaturalLight.Example
             Film.Offer(post == "none" ? null : new Post(post == "ldr" ? "TUFX" : post.ToUpperInvariant(), post != "ldr"), null);
 
             World.Start(scene, sun);
+            World.PutMun(mun);
             if (view == "iva" && World.Inside != null)
             {
                 World.Inside.enabled = true;

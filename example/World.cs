@@ -55,6 +55,7 @@ namespace NaturalLight.Example
 
         static readonly Vector3 HomeCentre = new Vector3(0f, -(float)HomeRadius, 0f);
         static readonly Vector3 East = Vector3.right, North = Vector3.forward;
+        static readonly Vector3 MunRound = HomeCentre + Way(0.8f, -0.4f, 0.45f) * 12000000f;
 
         /// <summary>The scene a command-line word names.</summary>
         public static GameScenes SceneNamed(string word)
@@ -150,7 +151,7 @@ namespace NaturalLight.Example
             Home.pqsController.height = (lat, lo) => lo > -74.3 && lo < 20.0 ? -200.0 : 5.0;
             Home.scaledBody.GetComponent<Renderer>().sharedMaterial.SetTexture("_MainTex", HomeMap());
 
-            Moon = Body("Mun", Home, 200000.0, HomeCentre + Way(0.8f, -0.4f, 0.45f) * 12000000f, new Color32(115, 112, 108, 255));
+            Moon = Body("Mun", Home, 200000.0, MunRound, new Color32(115, 112, 108, 255));
             Moon.GeeASL = 0.166;
             Moon.orbit = new Orbit { semiMajorAxis = 12000000.0 };
             SmallMoon = Body("Minmus", Home, 60000.0, HomeCentre + Way(0.5f, 0.3f, -0.8f) * 47000000f, new Color32(150, 200, 170, 255));
@@ -323,6 +324,15 @@ namespace NaturalLight.Example
             else MakeCentreCameras();
             Relay = MakeRelay();
             FlightGlobals.Vessels.Add(Relay);
+        }
+
+        /// <summary>The Mun where it goes round (NaN), or that many degrees from the sun as seen from the place, as far off as it is now.</summary>
+        public static void PutMun(float fromSun)
+        {
+            float h = (SunHeight + fromSun) * Mathf.Deg2Rad;
+            Vector3 at = float.IsNaN(fromSun) ? MunRound : Place + (East * Mathf.Cos(h) + Vector3.up * Mathf.Sin(h)) * (MunRound - Place).magnitude;
+            Moon.transform.position = at;
+            Moon.scaledBody.transform.position = (Vector3)ScaledSpace.LocalToScaledSpace(at);
         }
 
         /// <summary>A far craft, unloaded, 400 km up and 150 km east of the centre: a point of light.</summary>
@@ -1088,15 +1098,17 @@ namespace NaturalLight.Example
                 .ToList();
         }
 
-        /// <summary>The objects the plug-in made ("Natural Light …" and what hangs under them), as lines.</summary>
+        /// <summary>The objects the plug-in made ("Natural Light …" and what hangs under them), as lines; one drawn says lit or dark.</summary>
         public static List<string> Made()
         {
             List<string> lines = new List<string>();
             foreach (Transform t in UnityEngine.Object.FindObjectsOfType<Transform>())
             {
                 if (!t.name.StartsWith("Natural Light") || (t.parent != null && Ours(t.parent))) continue;
+                Renderer r = t.GetComponent<Renderer>();
                 lines.Add(t.name + " at " + t.position.ToString("F1") + (t.parent != null ? " under " + t.parent.name : "")
-                    + (t.childCount > 0 ? ", " + Count(t) + " objects" : ""));
+                    + (t.childCount > 0 ? ", " + Count(t) + " objects" : "")
+                    + (r != null ? (r.enabled ? ", lit" : ", dark") : ""));
             }
             return lines;
         }

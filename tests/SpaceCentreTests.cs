@@ -83,6 +83,7 @@ namespace NaturalLight.Tests
             // The steady lamps burn red.
             var admin = Find("Natural Light beacon on Administration").GetComponent<MeshRenderer>();
             Assert.True(admin.enabled);
+            Assert.EndsWith(", lit", World.Made().First(l => l.StartsWith("Natural Light beacon on Administration")));
             var block = new MaterialPropertyBlock();
             admin.GetPropertyBlock(block);
             var red = block.GetColor("_TintColor");
@@ -153,6 +154,7 @@ namespace NaturalLight.Tests
                 || r.name == "lamp" || r.name == "beam" || r.name.StartsWith("Natural Light runway lamps")).ToList();
             Assert.NotEmpty(ours);
             Assert.DoesNotContain(ours, r => r.enabled);
+            Assert.EndsWith(", dark", World.Made().First(l => l.StartsWith("Natural Light beacon on Administration")));
             Assert.DoesNotContain(UnityEngine.Object.FindObjectsOfType<Light>(), l => l.enabled && l.name == "light");
         }
 
