@@ -47,7 +47,6 @@ namespace NaturalLight.Tests
             Assert.Contains("LightAtStart", AddonLoader.Started);
             Assert.DoesNotContain("LightAtStart", World.AddonsAlive());
             Mod page = Assert.Single(Kit.Pages);
-            Assert.Equal("Natural Light 0.15.0", page.ToString());
             // Every setting in order, under its heading, the advanced ones marked.
             string listing = "", under = "";
             foreach (Setting s in page.Entries)

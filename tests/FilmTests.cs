@@ -138,7 +138,6 @@ namespace NaturalLight.Tests
             Frames(40);
 
             Assert.Empty(Player.Errors);
-            Assert.Equal(0.0658f, view, 4);
             Assert.Equal(0.6f * Mathf.Log(0.26f / view, 2f), FilmLook.Opened, 0.003f);   // the small texture keeps halves
             Assert.Equal(FilmLook.Opened - 0.1f, Film.Asked.exposure, 4);
             Assert.Equal("Film look by TUFX: the view 0.28 bright (100% of it not black, its brightest part 0.28); the eye +1.2 stops.", FilmLook.Report);

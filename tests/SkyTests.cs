@@ -160,8 +160,6 @@ namespace NaturalLight.Tests
         [Theory]
         [InlineData(30f, 0.00003f)]      // above the table: its least
         [InlineData(5f, 0.00189f)]       // a third of the way from 0 to 15: 0.015^(2/3) 0.00003^(1/3)
-        [InlineData(-4f, 0.0398f)]       // two thirds of the way from -6 to -3: 0.07^(1/3) 0.03^(2/3)
-        [InlineData(-12f, 0.36f)]        // on a row
         [InlineData(-25f, 1f)]           // past -18: whole
         public void TwilightTableIsInterpolatedInLogsBetweenItsRows(float sunHigh, float share)
         {

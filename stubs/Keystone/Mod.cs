@@ -25,7 +25,6 @@ namespace Keystone
         {
             Name = name;
             Version = version;
-            Description = description;
         }
 
         /// <summary>The name the page was registered under.</summary>
@@ -33,9 +32,6 @@ namespace Keystone
 
         /// <summary>The version given at registration.</summary>
         public string Version { get; }
-
-        /// <summary>The description given at registration.</summary>
-        public string Description { get; }
 
         /// <summary>The settings, in the order they were made (stand-in only).</summary>
         public IReadOnlyList<Setting> Entries => entries;
@@ -165,7 +161,6 @@ namespace Keystone
             Mod = mod;
             Key = key;
             Label = label ?? "";
-            Help = help ?? "";
         }
 
         /// <summary>The page it is on.</summary>
@@ -176,9 +171,6 @@ namespace Keystone
 
         /// <summary>The caption.</summary>
         public string Label { get; }
-
-        /// <summary>The help text.</summary>
-        public string Help { get; }
 
         /// <summary>The heading it comes under ("" before the first heading).</summary>
         public string Heading { get; internal set; } = "";

@@ -12,12 +12,10 @@ namespace UnityEngine
 
         public static int frameCount { get; private set; }
 
-        /// <summary>Game time of this frame (scaled by timeScale).</summary>
+        /// <summary>Game time of this frame.</summary>
         public static float time { get; private set; }
 
-        public static float timeScale { get; set; } = 1f;
-
-        public static float deltaTime { get { return Player.Step * timeScale; } }
+        public static float deltaTime { get { return Player.Step; } }
 
         public static float unscaledTime { get; private set; }
 
@@ -32,7 +30,7 @@ namespace UnityEngine
         internal static void Advance(float step)
         {
             frameCount++;
-            time += step * timeScale;
+            time += step;
             unscaledTime += step;
             realtimeSinceStartup += step;
         }
@@ -43,7 +41,6 @@ namespace UnityEngine
         {
             frameCount = 0;
             time = unscaledTime = realtimeSinceStartup = levelStart = 0f;
-            timeScale = 1f;
         }
     }
 
@@ -53,12 +50,9 @@ namespace UnityEngine
         /// <summary>The platform (settable, stand-in only; the Windows player unless set).</summary>
         public static RuntimePlatform platform { get; set; } = RuntimePlatform.WindowsPlayer;
 
-        public static int targetFrameRate { get; set; } = -1;
-
         internal static void Reset()
         {
             platform = RuntimePlatform.WindowsPlayer;
-            targetFrameRate = -1;
         }
     }
 
@@ -79,17 +73,13 @@ namespace UnityEngine
             set { reversedZ = value; }
         }
 
-        /// <summary>Stand-in only: whether SupportsRenderTextureFormat answers true (for every format).</summary>
-        public static bool renderTextureFormatsSupported { get; set; } = true;
-
-        public static bool SupportsRenderTextureFormat(RenderTextureFormat format) { return renderTextureFormatsSupported; }
+        public static bool SupportsRenderTextureFormat(RenderTextureFormat format) { return true; }
 
         internal static void Reset()
         {
             graphicsDeviceType = GraphicsDeviceType.Direct3D11;
             supportsAsyncGPUReadback = true;
             reversedZ = null;
-            renderTextureFormatsSupported = true;
         }
     }
 

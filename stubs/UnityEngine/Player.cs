@@ -10,7 +10,7 @@ namespace UnityEngine
     /// <summary>Drives frames: Start, Update, LateUpdate, camera callbacks, OnGUI, destruction, time.</summary>
     public static class Player
     {
-        /// <summary>Seconds of game time each frame adds (Time.deltaTime before Time.timeScale).</summary>
+        /// <summary>Seconds of game time each frame adds (Time.deltaTime).</summary>
         public static float Step = 0.02f;
 
         /// <summary>Exceptions thrown by script messages and callbacks; Unity logs them and goes on, so does this.</summary>

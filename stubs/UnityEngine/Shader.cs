@@ -8,8 +8,7 @@ namespace UnityEngine
     /// <summary>A shader, known by name; it draws nothing.</summary>
     public sealed class Shader : Object
     {
-        /// <summary>Stand-in only: the names Find answers (Unity's built-in and the game's shaders the plug-in asks for).
-        /// Tests may remove names to see the fall-backs.</summary>
+        /// <summary>Stand-in only: the names Find answers (Unity's built-in and the game's shaders the plug-in asks for).</summary>
         public static readonly HashSet<string> Known = new HashSet<string>();
 
         static readonly string[] defaultKnown =
