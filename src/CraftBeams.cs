@@ -144,6 +144,7 @@ namespace NaturalLight {
       // happens.
       if (!Daylight.On || Daylight.LampBeams == null || !Daylight.LampBeams || cam == null || MapView.MapIsEnabled) {
         foreach (Beam h in beams) if (h.Shows != null && h.Shows.enabled) h.Shows.enabled = false;
+        Report = "";
         return;
       }
       Vector3 eye = cam.transform.position;

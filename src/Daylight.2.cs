@@ -244,6 +244,7 @@ namespace NaturalLight
                 if (!float.IsNaN(itsShadows)) sun.shadowStrength = itsShadows;
             }
             tinting = false; itsShadows = float.NaN;
+            GiveStrengthBack();
             CabinBack();
             if (haveSplit)
             {

@@ -524,6 +524,7 @@ namespace NaturalLight
                 if (!float.IsNaN(itsShadows)) l.shadowStrength = itsShadows;
             }
             tinting = false; itsShadows = float.NaN;
+            GiveStrengthBack();
             CabinBack();
             Cockpits.Lamps(false);
             // A zero vector, with w at 0, tells shaders that no other world's light is in use.
@@ -648,7 +649,7 @@ namespace NaturalLight
                 return null;
             }
             globes[body.bodyName] = made;
-            lookAgain.Remove(body.bodyName);
+            if (lookAgain.Remove(body.bodyName)) faces.Remove(body.bodyName);
             return made;
         }
 
@@ -859,7 +860,7 @@ namespace NaturalLight
             if (!(bool)on || !Where(out body, out place, out height, out above, out latitude, out longitude, out overWater))
             {
                 Near = false;
-                if (cabinWas.Count > 0) CabinBack();
+                if (cabinWas.Count > 0 || cabinSunWas.Count > 0) CabinBack();
                 Cockpits.Lamps(false);
                 Shader.SetGlobalVector(idWorld, Vector4.zero);
                 SunThrough(Color.white, false);
@@ -1091,7 +1092,7 @@ namespace NaturalLight
             else
             {
                 haveInside = false;
-                if (cabinWas.Count > 0) CabinBack();
+                if (cabinWas.Count > 0 || cabinSunWas.Count > 0) CabinBack();
                 Cockpits.Lamps(false);
             }
 

@@ -62,6 +62,7 @@ namespace NaturalLight
         {
             foreach (var f in faces)
             {
+                if (f.Shown != null) Destroy(f.Shown.sharedMaterial);
                 if (f.Added != null) Destroy(f.Added);
                 if (f.Picture != null) Destroy(f.Picture);
             }
@@ -88,6 +89,7 @@ namespace NaturalLight
                     foreach (var f in faces)
                     {
                         // A new galaxy over the old one, if KSP adds another.
+                        if (f.Shown != null) Destroy(f.Shown.sharedMaterial);
                         if (f.Added != null) Destroy(f.Added);
                         if (f.Picture != null) Destroy(f.Picture);
                     }

@@ -108,6 +108,7 @@ namespace NaturalLight
                     grab.SetGlobalTexture("_CleanScene", p);
                     grab.SetRenderTarget(BuiltinRenderTextureType.CameraTarget);
                     grab.DrawMesh(sheet, Matrix4x4.identity, clean, 0, 0);
+                    grab.Blit(BuiltinRenderTextureType.CameraTarget, p);
                 }
                 if (pass != -1) grab.ReleaseTemporaryRT(pass);
                 else if (wholePass != -1) { grab.ReleaseTemporaryRT(wholePass); wholePass = -1; }
@@ -245,7 +246,7 @@ namespace NaturalLight
                 if (topAway > 2.4f)
                     close = Mathf.Min(close, Mathf.Log(2.4f / topAway, 2f) * Mathf.Min(setting, 1f) * Mathf.Clamp01(glaring / 0.04f));
                 float lit = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.002f, 0.02f, middling));
-                close = Mathf.Max(close, Mathf.Lerp(-2.5f, -0.6f, lit));
+                close = Mathf.Max(close, Mathf.Lerp(-0.6f, -2.5f, lit));
                 target = open > 0f ? open : close;
                 float cloudy = Mathf.Min(0.6f * Daylight.Clouded * setting, Mathf.Max(0f, Mathf.Log(0.42f / Mathf.Max(view, 1e-06f), 2f)));
                 target = Mathf.Max(target, Mathf.Min(cloudy, limit));

@@ -31,7 +31,7 @@ namespace NaturalLight
                     metered.AddCommandBuffer(CameraEvent.AfterForwardAlpha, grab);
                 }
             }
-            if (metered != null && Daylight.Eye != null && (float)Daylight.Eye > 0f) Read();
+            if (metered != null && (Daylight.Eye == null || (float)Daylight.Eye > 0f)) Read();
         }
 
         private void Read()

@@ -151,6 +151,7 @@ namespace NaturalLight
           // the repaired pixels, not only the meter.
           grab.SetRenderTarget(BuiltinRenderTextureType.CameraTarget);
           grab.DrawMesh(sheet, Matrix4x4.identity, clean, 0, 0);
+          grab.Blit(BuiltinRenderTextureType.CameraTarget, cur);
         }
         // Each step frees the copy before it, so at most two temporaries are held at once. The
         // whole-size copy is freed after the first halving.
@@ -417,7 +418,7 @@ namespace NaturalLight
       // Once a second the buffer is moved back to the end if other buffers were added after it, so
       // it meters the finished picture.
       if (metered != null && grab != null && Time.unscaledTime - orderLooked > 1f) { orderLooked = Time.unscaledTime; var all = metered.GetCommandBuffers(CameraEvent.AfterForwardAlpha); if (all.Length > 0 && all[all.Length - 1] != grab) { metered.RemoveCommandBuffer(CameraEvent.AfterForwardAlpha, grab); metered.AddCommandBuffer(CameraEvent.AfterForwardAlpha, grab); } }
-      if (metered != null && Daylight.Eye != null && (float)Daylight.Eye > 0f) { Read(); }
+      if (metered != null && (Daylight.Eye == null || (float)Daylight.Eye > 0f)) { Read(); }
     }
 
     void LateUpdate()
@@ -473,7 +474,7 @@ namespace NaturalLight
         float lit = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.002f, 0.02f, middling));
         // A dark middle pixel allows at most 0.6 stops of shutting; a lit one (0.02 and above)
         // allows up to 2.5.
-        shut = Mathf.Max(shut, Mathf.Lerp(-2.5f, -0.6f, lit));
+        shut = Mathf.Max(shut, Mathf.Lerp(-0.6f, -2.5f, lit));
         want = open > 0f ? open : shut;
         // Whatever is chosen, the eye opens at least enough to make up the weather's lost light,
         // up to 3.2 stops.

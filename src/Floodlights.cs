@@ -481,6 +481,9 @@ namespace NaturalLight
             if (site.LampMeshes != null)
                 foreach (var m in site.LampMeshes)
                     if (m != null) Destroy(m);
+            if (site.Beams != null)
+                foreach (var m in site.Beams)
+                    if (m != null) Destroy(m);
             site.Rig = null;
             site.Joined = null;
             site.Bodies = null;

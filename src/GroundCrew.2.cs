@@ -41,7 +41,7 @@ public sealed class GroundCrew : MonoBehaviour {
     Texture2D read;
     Shader plain;
     static readonly string[] Plain = { "Unlit/Transparent Cutout", "Sprite/Simple Texture (Unlit)", "Unlit/Texture", "KSP/Unlit" };
-    static MaterialPropertyBlock Copy(MaterialPropertyBlock of) { var copy = new MaterialPropertyBlock(); copy.SetColor(colour, of.GetColor(colour)); return copy; }
+    static MaterialPropertyBlock Copy(Renderer of) { var copy = new MaterialPropertyBlock(); of.GetPropertyBlock(copy); return copy; }
 
     // The renderers that were dimmed are given back their own colour.
     void OnDestroy() { Restore(); if (eye != null) Destroy(eye.gameObject); if (drawn != null) drawn.Release(); if (paint != null) paint.Release(); if (read != null) Destroy(read); }
@@ -218,7 +218,7 @@ public sealed class GroundCrew : MonoBehaviour {
             eye.Render();
             foreach (var r in pools) if (r != null && !r.forceRenderingOff) { r.forceRenderingOff = true; seen.Add(r); }
             foreach (var r in floors) {
-                r.GetPropertyBlock(block); kept.Add(block.isEmpty ? null : Copy(block));
+                r.GetPropertyBlock(block); kept.Add(block.isEmpty ? null : Copy(r));
                 block.SetColor(colour, Color.white); block.SetFloat(cutoff, 0); r.SetPropertyBlock(block);
             }
             eye.targetTexture = paint;

@@ -294,10 +294,10 @@ namespace NaturalLight
         /// Look keeps these copies in kept and hands them back to the floors after the plain
         /// drawing.
         /// </summary>
-        private static MaterialPropertyBlock Copy(MaterialPropertyBlock of)
+        private static MaterialPropertyBlock Copy(Renderer of)
         {
             MaterialPropertyBlock made = new MaterialPropertyBlock();
-            made.SetColor(colour, of.GetColor(colour));
+            of.GetPropertyBlock(made);
             return made;
         }
 
@@ -493,7 +493,7 @@ namespace NaturalLight
                 {
                     // Each floor's block is saved at the same index as the floor, so the finally
                     // block can match them.
-                    one.GetPropertyBlock(block); kept.Add(block.isEmpty ? null : Copy(block));
+                    one.GetPropertyBlock(block); kept.Add(block.isEmpty ? null : Copy(one));
                     // White paint, and a cutoff of 0 for shaders that alpha-test against _Cutoff.
                     block.SetColor(colour, Color.white); block.SetFloat(cutoff, 0); one.SetPropertyBlock(block);
                 }

@@ -94,11 +94,11 @@ namespace NaturalLight
         // up new smoke along with the tint it was spawned with.
         void Look()
         {
-            // A renderer whose material changed is dropped, since its stored tint belongs to the
-            // old material; the loop below picks it up again with the new one if that still counts
-            // as smoke.
+            // A renderer whose material changed is dropped, and its block cleared, since its stored
+            // tint belongs to the old material; the loop below picks it up again with the new one
+            // if that still counts as smoke.
             puffs.RemoveAll(
-                delegate(Puff p) { return p.Shows == null || p.Shows.sharedMaterial != p.Of; });
+                delegate(Puff p) { if (p.Shows != null && p.Shows.sharedMaterial != p.Of) p.Shows.SetPropertyBlock(null); return p.Shows == null || p.Shows.sharedMaterial != p.Of; });
             known.Clear();
             for (int i = 0; i < puffs.Count; i++) known.Add(puffs[i].Shows.GetInstanceID());
             var all = UnityEngine.Object.FindObjectsOfType<ParticleSystemRenderer>();

@@ -113,9 +113,9 @@ namespace NaturalLight
                 // degrees past the edge of the view.
                 float off = Vector3.Angle(cam.transform.forward, (Vector3)sunDir);
                 float half = cam.fieldOfView * 0.5f;
-                // Inside half the field of view, want is 0.6. Past that, it comes from (off + 10 −
-                // half) × 0.05, so five degrees out gives 0.15 and ten or more gives 0.
-                want = Mathf.Lerp(0.6f, 0f, off < half ? 0f : Mathf.Clamp01((off + 10f - half) * 0.05f));
+                // Inside half the field of view, want is 0.6. Past that, it comes from (off −
+                // half) × 0.05, so five degrees out gives 0.45 and twenty or more gives 0.
+                want = Mathf.Lerp(0.6f, 0f, off < half ? 0f : Mathf.Clamp01((off - half) * 0.05f));
             }
             // Easing that does not depend on frame rate: at sixty frames a second each frame
             // closes five per cent of the gap.

@@ -115,6 +115,14 @@ namespace NaturalLight.Tests
             var block = new MaterialPropertyBlock();
             body.GetPropertyBlock(block, 0);
             Assert.InRange(block.GetColor("_Color").r, 0.9f * 0.35f, 0.9f * 0.362f);
+            // The floor's own block is given back whole after its plain drawing.
+            Renderer floor = UnityEngine.Object.FindObjectsOfType<Renderer>().Single(r => r.name == "VAB floor");
+            var own = new MaterialPropertyBlock();
+            own.SetTexture("_MainTex", new Texture2D(1, 1, TextureFormat.RGBA32, false, true));
+            floor.SetPropertyBlock(own);
+            Frames(130);
+            floor.GetPropertyBlock(block);
+            Assert.NotNull(block.GetTexture("_MainTex"));
 
             Kit.Keep("Natural Light", "crew", "false");
             Frames(1);
@@ -141,6 +149,21 @@ namespace NaturalLight.Tests
             Assert.Equal(0.6f * Mathf.Log(0.26f / view, 2f), FilmLook.Opened, 0.003f);   // the small texture keeps halves
             Assert.Equal(FilmLook.Opened - 0.1f, Film.Asked.exposure, 4);
             Assert.Equal("Film look by TUFX: the view 0.28 bright (100% of it not black, its brightest part 0.28); the eye +1.2 stops.", FilmLook.Report);
+        }
+
+        [Fact]
+        public void AnUnsetEyeMetersTheViewAsFullyOn()
+        {
+            Program.Run(new[] { "flight", "deep=false", "sun=30", "frames=2" }, out _, out _);
+            Keystone.Slider eye = Daylight.Eye;
+            Daylight.Eye = null;
+            try
+            {
+                Picture(74);
+                Frames(40);
+                Assert.StartsWith("Film look by TUFX: the view 0.28 bright", FilmLook.Report);
+            }
+            finally { Daylight.Eye = eye; }
         }
 
         [Fact]
