@@ -65,7 +65,7 @@ namespace NaturalLight {
     /// <summary>Finds the smoke. A scene has no list of it, since puffs come and go all the time.
     /// Each new one's own tint is noted once. A puff whose material has since changed is looked at afresh.</summary>
     private void Look() {
-      puffs.RemoveAll(p => { if (p.Shows != null && p.Shows.sharedMaterial != p.Of) p.Shows.SetPropertyBlock(null); return p.Shows == null || p.Shows.sharedMaterial != p.Of; });
+      puffs.RemoveAll(p => { bool changed = p.Shows != null && p.Shows.sharedMaterial != p.Of; if (changed) p.Shows.SetPropertyBlock(null); return changed || p.Shows == null; });
       known.Clear();
       foreach (Puff p in puffs) known.Add(p.Shows.GetInstanceID());
       ParticleSystemRenderer[] all = FindObjectsOfType<ParticleSystemRenderer>();

@@ -98,7 +98,7 @@ namespace NaturalLight
             // tint belongs to the old material; the loop below picks it up again with the new one
             // if that still counts as smoke.
             puffs.RemoveAll(
-                delegate(Puff p) { if (p.Shows != null && p.Shows.sharedMaterial != p.Of) p.Shows.SetPropertyBlock(null); return p.Shows == null || p.Shows.sharedMaterial != p.Of; });
+                delegate(Puff p) { bool changed = p.Shows != null && p.Shows.sharedMaterial != p.Of; if (changed) p.Shows.SetPropertyBlock(null); return changed || p.Shows == null; });
             known.Clear();
             for (int i = 0; i < puffs.Count; i++) known.Add(puffs[i].Shows.GetInstanceID());
             var all = UnityEngine.Object.FindObjectsOfType<ParticleSystemRenderer>();
