@@ -307,7 +307,7 @@ namespace NaturalLight
             site.Frames = new Transform[Each];
             site.LampMeshes = new Mesh[Each];
             for (int k = 0; k < Each; k++) site.Shone[k] = -1;
-            var head = Glow();
+            var glowMat = Glow();
             var beamMat = Shaft();
             string missing;
             bool ready = FloodlightModel.Ready(out missing);
@@ -339,9 +339,9 @@ namespace NaturalLight
                         -Mathf.Asin(Mathf.Clamp(Vector3.Dot(aim, up), -1, 1)) * Mathf.Rad2Deg, 0, 0);
                     site.Frames[k] = neck.transform;
 
-                    var onHead = Matrix4x4.TRS(mount.transform.localPosition, mount.transform.localRotation, mount.transform.localScale);
-                    var headFit = onHead * Matrix4x4.TRS(neck.transform.localPosition, neck.transform.localRotation, Vector3.one);
-                    parts.Add(new CombineInstance { mesh = FloodlightModel.Stand.Body, transform = onHead });
+                    var onStand = Matrix4x4.TRS(mount.transform.localPosition, mount.transform.localRotation, mount.transform.localScale);
+                    var headFit = onStand * Matrix4x4.TRS(neck.transform.localPosition, neck.transform.localRotation, Vector3.one);
+                    parts.Add(new CombineInstance { mesh = FloodlightModel.Stand.Body, transform = onStand });
                     parts.Add(new CombineInstance { mesh = FloodlightModel.Head.Body, transform = headFit });
 
                     // its own mesh the shader below may write to: a shared one is somebody else's too
@@ -354,10 +354,10 @@ namespace NaturalLight
                     show.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                     show.receiveShadows = true;
                     site.Fixtures[k] = show;
-                    var tower = l.AddComponent<LODGroup>();
-                    tower.SetLODs(new []{ new LOD(0.0035f, new Renderer[] { show }) });
-                    tower.RecalculateBounds();
-                    tower.size = 0.94f * mount.transform.localScale.x;
+                    var lods = l.AddComponent<LODGroup>();
+                    lods.SetLODs(new []{ new LOD(0.0035f, new Renderer[] { show }) });
+                    lods.RecalculateBounds();
+                    lods.size = 0.94f * mount.transform.localScale.x;
 
                     // the lamp burns from the painted glass: aim the beam and the glow behind it there
                     beam = headFit.MultiplyPoint3x4(FloodlightModel.Glass);
@@ -385,14 +385,14 @@ namespace NaturalLight
                 o.enabled = false;
                 site.Lamps[k] = o;
 
-                if (head != null)
+                if (glowMat != null)
                 {
                     var v = new GameObject("lamp");
                     v.layer = 15;
                     v.transform.SetParent(lamp.transform, false);
                     v.AddComponent<MeshFilter>().sharedMesh = Card();
                     var r = v.AddComponent<MeshRenderer>();
-                    r.sharedMaterial = head;
+                    r.sharedMaterial = glowMat;
                     r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                     r.receiveShadows = false;
                     r.enabled = false;
@@ -461,10 +461,10 @@ namespace NaturalLight
             }
 
             // a soft glow over the site itself while the lamps burn
-            var hangs = new GameObject("glow over the site");
-            hangs.transform.SetParent(site.Rig.transform, true);
-            hangs.transform.position = at + up * 34;
-            site.Haze = hangs.AddComponent<Light>();
+            var haze = new GameObject("glow over the site");
+            haze.transform.SetParent(site.Rig.transform, true);
+            haze.transform.position = at + up * 34;
+            site.Haze = haze.AddComponent<Light>();
             site.Haze.type = LightType.Point;
             site.Haze.shadows = LightShadows.None;
             site.Haze.renderMode = LightRenderMode.ForceVertex;
@@ -507,11 +507,11 @@ namespace NaturalLight
             // aimed at a point over the centre, lower over a runway
             for (int k = 0; k < Each; k++) targets[k] = centre + up * (site.Runway ? 10 : 24);
 
-            bool found2 = site.Runway
+            bool placed = site.Runway
                 ? Beside(site, centre, up, level, along, across, left, right, at, tried)
                 : Square(site, centre, up, north, east, level, at, tried);
 
-            for (int k = 0; k < Each && !found2; k++)
+            for (int k = 0; k < Each && !placed; k++)
             {
                 var mark = site.Runway
                     ? Aside(k, centre, along, across, left, right, 0)
@@ -716,14 +716,14 @@ namespace NaturalLight
             if (Mathf.Abs(site.Shone[k] - asked) < 0.005f) return;
             site.Shone[k] = asked;
             Color mirror = bright > 0.0001f ? sun * (floor / bright) : Color.black;
-            foreach (var nosed in FloodlightModel.Head.Lit)
+            foreach (var slot in FloodlightModel.Head.Lit)
             {
                 shine.Clear();
-                float power = 2.2f * amount * nosed.Value;
-                var glow = new Color(Lamplight.r * power, Lamplight.g * power, Lamplight.b * power, 1);
-                if (nosed.Value <= 1) glow += new Color(mirror.r, mirror.g, mirror.b, 0);
-                shine.SetColor("_EmissiveColor", glow);
-                show.SetPropertyBlock(shine, nosed.Key);
+                float power = 2.2f * amount * slot.Value;
+                var emission = new Color(Lamplight.r * power, Lamplight.g * power, Lamplight.b * power, 1);
+                if (slot.Value <= 1) emission += new Color(mirror.r, mirror.g, mirror.b, 0);
+                shine.SetColor("_EmissiveColor", emission);
+                show.SetPropertyBlock(shine, slot.Key);
             }
         }
 
@@ -743,7 +743,7 @@ namespace NaturalLight
             // Up a little before the sun is actually level, and down again a little after, so the light
             // is already on when the dusk begins.
             float want = lit ? Mathf.InverseLerp(0.05f, -0.035f, Daylight.SunUp) : 0;
-            float heads = Daylight.FloodLight != null ? (float)Daylight.FloodLight : 1;
+            float floodLight = Daylight.FloodLight != null ? (float)Daylight.FloodLight : 1;
             int shown = 0;
             // rebuilt every frame
             Lit.Clear();
@@ -756,9 +756,9 @@ namespace NaturalLight
                 // the fixtures cast shadows only while the sun is up
                 if (site.Bodies != null)
                 {
-                    var give = Daylight.SunUp > -0.06f ? UnityEngine.Rendering.ShadowCastingMode.On
+                    var casting = Daylight.SunUp > -0.06f ? UnityEngine.Rendering.ShadowCastingMode.On
                         : UnityEngine.Rendering.ShadowCastingMode.Off;
-                    if (site.Bodies.shadowCastingMode != give) site.Bodies.shadowCastingMode = give;
+                    if (site.Bodies.shadowCastingMode != casting) site.Bodies.shadowCastingMode = casting;
                 }
                 site.On = lit ? Mathf.MoveTowards(site.On, want, Mathf.Min(Time.unscaledDeltaTime, 0.1f) * 0.45f) : 0;
                 if (site.On <= 0)
@@ -784,73 +784,73 @@ namespace NaturalLight
                         z *= Mathf.PerlinNoise(Time.unscaledTime * 23, 4.1f * k) > 0.45f ? 1 : 0.15f;
                     var bulb = site.Lamps[k];
                     bulb.enabled = z > 0;
-                    bulb.intensity = 1.1f * heads * z;
+                    bulb.intensity = 1.1f * floodLight * z;
                     strongest += z / Each;
-                    Shine(site, k, z * Mathf.Sqrt(heads));
+                    Shine(site, k, z * Mathf.Sqrt(floodLight));
                     var head = site.Glows[k];
                     if (head != null)
                     {
                         head.enabled = z > 0;
                         block.SetColor("_TintColor", new Color(Lamplight.r * 0.5f, Lamplight.g * 0.5f, Lamplight.b * 0.5f, 0.5f)
-                            * Mathf.Min(1.6f, 0.4f + z * (0.7f + 0.5f * heads)));
+                            * Mathf.Min(1.6f, 0.4f + z * (0.7f + 0.5f * floodLight)));
                         head.SetPropertyBlock(block);
                     }
                     var show = site.BeamShows[k];
                     if (show != null)
                     {
-                        float lit2 = Daylight.Beams != null ? (float)Daylight.Beams : 1;
-                        show.enabled = z > 0 && lit2 > 0.01f;
-                        float amt = 0.085f * lit2 * z * Mathf.Sqrt(heads);
+                        float beams = Daylight.Beams != null ? (float)Daylight.Beams : 1;
+                        show.enabled = z > 0 && beams > 0.01f;
+                        float amt = 0.085f * beams * z * Mathf.Sqrt(floodLight);
                         block.SetColor("_TintColor", new Color(Lamplight.r * amt, Lamplight.g * amt, Lamplight.b * amt, 0.5f));
                         show.SetPropertyBlock(block);
                     }
                 }
-                Lit.Add(new Shining { At = site.At.position, On = strongest * heads });
+                Lit.Add(new Shining { At = site.At.position, On = strongest * floodLight });
                 site.Haze.enabled = strongest > 0;
-                site.Haze.intensity = 0.45f * heads * strongest;
+                site.Haze.intensity = 0.45f * floodLight * strongest;
             }
 
             // The windows of the buildings about the pad.
-            int lit3 = 0;
-            bool sun = Daylight.Near && Daylight.Body != null && Daylight.On
+            int litBuildings = 0;
+            bool windows = Daylight.Near && Daylight.Body != null && Daylight.On
                 && Daylight.Windows != null && (bool)Daylight.Windows && !MapView.MapIsEnabled;
-            float screen = Daylight.WindowLight != null ? (float)Daylight.WindowLight : 1;
+            float windowLight = Daylight.WindowLight != null ? (float)Daylight.WindowLight : 1;
             float cities = Mathf.InverseLerp(0.03f, -0.02f, Daylight.SunUp);
             foreach (var b in buildings)
             {
                 if (b.At == null) { if (b.Rig != null) Destroy(b.Rig); b.Rig = null; continue; }
-                bool near2 = sun && (b.At.position - camAt).sqrMagnitude < 6000f * 6000f;
+                bool close = windows && (b.At.position - camAt).sqrMagnitude < 6000f * 6000f;
                 // the building's own day-night clock where it has one, else the sky
-                float on = near2
+                float on = close
                     ? (b.Clock != null ? Mathf.Clamp01(b.Clock.emissiveColor.a) : cities) : 0;
-                b.On = near2 ? Mathf.MoveTowards(b.On, on, Mathf.Min(Time.unscaledDeltaTime, 0.1f) * 0.6f) : 0;
+                b.On = close ? Mathf.MoveTowards(b.On, on, Mathf.Min(Time.unscaledDeltaTime, 0.1f) * 0.6f) : 0;
                 if (b.On <= 0.01f)
                 {
-                    if (b.Rig != null && !near2) { Destroy(b.Rig); b.Rig = null; b.Lamps.Clear(); b.Pools = null; }
+                    if (b.Rig != null && !close) { Destroy(b.Rig); b.Rig = null; b.Lamps.Clear(); b.Pools = null; }
                     else { foreach (var l in b.Lamps) if (l != null) l.enabled = false;
                         if (b.Pools != null) b.Pools.enabled = false; }
                     continue;
                 }
                 if (b.Rig == null) Spill(b, Daylight.Body);
-                lit3++;
+                litBuildings++;
                 foreach (var l in b.Lamps) if (l != null)
                 {
                     l.enabled = true;
                     l.color = WindowLamp;
-                    l.intensity = 0.8f * screen * b.On;
+                    l.intensity = 0.8f * windowLight * b.On;
                 }
                 // the pools, when there are pools to show
                 if (b.Pools != null)
                 {
                     b.Pools.enabled = true;
-                    float amt = WindowPool * screen * b.On;
+                    float amt = WindowPool * windowLight * b.On;
                     block.Clear();
                     block.SetColor("_TintColor", new Color(WindowLamp.r * amt, WindowLamp.g * amt, WindowLamp.b * amt, 0.5f));
                     b.Pools.SetPropertyBlock(block);
                 }
             }
             Report = (shown > 0 ? "Floodlights on at " + shown + (shown == 1 ? " launch site." : " launch sites.") : "")
-                + (lit3 > 0 ? (shown > 0 ? "  " : "") + "Windows lit in " + lit3 + (lit3 == 1 ? " building." : " buildings.") : "");
+                + (litBuildings > 0 ? (shown > 0 ? "  " : "") + "Windows lit in " + litBuildings + (litBuildings == 1 ? " building." : " buildings.") : "");
         }
 
         // the facility's day-night animation, on it or above it
@@ -895,17 +895,17 @@ namespace NaturalLight
             foreach (var s in stretches)
             {
                 // Wider than it is read: the shine spills out to either side of the row itself.
-                float was = Mathf.Clamp(5f + 0.55f * s.Height, 6f, 24f);
-                float beyond = Mathf.Clamp(0.25f * was, 1.5f, 4f);
+                float depth = Mathf.Clamp(5f + 0.55f * s.Height, 6f, 24f);
+                float beyond = Mathf.Clamp(0.25f * depth, 1.5f, 4f);
                 float span = 2 * (s.Half + beyond);
                 // fainter from high windows: what reaches the ground from there has spread
                 float falls = Mathf.Clamp(0.3f + s.Glass / span / 1.6f, 0.3f, 1.2f) / (1 + Mathf.Max(0, s.Height - 6) / 22f);
                 var end = s.Along * (s.Half + beyond);
-                var outward = s.Facing * was;
-                float foots = Vector3.Dot(s.Foot, up);
-                int strips = Mathf.Clamp(Mathf.CeilToInt(Mathf.Max(span, was) / 5f), 2, 12);
+                var outward = s.Facing * depth;
+                float level = Vector3.Dot(s.Foot, up);
+                int strips = Mathf.Clamp(Mathf.CeilToInt(Mathf.Max(span, depth) / 5f), 2, 12);
                 Pools.Lay(s.Foot - end, s.Foot + end, s.Foot + end + outward, s.Foot - end + outward,
-                    up, strips, back, foots, verts, st, cols, tris, falls);
+                    up, strips, back, level, verts, st, cols, tris, falls);
             }
             var drawn = Pools.Spill();
             if (drawn != null && verts.Count > 0)
@@ -979,7 +979,7 @@ namespace NaturalLight
             float area = 0;
             float lo = float.MaxValue, hi = float.MinValue;
             float beyond = 0;
-            float drops = float.MaxValue;
+            float lowest = float.MaxValue;
             var sum = Vector3.zero;
             var start = wall[from].At;
             for (int k = from; k < to; k++)
@@ -991,7 +991,7 @@ namespace NaturalLight
                 float across = Vector3.Dot(bit.At - start, along);
                 lo = Mathf.Min(lo, across);
                 hi = Mathf.Max(hi, across);
-                drops = Mathf.Min(drops, Vector3.Dot(bit.At, up));
+                lowest = Mathf.Min(lowest, Vector3.Dot(bit.At, up));
             }
             if (area < 2) return;                                // a bit or two, not a window
             sum /= area;
@@ -1002,7 +1002,7 @@ namespace NaturalLight
 
             var foot = start + along * ((lo + hi) * 0.5f) + facing * (beyond + 0.4f);
             float h = Vector3.Dot(foot, up);
-            foot += up * (drops - h);                            // down to the lowest glowing bit
+            foot += up * (lowest - h);                            // down to the lowest glowing bit
             if (!Physics.Raycast(foot + up * 0.5f, -up, out var hit, 120, Scenery, QueryTriggerInteraction.Ignore)) return;
             foot = hit.point;
             float height = Vector3.Dot(sum, up) - Vector3.Dot(foot, up);
@@ -1021,8 +1021,8 @@ namespace NaturalLight
             int rays = Mathf.Clamp(Mathf.RoundToInt(2 * Mathf.PI * half / 40), 6, 20);
             for (int n = 0; n < rays && into.Count < 12; n++)
             {
-                float deg = (n + 0.5f) / rays * 2 * Mathf.PI;
-                var dir = north * Mathf.Cos(deg) + east * Mathf.Sin(deg);
+                float angle = (n + 0.5f) / rays * 2 * Mathf.PI;
+                var dir = north * Mathf.Cos(angle) + east * Mathf.Sin(angle);
                 if (!Physics.Raycast(middle + dir * half + up * 150, -up, out var first, 400, Scenery, QueryTriggerInteraction.Ignore)) continue;
                 var top = first.point + up * 4;
                 var inward = Vector3.ProjectOnPlane(middle - top, up).normalized;
@@ -1060,22 +1060,22 @@ namespace NaturalLight
                         float facing = Vector3.Dot(site.Rig.transform.TransformDirection(site.Aims[k]), (eye.position - head.position) / Mathf.Max(metres, 0.001f));
                         span = Mathf.Clamp(0.055f * metres, 1.3f, 90) * Mathf.Clamp01((facing + 0.05f) / 0.7f);
                     }
-                    var scope = head.parent != null ? head.parent.lossyScale : Vector3.one;
+                    var scale = head.parent != null ? head.parent.lossyScale : Vector3.one;
                     head.localScale = new Vector3(
-                        span / Mathf.Max(scope.x, 0.0001f),
-                        span / Mathf.Max(scope.y, 0.0001f),
-                        span / Mathf.Max(scope.z, 0.0001f));
+                        span / Mathf.Max(scale.x, 0.0001f),
+                        span / Mathf.Max(scale.y, 0.0001f),
+                        span / Mathf.Max(scale.z, 0.0001f));
                     var ribbon = site.Beams[k];
-                    var shaft = site.BeamShows[k];
-                    if (ribbon == null || shaft == null || !shaft.enabled) continue;
+                    var show = site.BeamShows[k];
+                    if (ribbon == null || show == null || !show.enabled) continue;
 
                     // The beam keeps its line from the glass, and toward the camera it rolls like a ribbon.
-                    var here = shaft.transform;
+                    var here = show.transform;
                     var end = site.BeamEnds[k];
                     var toward = here.InverseTransformPoint(eye.position);
-                    var out1 = Vector3.Cross(end.normalized, toward - end * 0.3f);
-                    if (out1.sqrMagnitude < 1e-6f) continue;
-                    out1.Normalize();
+                    var side = Vector3.Cross(end.normalized, toward - end * 0.3f);
+                    if (side.sqrMagnitude < 1e-6f) continue;
+                    side.Normalize();
                     // undoing the scale the beam is drawn at
                     float back = 1 / Mathf.Max(here.lossyScale.x, 0.0001f);
                     for (int i = 0; i <= BeamCuts; i++)
@@ -1083,9 +1083,9 @@ namespace NaturalLight
                         float frac = Cut(i);
                         float half = Mathf.Lerp(BeamNarrow, BeamWide, frac) * 0.5f * back;
                         var mid = end * frac;
-                        beamCorners[i * 3] = mid - out1 * half;
+                        beamCorners[i * 3] = mid - side * half;
                         beamCorners[i * 3 + 1] = mid;
-                        beamCorners[i * 3 + 2] = mid + out1 * half;
+                        beamCorners[i * 3 + 2] = mid + side * half;
                     }
                     ribbon.vertices = beamCorners;
                     ribbon.RecalculateBounds();
