@@ -290,7 +290,7 @@ namespace NaturalLight
         void Build(Site site, CelestialBody body)
         {
             var at = site.At.position;
-            var up = ((Vector3)(at - (Vector3)body.position)).normalized;
+            var up = (at - (Vector3)body.position).normalized;
             var lat = Vector3.ProjectOnPlane(body.transform.up, up).normalized;
             var lon = Vector3.Cross(up, lat);
             site.Rig = new GameObject("Natural Light floodlights at " + site.Name);
@@ -320,7 +320,7 @@ namespace NaturalLight
             {
                 var target = levelled[k];
                 var mast = places[k] + up * (ready ? FloodlightModel.Head.Position.y * 1.25f : 0.9f);
-                var aim = ((Vector3)(target - mast)).normalized;
+                var aim = (target - mast).normalized;
                 var beam = site.Rig.transform.InverseTransformPoint(mast);
                 if (ready)
                 {
@@ -872,7 +872,7 @@ namespace NaturalLight
             b.Lamps.Clear();
 
             Vector3 middle = b.Glowing.center;
-            Vector3 up = ((Vector3)(middle - (Vector3)body.position)).normalized;
+            Vector3 up = (middle - (Vector3)body.position).normalized;
             Vector3 north = Vector3.ProjectOnPlane(body.transform.up, up).normalized;
             Vector3 east = Vector3.Cross(up, north);
 
