@@ -319,7 +319,7 @@ namespace NaturalLight
             for (int k = 0; k < Each; k++)
             {
                 var target = levelled[k];
-                var mast = places[k] + up * (ready ? FloodlightModel.Head.Position.y * 1.25f : 0.9f);
+                var mast = places[k] + up * (ready ? FloodlightModel.Head.Position.y * Size : 0.9f);
                 var aim = (target - mast).normalized;
                 var beam = site.Rig.transform.InverseTransformPoint(mast);
                 if (ready)
@@ -327,7 +327,7 @@ namespace NaturalLight
                     // a real fixture: its stand and the painted lamp on top of it, oriented once here
                     var mount = new GameObject("floodlight " + k);
                     mount.transform.position = places[k];
-                    mount.transform.localScale = Vector3.one * 1.25f;
+                    mount.transform.localScale = Vector3.one * Size;
                     mount.transform.rotation = Quaternion.LookRotation(
                         Vector3.ProjectOnPlane(aim, up).normalized, up);
                     mount.transform.SetParent(site.Rig.transform, true);
@@ -696,8 +696,8 @@ namespace NaturalLight
                         Scenery, QueryTriggerInteraction.Ignore)
                     || Mathf.Abs(Vector3.Dot(sole.point, up) - under) > 0.35f) return 4;
             }
-            if (Physics.CheckBox(hit.point + up * 1.55f * 1.25f,
-                new Vector3(0.7f, 1.05f, 0.7f) * 1.25f,
+            if (Physics.CheckBox(hit.point + up * 1.55f * Size,
+                new Vector3(0.7f, 1.05f, 0.7f) * Size,
                 Quaternion.LookRotation(facing, up), Scenery, QueryTriggerInteraction.Ignore)) return 5;
             return 0;
         }
