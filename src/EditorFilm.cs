@@ -310,7 +310,7 @@ namespace NaturalLight
                         // 7] gives new vertices 0 and 1 and triangles [0, 1, 0], and a later 9
                         // reuses 1.
                         Dictionary<int, int> taken = new Dictionary<int, int>();
-                        List<Vector3> els = new List<Vector3>(), enor = new List<Vector3>();
+                        List<Vector3> epos = new List<Vector3>(), enor = new List<Vector3>();
                         List<Vector4> etan = new List<Vector4>();
                         List<Vector2> euv = new List<Vector2>();
                         piece.LampTriangles = new int[lamp.Count][];
@@ -323,12 +323,12 @@ namespace NaturalLight
                                 int at;
                                 // Only vertices that some lamp face uses are copied, so the
                                 // per-instance meshes LampAt builds carry nothing of the body.
-                                if (!taken.TryGetValue(from[x], out at)) { at = els.Count; taken[from[x]] = at; els.Add(pos[from[x]]); enor.Add(nor[from[x]]); etan.Add(tan[from[x]]); euv.Add(uv[from[x]]); }
+                                if (!taken.TryGetValue(from[x], out at)) { at = epos.Count; taken[from[x]] = at; epos.Add(pos[from[x]]); enor.Add(nor[from[x]]); etan.Add(tan[from[x]]); euv.Add(uv[from[x]]); }
                                 to[x] = at;
                             }
                             piece.LampTriangles[s] = to;
                         }
-                        piece.LampPositions = els.ToArray(); piece.LampNormals = enor.ToArray(); piece.LampTangents = etan.ToArray(); piece.LampUv = euv.ToArray();
+                        piece.LampPositions = epos.ToArray(); piece.LampNormals = enor.ToArray(); piece.LampTangents = etan.ToArray(); piece.LampUv = euv.ToArray();
                         piece.LampMaterials = cast.ToArray();
                     }
                     made[piece.Name] = piece;
@@ -494,12 +494,12 @@ namespace NaturalLight
                     // Writing to a temporary name and then moving it means a half-written cache
                     // file is never found under the real name.
                     string tmp = kept + ".making";
-                    using (BinaryWriter w2 = new BinaryWriter(File.Create(tmp)))
+                    using (BinaryWriter writer = new BinaryWriter(File.Create(tmp)))
                     {
-                        w2.Write(Encoding.ASCII.GetBytes(KeptMark));
-                        w2.Write(size); w2.Write(stamp); w2.Write(bumps);
-                        w2.Write((int)format); w2.Write(w); w2.Write(h); w2.Write(mips);
-                        w2.Write(data.Length); w2.Write(data);
+                        writer.Write(Encoding.ASCII.GetBytes(KeptMark));
+                        writer.Write(size); writer.Write(stamp); writer.Write(bumps);
+                        writer.Write((int)format); writer.Write(w); writer.Write(h); writer.Write(mips);
+                        writer.Write(data.Length); writer.Write(data);
                     }
                     if (File.Exists(kept)) File.Delete(kept);
                     File.Move(tmp, kept);
