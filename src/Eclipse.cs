@@ -48,7 +48,7 @@ namespace NaturalLight
             Vector3d toward = sun.position - place; double away = toward.magnitude;
 
             // Inside the sun.
-            if (away <= (double)sun.Radius) { return; }
+            if (away <= sun.Radius) { return; }
             // Angular radius of the sun as seen from the place.
             double apparent = Math.Asin(Math.Min(1, sun.Radius / away));
             float dim = 0;
@@ -63,12 +63,12 @@ namespace NaturalLight
 
                 // Behind the place, away from the sun.
                 if (lies <= 0) { continue; }
-                double away2 = Math.Asin(Math.Min(1, body.Radius / far));
+                double size = Math.Asin(Math.Min(1, body.Radius / far));
                 // Angle between the directions to the body and to the sun.
                 double apart = Math.Acos(Math.Max(-1, Math.Min(1, lies / far)));
-                if (apart >= apparent + away2) { continue; }
+                if (apart >= apparent + size) { continue; }
 
-                float covered = Shared(apparent, away2, apart);
+                float covered = Shared(apparent, size, apart);
                 // Only the single largest cover counts; covers by several bodies are not added
                 // together.
                 if (covered > dim)
