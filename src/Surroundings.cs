@@ -84,32 +84,32 @@ namespace NaturalLight
 		public static void Open(out float above, float[] sides, out float foundBelow)
 		{
 			float open = 0f, all = 0f, beneath = 0f, under = 0f;
-			float[] opened = new float[4], heard = new float[4];
-			int cleared = 0, sunny = 0;
+			float[] opened = new float[4], counted = new float[4];
+			int met = 0, sunny = 0;
 			for (int i = 0; i < Count; i++)
 			{
 				Ray ray = rays[i];
 				bool clear = !ray.Known || !ray.Hit;
-				if (ray.Known && ray.Hit) { cleared++; if (ray.Sun > 0.05f) sunny++; }
+				if (ray.Known && ray.Hit) { met++; if (ray.Sun > 0.05f) sunny++; }
 				if (ray.Dir.y > 0f) { all += ray.Dir.y; if (clear) open += ray.Dir.y; }
 				else { under += -ray.Dir.y; if (!clear) beneath += -ray.Dir.y; }
 				if (ray.Dir.y > -0.10f && ray.Dir.y < 0.75f)
 				{
 					int f = Mathf.Abs(ray.Dir.z) >= Mathf.Abs(ray.Dir.x) ? (ray.Dir.z >= 0f ? 0 : 2) : (ray.Dir.x >= 0f ? 1 : 3);   // N, E, S, W
-					heard[f]++;
+					counted[f]++;
 					if (clear) opened[f]++;
 				}
 			}
 			above = all > 0f ? open / all : 1f;
 			foundBelow = under > 0f ? beneath / under : 0f;
-			for (int i = 0; i < 4; i++) sides[i] = heard[i] > 0f ? opened[i] / heard[i] : 1f;
-			Report = "By rays: " + Mathf.RoundToInt(100f * above) + "% of the sky overhead open, " + cleared + " of " + Count + " rays meet something within " + Reach.ToString("F0") + " m, " + sunny + " of those in sun.";
+			for (int i = 0; i < 4; i++) sides[i] = counted[i] > 0f ? opened[i] / counted[i] : 1f;
+			Report = "By rays: " + Mathf.RoundToInt(100f * above) + "% of the sky overhead open, " + met + " of " + Count + " rays meet something within " + Reach.ToString("F0") + " m, " + sunny + " of those in sun.";
 		}
 
 		// Add what the surroundings throw back to the light field: each
 		// surface met, in its colour, lit by the sun where it is in sun and
 		// by the sky, from its direction.
-		public static void Bounce(ref UnityEngine.Rendering.SphericalHarmonicsL2 made, Vector3 up, Vector3 north, Color sun, Color sky, float amount)
+		public static void Bounce(ref UnityEngine.Rendering.SphericalHarmonicsL2 field, Vector3 up, Vector3 north, Color sun, Color sky, float amount)
 		{
 			if (amount <= 0f) return;   // at zero the surroundings change nothing
 			Vector3 east = Vector3.Cross(up, north);
@@ -120,7 +120,7 @@ namespace NaturalLight
 				Color received = sun * ray.Sun + sky * 0.6f;
 				Color colour = new Color(ray.Colour.r * received.r, ray.Colour.g * received.g, ray.Colour.b * received.b);
 				Vector3 dir = east * ray.Dir.x + up * ray.Dir.y + north * ray.Dir.z;
-				made.AddDirectionalLight(dir, colour, 0.04375f * amount);
+				field.AddDirectionalLight(dir, colour, 0.04375f * amount);
 			}
 		}
 
@@ -151,12 +151,12 @@ namespace NaturalLight
 					small.ReadPixels(new Rect(0f, 0f, 8f, 8f), 0, 0); small.Apply();
 					RenderTexture.active = was;
 					RenderTexture.ReleaseTemporary(rt);
-					float n = 0f, r1 = 0f, b = 0f;
+					float red = 0f, green = 0f, blue = 0f;
 					Color32[] px = small.GetPixels32();
-					foreach (Color32 p in px) { n += p.r; r1 += p.g; b += p.b; }
+					foreach (Color32 p in px) { red += p.r; green += p.g; blue += p.b; }
 					UnityEngine.Object.Destroy(small);
 					float all = px.Length * 255f;
-					col = new Color(n / all * colour.r, r1 / all * colour.g, b / all * colour.b).linear;
+					col = new Color(red / all * colour.r, green / all * colour.g, blue / all * colour.b).linear;
 				}
 				else col = new Color(colour.r * 0.6f, colour.g * 0.6f, colour.b * 0.6f).linear;
 			}
