@@ -98,13 +98,13 @@ namespace NaturalLight
         private void LateUpdate()
         {
             // Reflections is checked for null before the cast, so an unset value counts as off.
-            bool dayright = Daylight.On && Daylight.Reflections != null && (bool)Daylight.Reflections
+            bool wanted = Daylight.On && Daylight.Reflections != null && (bool)Daylight.Reflections
                 && Daylight.FlightReady && !MapView.MapIsEnabled;
 
             Camera eye = FlightCamera.fetch != null ? FlightCamera.fetch.mainCamera : null;
             // Draw uses these cameras without null checks, so all of them must exist before going
             // on.
-            if (!dayright || eye == null || GalaxyCubeControl.Instance == null
+            if (!wanted || eye == null || GalaxyCubeControl.Instance == null
                 || ScaledCamera.Instance == null || ScaledCamera.Instance.cam == null)
             {
                 Show(false);
@@ -139,9 +139,9 @@ namespace NaturalLight
             }
 
             // A visor too small on the screen to be worth drawing is left as it is.
-            float fov = 2f * Mathf.Tan(eye.fieldOfView * 0.5f * Mathf.Deg2Rad) / Mathf.Max(1, eye.pixelHeight);
+            float pixel = 2f * Mathf.Tan(eye.fieldOfView * 0.5f * Mathf.Deg2Rad) / Mathf.Max(1, eye.pixelHeight);
             float width = 2f * visor.bounds.extents.magnitude;
-            if (width / Mathf.Max(off * fov, 1e-4f) < Smallest)
+            if (width / Mathf.Max(off * pixel, 1e-4f) < Smallest)
             {
                 Report = farWords;
                 return;
@@ -329,7 +329,7 @@ namespace NaturalLight
             }
             try
             {
-                Camera near = ScaledCamera.Instance.cam, far = FlightCamera.fetch.mainCamera;
+                Camera scaled = ScaledCamera.Instance.cam, flight = FlightCamera.fetch.mainCamera;
 
                 // The galaxy cube, from its own centre, over black.
                 cam.clearFlags = CameraClearFlags.SolidColor;
@@ -346,15 +346,15 @@ namespace NaturalLight
                 // The head's flight-space position is converted to scaled-space coordinates and
                 // cast from the double-precision vector.
                 cam.transform.position = (Vector3)ScaledSpace.LocalToScaledSpace(head);
-                cam.cullingMask = near.cullingMask;
-                cam.nearClipPlane = near.nearClipPlane;
-                cam.farClipPlane = near.farClipPlane;
+                cam.cullingMask = scaled.cullingMask;
+                cam.nearClipPlane = scaled.nearClipPlane;
+                cam.farClipPlane = scaled.farClipPlane;
                 cam.RenderToCubemap(cube, faces);
 
                 // The flight scene, from the head, cheaply: no shadows, one pixel light and a coarser
                 // level of detail.
                 cam.transform.position = head;
-                cam.cullingMask = far.cullingMask;
+                cam.cullingMask = flight.cullingMask;
                 cam.nearClipPlane = 0.05f;
                 cam.farClipPlane = 30000f;
                 // The quality settings are global, so they are saved here and restored in the
