@@ -460,17 +460,16 @@ namespace NaturalLight
                     // spot is the angle along the band from the heart, Gaussian with spread 1.3
                     // radians, so band clouds crowd near the heart; lift tilts them off the plane
                     // by about 0.13 along the pole.
-                    float spot = (float)Gauss(rng) * 1.3f, lift = (float)Gauss(rng) * 0.13f;
+                    float spot = Gauss(rng) * 1.3f, lift = Gauss(rng) * 0.13f;
                     if (i >= sweeps - 2)
                     {
                         // ...and the last two anywhere around the galaxy's plane, a little
                         // further off it.
                         spot = (float)(rng.NextDouble() * 2d * Math.PI);
-                        lift = (float)Gauss(rng) * 0.35f;
+                        lift = Gauss(rng) * 0.35f;
                     }
-                    Vector3 was = heart * Mathf.Cos(spot) + round * Mathf.Sin(spot)
-                        + this.pole * lift;
-                    Vector3 at = was.normalized;
+                    Vector3 at = (heart * Mathf.Cos(spot) + round * Mathf.Sin(spot)
+                        + this.pole * lift).normalized;
                     // Cloud 1 is always the ring nebula, so every sky has exactly one among its
                     // band clouds; the others are blue 30% of the time and warm otherwise.
                     int kind = i == 1 ? 2 : rng.NextDouble() < 0.3 ? 1 : 0;
@@ -497,7 +496,7 @@ namespace NaturalLight
                 int far = 2 + rng.Next(2);
                 for (int i = 0; i < far; i++)
                 {
-                    Vector3 at; do { at = new Vector3((float)Gauss(rng), (float)Gauss(rng), (float)Gauss(rng)).normalized; }
+                    Vector3 at; do { at = new Vector3(Gauss(rng), Gauss(rng), Gauss(rng)).normalized; }
                     while (Mathf.Abs(Vector3.Dot(at, this.pole)) < 0.45f);
                     // Thin squashes the second axis to 25–80% of Wide, so galaxies appear as
                     // tilted ellipses.
@@ -518,11 +517,11 @@ namespace NaturalLight
                     if (i % 5 == 0 && clouds.Count > 0)
                     {
                         Cloud shadow = clouds[rng.Next(clouds.Count)];
-                        at = (shadow.At + (shadow.A * (float)Gauss(rng) + shadow.B * (float)Gauss(rng)) * shadow.Wide * 0.6f).normalized;
+                        at = (shadow.At + (shadow.A * Gauss(rng) + shadow.B * Gauss(rng)) * shadow.Wide * 0.6f).normalized;
                     }
                     else
                     {
-                        at = new Vector3((float)Gauss(rng), (float)Gauss(rng), (float)Gauss(rng)).normalized;
+                        at = new Vector3(Gauss(rng), Gauss(rng), Gauss(rng)).normalized;
                         // 55% of the rest lose 80% of their component along the pole, pulling them
                         // towards the plane.
                         if (rng.NextDouble() < 0.55)
@@ -538,8 +537,7 @@ namespace NaturalLight
                     // The fifth power makes most stars faint: a draw of 0.5 gives 0.03, so Bright
                     // 0.225 and Wide about 0.00074; only draws above 0.87 reach half brightness.
                     float bright = Mathf.Pow((float)rng.NextDouble(), 5f);
-                    Star star = new Star { At = at, Tint = tone, Bright = 0.2f + 0.8f * bright, Wide = 0.0007f + 0.0012f * bright };
-                    stars.Add(star);
+                    stars.Add(new Star { At = at, Tint = tone, Bright = 0.2f + 0.8f * bright, Wide = 0.0007f + 0.0012f * bright });
                 }
             }
 
@@ -553,7 +551,7 @@ namespace NaturalLight
 
             static void Frame(Vector3 at, System.Random rng, out Vector3 a, out Vector3 b)
             {
-                Vector3 was = new Vector3((float)Gauss(rng), (float)Gauss(rng), (float)Gauss(rng));
+                Vector3 was = new Vector3(Gauss(rng), Gauss(rng), Gauss(rng));
                 // a comes from crossing at with a random vector, and b = at × a, giving two unit
                 // axes at right angles to at and each other, turned to a random angle about at.
                 a = Vector3.Cross(at, was).normalized;
