@@ -473,24 +473,24 @@ namespace NaturalLight
                     // Cloud 1 is always the ring nebula, so every sky has exactly one among its
                     // band clouds; the others are blue 30% of the time and warm otherwise.
                     int kind = i == 1 ? 2 : rng.NextDouble() < 0.3 ? 1 : 0;
-                    Cloud shadow = new Cloud { At = at, Kind = kind, Twist = (float)rng.NextDouble() * 20f };
-                    Frame(at, rng, out shadow.A, out shadow.B);
+                    Cloud cloud = new Cloud { At = at, Kind = kind, Twist = (float)rng.NextDouble() * 20f };
+                    Frame(at, rng, out cloud.A, out cloud.B);
                     // Wide is the cloud's size as a tangent of the angle from its centre. For
                     // non-ring clouds, draws of 0.5 and 0.4 give t 0.2 and Wide 0.124; the first
                     // cloud gets 0.15 more, so 0.1495.
-                    shadow.Wide = kind == 2 ? Mathf.Lerp(0.04f, 0.075f, (float)rng.NextDouble())
+                    cloud.Wide = kind == 2 ? Mathf.Lerp(0.04f, 0.075f, (float)rng.NextDouble())
                         : Mathf.Lerp(0.09f, 0.26f, (float)(rng.NextDouble() * rng.NextDouble()) + 0.15f * (i == 0 ? 1f : 0f));
-                    shadow.Bright = Mathf.Lerp(0.5f, 1f, (float)rng.NextDouble()) * (kind == 2 ? 1.1f : 1f);
+                    cloud.Bright = Mathf.Lerp(0.5f, 1f, (float)rng.NextDouble()) * (kind == 2 ? 1.1f : 1f);
                     if (kind == 0) // a warm-hearted nebula with a teal or blue edge
                     {
-                        shadow.Heart = new Color(1f, Mathf.Lerp(0.16f, 0.36f, (float)rng.NextDouble()), Mathf.Lerp(0.22f, 0.5f, (float)rng.NextDouble()));
-                        shadow.Edge = rng.NextDouble() < 0.5 ? new Color(0.2f, 0.75f, 0.85f) : new Color(0.3f, 0.45f, 1f);
+                        cloud.Heart = new Color(1f, Mathf.Lerp(0.16f, 0.36f, (float)rng.NextDouble()), Mathf.Lerp(0.22f, 0.5f, (float)rng.NextDouble()));
+                        cloud.Edge = rng.NextDouble() < 0.5 ? new Color(0.2f, 0.75f, 0.85f) : new Color(0.3f, 0.45f, 1f);
                     }
                     else if (kind == 1) // a faint blue cloud
-                    { shadow.Heart = new Color(0.45f, 0.62f, 1f); shadow.Edge = new Color(0.25f, 0.35f, 0.8f); }
+                    { cloud.Heart = new Color(0.45f, 0.62f, 1f); cloud.Edge = new Color(0.25f, 0.35f, 0.8f); }
                     else // a ring nebula, teal within and red at its rim
-                    { shadow.Heart = new Color(0.25f, 0.9f, 0.75f); shadow.Edge = new Color(1f, 0.3f, 0.25f); }
-                    clouds.Add(shadow);
+                    { cloud.Heart = new Color(0.25f, 0.9f, 0.75f); cloud.Edge = new Color(1f, 0.3f, 0.25f); }
+                    clouds.Add(cloud);
                 }
                 // A few far galaxies, away from the galaxy's plane.
                 int far = 2 + rng.Next(2);
@@ -500,11 +500,11 @@ namespace NaturalLight
                     while (Mathf.Abs(Vector3.Dot(at, this.pole)) < 0.45f);
                     // Thin squashes the second axis to 25–80% of Wide, so galaxies appear as
                     // tilted ellipses.
-                    Far shadow = new Far { At = at, Wide = Mathf.Lerp(0.012f, 0.03f, (float)rng.NextDouble()),
+                    Far galaxy = new Far { At = at, Wide = Mathf.Lerp(0.012f, 0.03f, (float)rng.NextDouble()),
                         Thin = Mathf.Lerp(0.25f, 0.8f, (float)rng.NextDouble()) };
-                    Frame(at, rng, out shadow.A, out shadow.B);
-                    shadow.Tint = Color.Lerp(new Color(1f, 0.9f, 0.75f), new Color(0.75f, 0.85f, 1f), (float)rng.NextDouble());
-                    fars.Add(shadow);
+                    Frame(at, rng, out galaxy.A, out galaxy.B);
+                    galaxy.Tint = Color.Lerp(new Color(1f, 0.9f, 0.75f), new Color(0.75f, 0.85f, 1f), (float)rng.NextDouble());
+                    fars.Add(galaxy);
                 }
                 // The scattered stars: one in five clustered about a cloud, the rest
                 // anywhere, over half of those drawn towards the galaxy's plane. Most are
@@ -516,8 +516,8 @@ namespace NaturalLight
                     // spread at 0.6 of its Wide.
                     if (i % 5 == 0 && clouds.Count > 0)
                     {
-                        Cloud shadow = clouds[rng.Next(clouds.Count)];
-                        at = (shadow.At + (shadow.A * Gauss(rng) + shadow.B * Gauss(rng)) * shadow.Wide * 0.6f).normalized;
+                        Cloud cloud = clouds[rng.Next(clouds.Count)];
+                        at = (cloud.At + (cloud.A * Gauss(rng) + cloud.B * Gauss(rng)) * cloud.Wide * 0.6f).normalized;
                     }
                     else
                     {
@@ -634,24 +634,24 @@ namespace NaturalLight
                 float r = 0f, g = 0f, b = 0f;
                 for (int s = 0; s < clouds.Count; s++)
                 {
-                    Cloud shadow = clouds[s];
-                    float front = Vector3.Dot(d, shadow.At);
+                    Cloud cloud = clouds[s];
+                    float front = Vector3.Dot(d, cloud.At);
                     // Clouds centred more than 60 degrees away are skipped.
                     if (front < 0.5f) continue;
                     // Projects the direction onto the plane touching the sphere at the cloud's
                     // centre, in units of Wide along its two axes; wide is the squared radius, and
                     // past 6.5 (radius about 2.55) the cloud gives nothing.
-                    float over = Vector3.Dot(d, shadow.A) / (front * shadow.Wide);
-                    float around = Vector3.Dot(d, shadow.B) / (front * shadow.Wide);
+                    float over = Vector3.Dot(d, cloud.A) / (front * cloud.Wide);
+                    float around = Vector3.Dot(d, cloud.B) / (front * cloud.Wide);
                     float wide = over * over + around * around;
                     if (wide > 6.5f) continue;
                     // Twist moves each cloud to its own patch of the shared noise, and bend then
                     // warps the coordinates by up to 1.6 units so shapes are not round.
-                    Vector3 p = new Vector3(over * 1.3f + shadow.Twist, around * 1.3f - shadow.Twist, shadow.Twist * 0.37f);
+                    Vector3 p = new Vector3(over * 1.3f + cloud.Twist, around * 1.3f - cloud.Twist, cloud.Twist * 0.37f);
                     Vector3 bend = new Vector3(Billows(p * 0.7f + new Vector3(7.1f, 0, 0), 3),
                         Billows(p * 0.7f + new Vector3(0, 3.3f, 0), 3), 0f);
                     p += bend * 1.6f;
-                    if (shadow.Kind == 2) // a ring nebula: a thin, uneven shell of stranded light
+                    if (cloud.Kind == 2) // a ring nebula: a thin, uneven shell of stranded light
                     {
                         float ring = (Mathf.Sqrt(wide) + 0.3f * bend.x + 0.14f * bend.y);
                         // shell peaks where the warped radius is 1: at 1.1 it is about 0.61, at
@@ -660,7 +660,7 @@ namespace NaturalLight
                         float shell = Mathf.Exp(-(ring - 1f) * (ring - 1f) / 0.02f);
                         if (shell < 0.002f) continue;
                         float round = Mathf.Atan2(around, over);
-                        Vector3 rim = new Vector3(Mathf.Cos(round) * 1.7f + shadow.Twist, Mathf.Sin(round) * 1.7f - shadow.Twist, shadow.Twist * 0.61f);
+                        Vector3 rim = new Vector3(Mathf.Cos(round) * 1.7f + cloud.Twist, Mathf.Sin(round) * 1.7f - cloud.Twist, cloud.Twist * 0.61f);
                         float tone = Mathf.Clamp01(Billows(rim, 3) * 2.6f + 0.35f);
                         // One side of the ring glows more than the other.
                         float across = Mathf.Max(0.2f, Mathf.Sqrt(wide));
@@ -668,13 +668,13 @@ namespace NaturalLight
                         // the opposite side 0.3.
                         float facing = 0.3f + 0.7f * Mathf.Clamp01(0.5f + 0.5f * (over * 0.8f + around * 0.6f) / across);
                         float strand = Threads(p * 1.6f, 3);
-                        float light = shell * tone * facing * (strand * strand * 1.6f + 0.12f) * 0.42f * shadow.Bright;
+                        float light = shell * tone * facing * (strand * strand * 1.6f + 0.12f) * 0.42f * cloud.Bright;
                         // blend runs from the teal Heart inside to the red Edge: 0 at ring 0.95,
                         // full by 1.2, shaken by strand noise.
                         float blend = Mathf.Clamp01(Mathf.Clamp01((ring - 0.95f) * 4f) + 0.5f * (Threads(p * 2.3f + new Vector3(5, 9, 1), 2) - 0.4f));
-                        r += light * Mathf.Lerp(shadow.Heart.r, shadow.Edge.r, blend);
-                        g += light * Mathf.Lerp(shadow.Heart.g, shadow.Edge.g, blend);
-                        b += light * Mathf.Lerp(shadow.Heart.b, shadow.Edge.b, blend);
+                        r += light * Mathf.Lerp(cloud.Heart.r, cloud.Edge.r, blend);
+                        g += light * Mathf.Lerp(cloud.Heart.g, cloud.Edge.g, blend);
+                        b += light * Mathf.Lerp(cloud.Heart.b, cloud.Edge.b, blend);
                         continue;
                     }
                     // A lumpy body fading out from the middle, ribbed with strands and
@@ -688,36 +688,36 @@ namespace NaturalLight
                     // soak clears patches: it is 1 where the clearing noise is below about -0.08
                     // and 0 above about 0.30.
                     float soak = Mathf.Clamp01(1.25f - 2.6f * Mathf.Clamp01(Billows(p * 1.9f + new Vector3(31, 17, 0), 4) + 0.18f));
-                    float fall2 = body * body;
-                    float a2 = (body * 0.4f + fall2 * 0.5f + body * ribs * 0.14f) * soak * 0.095f * shadow.Bright;
+                    float dense = body * body;
+                    float glow = (body * 0.4f + dense * 0.5f + body * ribs * 0.14f) * soak * 0.095f * cloud.Bright;
                     // Edge colour where body is at most about 0.08, heart colour once body reaches
                     // about 0.61.
                     float hue = Mathf.Clamp01(1.15f - body * 1.9f);
-                    r += a2 * Mathf.Lerp(shadow.Heart.r, shadow.Edge.r, hue);
-                    g += a2 * Mathf.Lerp(shadow.Heart.g, shadow.Edge.g, hue);
-                    b += a2 * Mathf.Lerp(shadow.Heart.b, shadow.Edge.b, hue);
+                    r += glow * Mathf.Lerp(cloud.Heart.r, cloud.Edge.r, hue);
+                    g += glow * Mathf.Lerp(cloud.Heart.g, cloud.Edge.g, hue);
+                    b += glow * Mathf.Lerp(cloud.Heart.b, cloud.Edge.b, hue);
                     // A warm white core where the cloud is densest.
-                    float kernel = fall2 * fall2 * fall2 * 0.04f * shadow.Bright * soak;
+                    float kernel = dense * dense * dense * 0.04f * cloud.Bright * soak;
                     r += kernel;
                     g += kernel * 0.9f;
                     b += kernel * 0.85f;
                 }
                 for (int f = 0; f < fars.Count; f++)
                 {
-                    Far shadow = fars[f];
-                    float front = Vector3.Dot(d, shadow.At);
+                    Far galaxy = fars[f];
+                    float front = Vector3.Dot(d, galaxy.At);
                     // Far galaxies are small: directions more than about 11.5 degrees away are
                     // skipped, as is anything past squared radius 12 in their squashed frame.
                     if (front < 0.98f) continue;
-                    float over = Vector3.Dot(d, shadow.A) / (front * shadow.Wide);
-                    float around = Vector3.Dot(d, shadow.B) / (front * shadow.Wide * shadow.Thin);
+                    float over = Vector3.Dot(d, galaxy.A) / (front * galaxy.Wide);
+                    float around = Vector3.Dot(d, galaxy.B) / (front * galaxy.Wide * galaxy.Thin);
                     float wide = over * over + around * around;
                     if (wide > 12f) continue;
                     // Two spiral arms winding outward with radius, modulating between 0.5 and 1.
                     float gap = 0.75f + 0.25f * Mathf.Sin(2f * Mathf.Atan2(around, over) + 2.2f * Mathf.Sqrt(wide));
                     // A tight core plus a faint exponential disc that carries the arms.
                     float glow = Mathf.Exp(-wide * 6f) * 0.3f + Mathf.Exp(-Mathf.Sqrt(wide) * 1.6f) * 0.09f * gap;
-                    r += glow * shadow.Tint.r; g += glow * shadow.Tint.g; b += glow * shadow.Tint.b;
+                    r += glow * galaxy.Tint.r; g += glow * galaxy.Tint.g; b += glow * galaxy.Tint.b;
                 }
                 return new Vector3(r, g, b);
             }
