@@ -236,16 +236,16 @@ namespace NaturalLight
                 // texture coordinate per vertex, can be measured.
                 if (mesh == null || !mesh.isReadable || mesh.vertexCount < 4) continue;
                 Vector3[] vertex = mesh.vertices;
-                Vector2[] cut = mesh.uv;
-                if (cut == null || cut.Length != vertex.Length) continue;
+                Vector2[] uv = mesh.uv;
+                if (uv == null || uv.Length != vertex.Length) continue;
                 int corner = 0, across = 0, up = 0;
                 // Picks the vertices whose texture coordinates lie nearest (0,0), (1,0) and (0,1);
                 // replacing only on a strictly closer one keeps the first vertex on ties.
                 for (int i = 1; i < vertex.Length; i++)
                 {
-                    if ((cut[i] - new Vector2(0f, 0f)).sqrMagnitude < (cut[corner] - new Vector2(0f, 0f)).sqrMagnitude) corner = i;
-                    if ((cut[i] - new Vector2(1f, 0f)).sqrMagnitude < (cut[across] - new Vector2(1f, 0f)).sqrMagnitude) across = i;
-                    if ((cut[i] - new Vector2(0f, 1f)).sqrMagnitude < (cut[up] - new Vector2(0f, 1f)).sqrMagnitude) up = i;
+                    if ((uv[i] - new Vector2(0f, 0f)).sqrMagnitude < (uv[corner] - new Vector2(0f, 0f)).sqrMagnitude) corner = i;
+                    if ((uv[i] - new Vector2(1f, 0f)).sqrMagnitude < (uv[across] - new Vector2(1f, 0f)).sqrMagnitude) across = i;
+                    if ((uv[i] - new Vector2(0f, 1f)).sqrMagnitude < (uv[up] - new Vector2(0f, 1f)).sqrMagnitude) up = i;
                 }
                 // The points go from the face's space through world space into the sky's own, so
                 // all faces share one frame; a texture point (u,v) then lies at Corner + Across*u
@@ -270,12 +270,12 @@ namespace NaturalLight
             try
             {
                 List<Vector3> aim = new List<Vector3>();
-                List<float> got = new List<float>();
+                List<float> bright = new List<float>();
                 foreach (Face face in faces)
                 {
-                    Texture bad = face.Its.sharedMaterial != null && face.Its.sharedMaterial.HasProperty("_MainTex")
+                    Texture texture = face.Its.sharedMaterial != null && face.Its.sharedMaterial.HasProperty("_MainTex")
                         ? face.Its.sharedMaterial.mainTexture : null;
-                    if (bad == null) continue;
+                    if (texture == null) continue;
                     // Blitting to a small render target and reading that back works even when the
                     // game's texture itself can't be read on the CPU, and averages it down to 24
                     // by 24 samples.
@@ -283,26 +283,26 @@ namespace NaturalLight
                     // The active target is saved and restored so that later rendering is not left
                     // pointing at the released temporary.
                     RenderTexture was = RenderTexture.active;
-                    Graphics.Blit(bad, tiny);
+                    Graphics.Blit(texture, tiny);
                     RenderTexture.active = tiny;
-                    Texture2D send = new Texture2D(24, 24, TextureFormat.RGBA32, false);
-                    send.ReadPixels(new Rect(0, 0, 24, 24), 0, 0);
-                    send.Apply();
+                    Texture2D small = new Texture2D(24, 24, TextureFormat.RGBA32, false);
+                    small.ReadPixels(new Rect(0, 0, 24, 24), 0, 0);
+                    small.Apply();
                     RenderTexture.active = was;
                     RenderTexture.ReleaseTemporary(tiny);
-                    Color32[] wore = send.GetPixels32();
-                    UnityEngine.Object.Destroy(send);
+                    Color32[] pixels = small.GetPixels32();
+                    UnityEngine.Object.Destroy(small);
                     for (int r = 0; r < 24; r++)
                     {
                         for (int c = 0; c < 24; c++)
                         {
-                            Color32 w = wore[c + r * 24];
+                            Color32 w = pixels[c + r * 24];
                             // Each sample gets the direction through its cell's centre, (c+0.5)/24
                             // across and (r+0.5)/24 up; its brightness is the channels' mean, from
                             // 0 to 1.
                             aim.Add((face.Corner + face.Across * ((c + 0.5f) / 24f)
                                 + face.Up * ((r + 0.5f) / 24f)).normalized);
-                            got.Add((w.r + w.g + w.b) / 765f);
+                            bright.Add((w.r + w.g + w.b) / 765f);
                         }
                     }
                 }
@@ -310,7 +310,7 @@ namespace NaturalLight
                 // so the defaults stand.
                 if (aim.Count < 100) return;
                 float mean = 0f;
-                foreach (float v in got) mean += v / got.Count;
+                foreach (float v in bright) mean += v / bright.Count;
                 // A fixed seed makes the same game sky always give the same pole, whatever the
                 // deep sky's own seed.
                 System.Random rng = new System.Random(12345);
@@ -319,33 +319,33 @@ namespace NaturalLight
                 {
                     // Points drawn in the cube and kept only inside the unit ball, away from its
                     // centre, give evenly spread directions once normalised.
-                    Vector3 clue = new Vector3((float)rng.NextDouble() * 2f - 1f, (float)rng.NextDouble() * 2f - 1f,
+                    Vector3 axis = new Vector3((float)rng.NextDouble() * 2f - 1f, (float)rng.NextDouble() * 2f - 1f,
                         (float)rng.NextDouble() * 2f - 1f);
-                    if (clue.sqrMagnitude < 0.01f || clue.sqrMagnitude > 1f) continue;
-                    clue.Normalize();
+                    if (axis.sqrMagnitude < 0.01f || axis.sqrMagnitude > 1f) continue;
+                    axis.Normalize();
                     // Scores each trial axis by the brightness-weighted mean squared cosine to the
                     // brighter-than-average samples. The lowest score is the axis those samples
                     // lie most nearly at right angles to, which is the band's pole. Evenly spread
                     // light scores 1/3, which the log reports against.
-                    float wide = 0f, got2 = 0f;
+                    float wide = 0f, weight = 0f;
                     for (int i = 0; i < aim.Count; i++)
                     {
-                        float there = got[i] - mean;
-                        if (there <= 0f) continue;
-                        float sideways = Vector3.Dot(aim[i], clue);
-                        wide += there * sideways * sideways;
-                        got2 += there;
+                        float excess = bright[i] - mean;
+                        if (excess <= 0f) continue;
+                        float sideways = Vector3.Dot(aim[i], axis);
+                        wide += excess * sideways * sideways;
+                        weight += excess;
                     }
-                    if (got2 > 0f && wide / got2 < best) { best = wide / got2; pole = clue; }
+                    if (weight > 0f && wide / weight < best) { best = wide / weight; pole = axis; }
                 }
                 Vector3 gather = Vector3.zero;
                 for (int i = 0; i < aim.Count; i++)
                 {
-                    float there = got[i] - mean;
+                    float excess = bright[i] - mean;
                     // Only bright samples within about 17 degrees of the plane (|cos| below 0.3)
                     // vote for the heart, each weighted by how far above the mean it is.
-                    if (there <= 0f || Mathf.Abs(Vector3.Dot(aim[i], pole)) >= 0.3f) continue;
-                    gather += aim[i] * there;
+                    if (excess <= 0f || Mathf.Abs(Vector3.Dot(aim[i], pole)) >= 0.3f) continue;
+                    gather += aim[i] * excess;
                 }
                 gather = Vector3.ProjectOnPlane(gather, pole);
                 // If the votes cancel out, a direction in the plane is made from the pole instead.
@@ -786,8 +786,8 @@ namespace NaturalLight
                     noise ^= noise << 13; noise ^= noise >> 17; noise ^= noise << 5;
                     // Up to half an 8-bit step either way, breaking up banding in faint gradients.
                     float uneven = ((noise & 1023) / 1023f - 0.5f) / 255f;
-                    Vector3 dip = pixel[i];
-                    dots[i] = new Color32(Show(dip.x, uneven), Show(dip.y, uneven), Show(dip.z, uneven), 255);
+                    Vector3 light = pixel[i];
+                    dots[i] = new Color32(Show(light.x, uneven), Show(light.y, uneven), Show(light.z, uneven), 255);
                 }
                 return dots;
             }
