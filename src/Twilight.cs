@@ -95,10 +95,10 @@ namespace NaturalLight
             // body's surface gravity.
             float air = (float)(body.GetPressure(System.Math.Max(0d, alt)) / 101.325
                 / System.Math.Max(0.01, body.GeeASL));
-            float lb = Kept(sunHigh);
+            float share = Kept(sunHigh);
             // Without air the galaxy stays whole; with a full atmosphere it
             // keeps what the sun's height allows, and the air dims it too.
-            float night = 1f / (1f + air * (1f / Mathf.Max(lb, 1e-07f) - 1f));
+            float night = 1f / (1f + air * (1f / Mathf.Max(share, 1e-07f) - 1f));
             // A further dimming of 10^-0.1, about 0.79, per unit of air.
             night *= Mathf.Pow(10f, -0.1f * air);
             // The sun is up when it is above the body's horizon as seen from
