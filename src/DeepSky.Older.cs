@@ -316,18 +316,18 @@ namespace NaturalLight
 
                 // a copy of this face with its own picture, nudged in close,
                 // and drawn additively -- which is what glow is.
-                var sni = new GameObject("Natural Light deep sky " + f.Name) { layer = f.Its.gameObject.layer };
-                sni.transform.SetParent(f.Its.transform, false);
-                sni.transform.localScale = Vector3.one * 0.985f;
+                var copy = new GameObject("Natural Light deep sky " + f.Name) { layer = f.Its.gameObject.layer };
+                copy.transform.SetParent(f.Its.transform, false);
+                copy.transform.localScale = Vector3.one * 0.985f;
 
-                sni.AddComponent<MeshFilter>().sharedMesh = f.Its.GetComponent<MeshFilter>().sharedMesh;
-                var mr = sni.AddComponent<MeshRenderer>();
+                copy.AddComponent<MeshFilter>().sharedMesh = f.Its.GetComponent<MeshFilter>().sharedMesh;
+                var mr = copy.AddComponent<MeshRenderer>();
                 mr.sharedMaterial = ink;
                 mr.material.mainTexture = f.Picture;
                 mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                 mr.receiveShadows = false;
 
-                f.Added = sni;
+                f.Added = copy;
                 f.Shown = mr;
             }
 
@@ -560,17 +560,17 @@ namespace NaturalLight
                     }
 
                     float fade = Mathf.Exp(-rr / 1.5f);
-                    float body2 = Mathf.Clamp01((Billows(w, 6) + 0.03f) * 3.1f) * fade;
-                    if (body2 <= 0.002f) continue;
+                    float thick = Mathf.Clamp01((Billows(w, 6) + 0.03f) * 3.1f) * fade;
+                    if (thick <= 0.002f) continue;
 
                     // clumps of light in beads, and a gap kept clear between
                     float beads = Threads(w * 1.7f + new Vector3(11f, 5f, 2f), 4);
                     float gap = Mathf.Clamp01(1.25f - 2.6f * Mathf.Clamp01(Billows(w * 1.9f + new Vector3(31f, 17f, 0f), 4) + 0.18f));
 
-                    float soft = body2 * body2;
-                    float glow = (body2 * 0.4f + soft * 0.5f + body2 * beads * 0.14f) * gap * 0.095f * c.Bright;
+                    float soft = thick * thick;
+                    float glow = (thick * 0.4f + soft * 0.5f + thick * beads * 0.14f) * gap * 0.095f * c.Bright;
                     // the edge takes the edge colour, the thick of it the heart's
-                    float mix = Mathf.Clamp01(1.15f - body2 * 1.9f);
+                    float mix = Mathf.Clamp01(1.15f - thick * 1.9f);
                     r += glow * Mathf.Lerp(c.Heart.r, c.Edge.r, mix);
                     g += glow * Mathf.Lerp(c.Heart.g, c.Edge.g, mix);
                     b += glow * Mathf.Lerp(c.Heart.b, c.Edge.b, mix);
@@ -603,7 +603,7 @@ namespace NaturalLight
                 var light = new Vector3[size * size];
                 Sky(light, corner, across, up, size);
                 StarsInto(light, corner, across, up, size);
-                return Ditherers(light, corner, size);
+                return Dither(light, corner, size);
             }
 
             // The light of every pixel, through its centre.
@@ -656,14 +656,14 @@ namespace NaturalLight
 
             // Out of a float image into the game's bytes, with gamma and a
             // little dither so that the faint glow does not band.
-            static Color32[] Ditherers(Vector3[] light, Vector3 corner, int size)
+            static Color32[] Dither(Vector3[] light, Vector3 corner, int size)
             {
                 var pix = new Color32[size * size];
                 uint seed = (uint)(corner.GetHashCode() * 2654435761L) | 1u;
                 for (int i = 0; i < pix.Length; i++)
                 {
                     seed ^= seed << 13; seed ^= seed >> 17; seed ^= seed << 5;
-                    float u = (float)(seed & 1023) / 1023f - 0.5f;
+                    float u = (seed & 1023) / 1023f - 0.5f;
                     Vector3 c = light[i];
                     pix[i] = new Color32(Show(c.x, u / 255f), Show(c.y, u / 255f), Show(c.z, u / 255f), 255);
                 }
