@@ -551,10 +551,10 @@ namespace NaturalLight
 
             static void Frame(Vector3 at, System.Random rng, out Vector3 a, out Vector3 b)
             {
-                Vector3 was = new Vector3(Gauss(rng), Gauss(rng), Gauss(rng));
+                Vector3 random = new Vector3(Gauss(rng), Gauss(rng), Gauss(rng));
                 // a comes from crossing at with a random vector, and b = at × a, giving two unit
                 // axes at right angles to at and each other, turned to a random angle about at.
-                a = Vector3.Cross(at, was).normalized;
+                a = Vector3.Cross(at, random).normalized;
                 b = Vector3.Cross(at, a);
             }
 
@@ -663,10 +663,10 @@ namespace NaturalLight
                         Vector3 rim = new Vector3(Mathf.Cos(round) * 1.7f + cloud.Twist, Mathf.Sin(round) * 1.7f - cloud.Twist, cloud.Twist * 0.61f);
                         float tone = Mathf.Clamp01(Billows(rim, 3) * 2.6f + 0.35f);
                         // One side of the ring glows more than the other.
-                        float across = Mathf.Max(0.2f, Mathf.Sqrt(wide));
+                        float radius = Mathf.Max(0.2f, Mathf.Sqrt(wide));
                         // The side facing the fixed unit vector (0.8, 0.6) gets full strength and
                         // the opposite side 0.3.
-                        float facing = 0.3f + 0.7f * Mathf.Clamp01(0.5f + 0.5f * (over * 0.8f + around * 0.6f) / across);
+                        float facing = 0.3f + 0.7f * Mathf.Clamp01(0.5f + 0.5f * (over * 0.8f + around * 0.6f) / radius);
                         float strand = Threads(p * 1.6f, 3);
                         float light = shell * tone * facing * (strand * strand * 1.6f + 0.12f) * 0.42f * cloud.Bright;
                         // blend runs from the teal Heart inside to the red Edge: 0 at ring 0.95,
