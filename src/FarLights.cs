@@ -210,7 +210,7 @@ namespace NaturalLight
                                    { Show(false); Report = "Far lights: the stars are out (the sky too bright)."; reported = -1; return; }
 
             Vector3d at  = eyes.transform.position;
-            CelestialBody old = Planetarium.fetch.Sun;     // the star the game draws, which need not be the sun
+            CelestialBody sunBody = Planetarium.fetch.Sun;     // the star the game draws, which need not be the sun
             // The body whose horizon and air apply: the active vessel's main body in flight, the
             // home body elsewhere.
             CelestialBody near = HighLogic.LoadedSceneIsFlight && FlightGlobals.ActiveVessel != null
@@ -245,7 +245,7 @@ namespace NaturalLight
             // every body but the star the game draws and other stars
             foreach (CelestialBody b in FlightGlobals.Bodies)
             {
-                if (b == null || b == old || b.isStar) continue;
+                if (b == null || b == sunBody || b.isStar) continue;
                 Vector3d d = b.position - at; double far = d.magnitude;
                 // Eyes at or inside 1.01 radii of a body draw no point for it.
                 if (far <= b.Radius * 1.01) continue;
@@ -254,7 +254,7 @@ namespace NaturalLight
                 float ang = (float)(2 * System.Math.Asin(System.Math.Min(1, b.Radius / far)) / across);
                 // Bodies over 3 rows across are left to the game's own drawing.
                 if (ang > 3f || !Daylight.FaceKnown(b)) continue;
-                Add(b.bodyName, (Vector3)(d / far), b.position, far, b.Radius, Daylight.FaceOf(b), b, old, up, dip, limb, ang, year, false, true);
+                Add(b.bodyName, (Vector3)(d / far), b.position, far, b.Radius, Daylight.FaceOf(b), b, sunBody, up, dip, limb, ang, year, false, true);
             }
 
             // every craft but flags, kerbals on EVA and asteroids
@@ -263,7 +263,7 @@ namespace NaturalLight
                 {
                     if (v == null || v.vesselType == VesselType.Flag || v.vesselType == VesselType.EVA
                         || v.vesselType == VesselType.SpaceObject || v.mainBody == null) continue;
-                    Vector3d at2 = v.GetWorldPos3D(); Vector3d d = at2 - at; double far = d.magnitude;
+                    Vector3d there = v.GetWorldPos3D(); Vector3d d = there - at; double far = d.magnitude;
                     // Craft within 200 units of the eye draw no point.
                     if (far < 200d) continue;
                     // The radius of a disc with the craft's side area: area 10 gives about 1.78.
@@ -272,7 +272,7 @@ namespace NaturalLight
                     // Only loaded craft are skipped when large. Unloaded ones stay, because Add
                     // fades by size only for what the game draws.
                     if (ang > 3f && v.loaded) continue;
-                    Add(v.vesselName, (Vector3)(d / far), at2, far, radius, Grey, v.mainBody, old, up, dip, limb, ang, year, true, v.loaded);
+                    Add(v.vesselName, (Vector3)(d / far), there, far, radius, Grey, v.mainBody, sunBody, up, dip, limb, ang, year, true, v.loaded);
                 }
 
             // too many: keep the brightest
@@ -292,18 +292,18 @@ namespace NaturalLight
             shown.transform.rotation = Quaternion.identity;
             // 0.8 of the nearest face's distance keeps every quad inside the sky cube.
             float spread = reach * 0.8f;
-            for (int level = 0; level < room; level++)
+            for (int slot = 0; slot < room; slot++)
             {
-                // Here level is the point's slot, and v is its first of eight vertices.
-                int v = level * Each;
-                if (level >= points.Count)
+                // v is the slot's first of eight vertices.
+                int v = slot * Each;
+                if (slot >= points.Count)
                 {
                     // Slots filled last frame but empty now are collapsed and cleared; slots
                     // beyond usedWas are already zero.
-                    if (level < usedWas) for (int c = 0; c < Each; c++) { spots[v + c] = Vector3.zero; tints[v + c] = Clear; }
+                    if (slot < usedWas) for (int c = 0; c < Each; c++) { spots[v + c] = Vector3.zero; tints[v + c] = Clear; }
                     continue;
                 }
-                Point p  = points[level];
+                Point p  = points[slot];
                 float fa = p.Flux * p.Fade;
                 Vector3 way   = p.Way;
                 // side and above are unit vectors at right angles to way; the axis switches to
@@ -312,10 +312,10 @@ namespace NaturalLight
                 Vector3 above = Vector3.Cross(way, side);
                 // Half-width of a quad: Half screen rows of angle at distance spread, so one unit
                 // of the picture's spot covers one screen row.
-                float depth   = across * spread * Half;
+                float halfWidth = across * spread * Half;
 
                 Vector3 middle = way * spread;
-                Vector3 across2 = side * depth, up2 = above * depth;
+                Vector3 sideways = side * halfWidth, upward = above * halfWidth;
                 // A white Light of (1, 1, 1) becomes 0.5, then about 0.73 after gamma, then 1
                 // after the division below.
                 float r = AsShown(Mathf.Clamp01(p.Light.r * 0.5f)), g = AsShown(Mathf.Clamp01(p.Light.g * 0.5f)), b = AsShown(Mathf.Clamp01(p.Light.b * 0.5f));
@@ -334,8 +334,8 @@ namespace NaturalLight
 
                 // fa 8.7 gives notch ≈ 5.12: step 5 with weight 0.88 and step 6 with 0.12. The two
                 // quads add up.
-                Square(v,     middle, across2, up2, low,     (1f - into) * held, r, g, b);
-                Square(v + 4, middle, across2, up2, Mathf.Min(low + 1, Levels - 1), into * held, r, g, b);
+                Square(v,     middle, sideways, upward, low,     (1f - into) * held, r, g, b);
+                Square(v + 4, middle, sideways, upward, Mathf.Min(low + 1, Levels - 1), into * held, r, g, b);
             }
 
             usedWas = points.Count;
@@ -362,8 +362,8 @@ namespace NaturalLight
 
         /// <summary>One point of light: its way, its light, and its magnitude.
         /// <paramref name="craft"/> when it is a craft and not a body.</summary>
-        private void Add(string name, Vector3 way, Vector3d at2, double far, double radius, Color colour,
-                         CelestialBody parent, CelestialBody old, Vector3 up, double dip, float limb, float across, double year, bool craft, bool drawnByGame)
+        private void Add(string name, Vector3 way, Vector3d there, double far, double radius, Color colour,
+                         CelestialBody parent, CelestialBody sunBody, Vector3 up, double dip, float limb, float across, double year, bool craft, bool drawnByGame)
         {
             // below the horizon: gone, and faded across a narrow band at it
             float dim = 1f;
@@ -378,7 +378,7 @@ namespace NaturalLight
                 dim = Mathf.Clamp01((float)((dip + 0.004 - rise) / 0.008));
             }
 
-            Vector3d sd = old.position - at2; double sun = sd.magnitude;
+            Vector3d sd = sunBody.position - there; double sun = sd.magnitude;
             // how much of its lit side faces the eye
             double cos = Vector3d.Dot(sd / sun, -(Vector3d)way);
             // lit is the angle at the object between the star and the eye.
@@ -392,16 +392,16 @@ namespace NaturalLight
             // A craft is checked against its main body and each parent above it. A body is checked
             // only against its own parent. The walk stops at the game's star or at a body that is
             // its own reference.
-            for (CelestialBody c = craft ? parent : parent.referenceBody; c != null && c != old && disc > 0f; c = (c.referenceBody == c ? null : c.referenceBody))
+            for (CelestialBody c = craft ? parent : parent.referenceBody; c != null && c != sunBody && disc > 0f; c = (c.referenceBody == c ? null : c.referenceBody))
             {
-                Vector3d td = c.position - at2; double td2 = td.magnitude;
+                Vector3d td = c.position - there; double apart = td.magnitude;
                 // An object inside a body's radius gets no sunlight.
-                if (td2 <= c.Radius) { disc = 0f; break; }
+                if (apart <= c.Radius) { disc = 0f; break; }
                 // Inputs to Eclipse.Shared: the star's and the blocker's angular radii seen from
                 // the object, and the angle between their directions.
-                double subtends = System.Math.Asin(System.Math.Min(1d, old.Radius / sun)),
-                       blocks   = System.Math.Asin(System.Math.Min(1d, c.Radius / td2)),
-                       moved    = System.Math.Acos(System.Math.Max(-1d, System.Math.Min(1d, Vector3d.Dot(td / td2, sd / sun))));
+                double subtends = System.Math.Asin(System.Math.Min(1d, sunBody.Radius / sun)),
+                       blocks   = System.Math.Asin(System.Math.Min(1d, c.Radius / apart)),
+                       moved    = System.Math.Acos(System.Math.Max(-1d, System.Math.Min(1d, Vector3d.Dot(td / apart, sd / sun))));
                 disc *= 1f - Eclipse.Shared(subtends, blocks, moved);
                 if (!craft) break;     // a body is only checked against its parent
             }
@@ -419,16 +419,16 @@ namespace NaturalLight
 
             float fa = FromMagnitude(mag);
             // a body wide enough to be seen as a disc: its light by area, blended in from a point's
-            float small = 0.785f * across * across * (float)((1 + cos) * 0.5) * lum * 0.5f * disc;
+            float byArea = 0.785f * across * across * (float)((1 + cos) * 0.5) * lum * 0.5f * disc;
             // across here is the angular size in screen rows passed by Work. Below 0.6 rows the
             // point's light is used, above 1.6 the disc-area light, and between them a smooth
             // blend.
-            float star  = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.6f, 1.6f, across));
+            float blend = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.6f, 1.6f, across));
             // The blend runs on logarithms, so halfway between 1 and 100 gives 10.
-            float light = Mathf.Exp(Mathf.Lerp(Mathf.Log(Mathf.Max(fa, 1e-12f)), Mathf.Log(Mathf.Max(small, 1e-12f)), star));
+            float light = Mathf.Exp(Mathf.Lerp(Mathf.Log(Mathf.Max(fa, 1e-12f)), Mathf.Log(Mathf.Max(byArea, 1e-12f)), blend));
             // Dividing by luminance sets the colour's luminance to 1, leaving brightness to light.
-            Color colour2 = colour / lum;      // hue and saturation only
-            colour2.a = 1f;
+            Color hue = colour / lum;      // hue and saturation only
+            hue.a = 1f;
             // reddened by the air between it and the eye
             if (limb > 0f)
             {
@@ -438,16 +438,16 @@ namespace NaturalLight
                 // horizon.
                 float airmass = (1f / (Mathf.Sin(height * Mathf.Deg2Rad) + 0.50572f * Mathf.Pow(height + 6.07995f, -1.6364f)) - 1f) * limb;
                 // At 10° with limb 1, red keeps 0.49 and blue 0.22, so low points turn red.
-                colour2.r *= Mathf.Pow(10f, -0.4f * 0.17f * airmass);
-                colour2.g *= Mathf.Pow(10f, -0.4f * 0.24f * airmass);
-                colour2.b *= Mathf.Pow(10f, -0.4f * 0.36f * airmass);
+                hue.r *= Mathf.Pow(10f, -0.4f * 0.17f * airmass);
+                hue.g *= Mathf.Pow(10f, -0.4f * 0.24f * airmass);
+                hue.b *= Mathf.Pow(10f, -0.4f * 0.36f * airmass);
             }
             // faded out where the game already draws it big enough to see
             float shine = dim * (drawnByGame ? 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(1.6f, 3f, across)) : 1f);
             // A drawn object fades from 1.6 to 3 rows across, where the game's own disc takes
             // over.
             if (shine <= 0f || light * shine < 1e-6f) return;
-            points.Add(new Point { Name = name, Way = way, Light = colour2, Mag = mag, Flux = light, Across = across, Fade = shine, Craft = craft });
+            points.Add(new Point { Name = name, Way = way, Light = hue, Mag = mag, Flux = light, Across = across, Fade = shine, Craft = craft });
         }
 
         /// <summary>The display gamma's table, filled once.</summary>
@@ -471,9 +471,9 @@ namespace NaturalLight
             spots[at + 3] = middle - across + up;
             // The weight and colour go into the vertex colour, which the additive material
             // multiplies with the picture.
-            Color32 got = new Color32((byte)(Mathf.Clamp01(r * weight) * 255f + 0.5f), (byte)(Mathf.Clamp01(g * weight) * 255f + 0.5f),
+            Color32 tint = new Color32((byte)(Mathf.Clamp01(r * weight) * 255f + 0.5f), (byte)(Mathf.Clamp01(g * weight) * 255f + 0.5f),
                                       (byte)(Mathf.Clamp01(b * weight) * 255f + 0.5f), 255);
-            tints[at] = got; tints[at + 1] = got; tints[at + 2] = got; tints[at + 3] = got;
+            tints[at] = tint; tints[at + 1] = tint; tints[at + 2] = tint; tints[at + 3] = tint;
             // Step 5 maps to column 1, row 1: the square from (0.25, 0.25) to (0.5, 0.5).
             float x = (level % 4) * Least, y = (level / 4) * Least, w = Least;     // the level's own square of the image
             places[at] = new Vector2(x, y); places[at + 1] = new Vector2(x + w, y);
