@@ -78,17 +78,17 @@ namespace NaturalLight
 		/// Whether t is one of this mod's objects (named "Natural Light ..."), or under one,
 		/// below the facility.
 		/// </summary>
-		static bool Ours(Transform t, Transform face)
+		static bool Ours(Transform t, Transform facility)
 		{
-			for (; t != null && t != face; t = t.parent)
+			for (; t != null && t != facility; t = t.parent)
 				if (t.name.StartsWith("Natural Light")) return true;
 			return false;
 		}
 
 		void Look()
 		{
-			PSystemSetup d = PSystemSetup.Instance;
-			if (d == null || d.SpaceCenterFacilities == null) return;
+			PSystemSetup setup = PSystemSetup.Instance;
+			if (setup == null || setup.SpaceCenterFacilities == null) return;
 
 			Material glow = Floodlights.Glow();
 			Mesh patch = Floodlights.Card();
@@ -96,29 +96,29 @@ namespace NaturalLight
 			// building.
 			if (glow == null || patch == null) return;
 
-			StringBuilder goal = new StringBuilder();
-			foreach (PSystemSetup.SpaceCenterFacility s in d.SpaceCenterFacilities)
+			StringBuilder summary = new StringBuilder();
+			foreach (PSystemSetup.SpaceCenterFacility s in setup.SpaceCenterFacilities)
 			{
-				Transform face = (s != null) ? s.facilityTransform : null;
-				if (face == null || !face.gameObject.activeInHierarchy || measured.Contains(face)) continue;
+				Transform facility = (s != null) ? s.facilityTransform : null;
+				if (facility == null || !facility.gameObject.activeInHierarchy || measured.Contains(facility)) continue;
 
 				bool any = false;
 				Bounds all = new Bounds();
 				List<Vector3> eaves = new List<Vector3>();
 				float top = float.MinValue;
 				// Passing false skips inactive children.
-				foreach (MeshFilter u in face.GetComponentsInChildren<MeshFilter>(false))
+				foreach (MeshFilter filter in facility.GetComponentsInChildren<MeshFilter>(false))
 				{
-					Mesh mesh = (u != null) ? u.sharedMesh : null;
-					Renderer seen = (u != null) ? u.GetComponent<Renderer>() : null;
+					Mesh mesh = (filter != null) ? filter.sharedMesh : null;
+					Renderer seen = (filter != null) ? filter.GetComponent<Renderer>() : null;
 					// Meshes without a renderer, with a disabled one, drawn as particles, or of this
 					// mod's own lamps and rigs hung under the facility do not count towards the roof
 					// or the height.
-					if (mesh == null || seen == null || !seen.enabled || seen is ParticleSystemRenderer || Ours(u.transform, face)) continue;
+					if (mesh == null || seen == null || !seen.enabled || seen is ParticleSystemRenderer || Ours(filter.transform, facility)) continue;
 
 					// Maps mesh space into the facility's own space, so all heights are measured
 					// in one frame.
-					Matrix4x4 into = face.worldToLocalMatrix * u.transform.localToWorldMatrix;
+					Matrix4x4 into = facility.worldToLocalMatrix * filter.transform.localToWorldMatrix;
 					Bounds box = mesh.bounds;
 					Bounds inside = new Bounds();
 					for (int i = 0; i < 8; i++)
@@ -148,15 +148,15 @@ namespace NaturalLight
 					}
 				}
 				if (!any) continue;
-				measured.Add(face);
+				measured.Add(facility);
 
 				// Height spans the whole box of visible meshes, not only what stands above ground.
 				float height = all.max.y - all.min.y;
-				goal.Append(s.name).Append(' ').Append(height.ToString("F0")).Append(" m");
+				summary.Append(s.name).Append(' ').Append(height.ToString("F0")).Append(" m");
 				// Buildings that are skipped are still named in the report, with their height.
 				if (height < Tall || height > 160 || eaves.Count == 0 || s.name.IndexOf("Flag", System.StringComparison.OrdinalIgnoreCase) >= 0)
 				{
-					goal.Append("; ");
+					summary.Append("; ");
 					continue;
 				}
 
@@ -203,7 +203,7 @@ namespace NaturalLight
 				foreach (Vector3 at in perches)
 				{
 					GameObject lamp = new GameObject("Natural Light beacon on " + s.name) { layer = 15 };
-					lamp.transform.SetParent(face, false);
+					lamp.transform.SetParent(facility, false);
 					// Lifted 0.4 above the roof in the facility's local units.
 					lamp.transform.localPosition = at + Vector3.up * 0.4f;
 
@@ -217,9 +217,9 @@ namespace NaturalLight
 					// A random phase from 0 to 1 keeps a building's flashing lamps out of step.
 					marks.Add(new Mark { At = lamp.transform, Shows = shown, Flashes = rapid, Phase = Random.value });
 				}
-				goal.Append(": ").Append(perches.Count).Append(rapid ? " flashing" : " steady").Append("; ");
+				summary.Append(": ").Append(perches.Count).Append(rapid ? " flashing" : " steady").Append("; ");
 			}
-			if (goal.Length > 0) Report = "Buildings: " + goal.ToString().TrimEnd(' ', ';');
+			if (summary.Length > 0) Report = "Buildings: " + summary.ToString().TrimEnd(' ', ';');
 		}
 
 		public static string Report = "";
@@ -234,16 +234,16 @@ namespace NaturalLight
 			var eaves = new List<Vector3>();
 			if (mesh.isReadable)
 			{
-				Vector3[] corner = mesh.vertices;
+				Vector3[] vertices = mesh.vertices;
 				float highest = float.MinValue;
-				Vector3[] point = new Vector3[corner.Length];
-				for (int i = 0; i < corner.Length; i++)
+				Vector3[] points = new Vector3[vertices.Length];
+				for (int i = 0; i < vertices.Length; i++)
 				{
-					point[i] = into.MultiplyPoint3x4(corner[i]);
-					highest = Mathf.Max(highest, point[i].y);
+					points[i] = into.MultiplyPoint3x4(vertices[i]);
+					highest = Mathf.Max(highest, points[i].y);
 				}
-				for (int i = 0; i < point.Length; i++)
-					if (point[i].y > highest - 0.5f) eaves.Add(point[i]);
+				for (int i = 0; i < points.Length; i++)
+					if (points[i].y > highest - 0.5f) eaves.Add(points[i]);
 				if (eaves.Count > 0) return eaves;
 			}
 
@@ -290,10 +290,10 @@ namespace NaturalLight
 					now *= Mathf.SmoothStep(0, 1, phase / 0.1f) * (1 - Mathf.SmoothStep(0, 1, (phase - 0.45f) / 0.12f));
 				}
 
-				bool tells = now > 0.01f;
+				bool lit = now > 0.01f;
 				// The renderer is toggled only when its state changes.
-				if (b.Shows.enabled != tells) b.Shows.enabled = tells;
-				if (!tells) continue;
+				if (b.Shows.enabled != lit) b.Shows.enabled = lit;
+				if (!lit) continue;
 
 				float gain = (b.Flashes ? 2.4f : 1.3f) * now;
 				// One block is reused for every lamp and its colour is rewritten before each use.
@@ -321,10 +321,10 @@ namespace NaturalLight
 				float distance = (b.At.position - eye.position).magnitude;
 				b.At.rotation = eye.rotation;
 				float size = Mathf.Max(b.Flashes ? 2.4f : 1.4f, distance * per * (b.Flashes ? 11 : 7));
-				Vector3 up = (b.At.parent != null) ? b.At.parent.lossyScale : Vector3.one;
+				Vector3 scale = (b.At.parent != null) ? b.At.parent.lossyScale : Vector3.one;
 				// Dividing by the parent's scale gives the lamp that size in world units whatever
 				// the facility's scale; the 0.0001 floor avoids dividing by zero.
-				b.At.localScale = new Vector3(size / Mathf.Max(up.x, 0.0001f), size / Mathf.Max(up.y, 0.0001f), size / Mathf.Max(up.z, 0.0001f));
+				b.At.localScale = new Vector3(size / Mathf.Max(scale.x, 0.0001f), size / Mathf.Max(scale.y, 0.0001f), size / Mathf.Max(scale.z, 0.0001f));
 			}
 		}
 
