@@ -154,7 +154,7 @@ namespace NaturalLight
             Part starboardTipPart = null, portTipPart = null, tailPart = null, belly = null;
             Vector3 tipP = Vector3.zero, tipS = Vector3.zero, onTail = Vector3.zero, onBelly = Vector3.zero;
             float extreme = float.MinValue, least = float.MaxValue;   // along the span
-            float rearmost = float.MaxValue, front = float.MinValue;   // along up and aft, measured from the CoM
+            float rearmost = float.MaxValue, aftmost = float.MinValue;   // along up and aft, measured from the CoM
             int wings = 0; float liftSum = 0f;
 
             foreach (Part p in v.parts)
@@ -196,7 +196,7 @@ namespace NaturalLight
                         if (Mathf.Abs(x) < 1.5f && y < rearmost) { rearmost = y; onTail = w; tailPart = p; }
                         // Within 1.5 m of the centreline and 4 m of the centre of mass along up,
                         // the corner furthest aft takes the beacon.
-                        if (Mathf.Abs(x) < 1.5f && Mathf.Abs(y) < 4 && z > front) { front = z; onBelly = w; belly = p; }
+                        if (Mathf.Abs(x) < 1.5f && Mathf.Abs(y) < 4 && z > aftmost) { aftmost = z; onBelly = w; belly = p; }
                     }
                 }
             }
@@ -317,7 +317,7 @@ namespace NaturalLight
                     flick = phase < 0.05f || (phase > 0.2f && phase < 0.25f) ? 1f : 0f;
                 }
                 // beacon: bright for 0.16 s of every second, dim otherwise
-                float body = Mathf.Repeat(now + c.Phase * 0.7f, 1f) < 0.16f ? 1f : 0.04f;
+                float beacon = Mathf.Repeat(now + c.Phase * 0.7f, 1f) < 0.16f ? 1f : 0.04f;
 
                 foreach (Lamp l in c.Lamps)
                 {
@@ -330,7 +330,7 @@ namespace NaturalLight
                         case Kind.Port: level = dark * 2.2f; col = Red; break;
                         case Kind.Starboard: level = dark * 2.2f; col = Green; break;
                         case Kind.Tail: level = dark * 1.6f; col = White; break;
-                        case Kind.Beacon: level = dark * body * 1.4f; col = Red; break;
+                        case Kind.Beacon: level = dark * beacon * 1.4f; col = Red; break;
                         // Strobes ignore the night level for on or off: while flick is 1 they show
                         // at 0.6 by day and up to 2.2 at full night.
                         default: level = flick * Mathf.Lerp(0.6f, 2.2f, dark); col = Strobe; break;
