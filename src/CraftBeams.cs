@@ -143,7 +143,7 @@ namespace NaturalLight {
       // When switched off, in map view or with no camera, every shaft is hidden and no rescan
       // happens.
       if (!Daylight.On || Daylight.LampBeams == null || !Daylight.LampBeams || cam == null || MapView.MapIsEnabled) {
-        foreach (Beam h in beams) if (h.Shows != null && h.Shows.enabled) h.Shows.enabled = false;
+        foreach (Beam b in beams) if (b.Shows != null && b.Shows.enabled) b.Shows.enabled = false;
         Report = "";
         return;
       }
@@ -178,13 +178,13 @@ namespace NaturalLight {
         side.Normalize();
 
         // Undo the holder's world scale so the shaft keeps its true length and width.
-        float unity = 1f / Mathf.Max(h.lossyScale.x, 0.0001f);
+        float unscale = 1f / Mathf.Max(h.lossyScale.x, 0.0001f);
         for (int i = 0; i <= Cuts; i++) {
           float f = Cut(i);
           // Half-width is the cone's radius at that distance, never under 0.15, so the shaft does
           // not shrink to a point at the lamp.
-          float half = Mathf.Max(0.15f, range * f * tan) * unity;
-          Vector3 at = tip * f * unity;
+          float half = Mathf.Max(0.15f, range * f * tan) * unscale;
+          Vector3 at = tip * f * unscale;
           corners[i * 3]     = at - side * half;
           corners[i * 3 + 1] = at;
           corners[i * 3 + 2] = at + side * half;
