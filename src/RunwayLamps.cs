@@ -179,17 +179,17 @@ namespace NaturalLight
 				foreach (var pair in glowing)
 				{
 					var shown = pair.Key;
-					var at2 = shown.transform;
-					var row = new Row{Name = found.Value + "/" + at2.name, At = at2, Shown = shown,
+					var shownAt = shown.transform;
+					var row = new Row{Name = found.Value + "/" + shownAt.name, At = shownAt, Shown = shown,
 						Spots = new Vector3[pair.Value.Count], Sizes = new float[pair.Value.Count]};
 					// Spots are stored in the renderer's own space so the row follows the
 					// renderer. Each size is the square root of the lamp's area over the median,
 					// kept within 0.8 to 1.8: with a median of 2, an area of 4.5 gives 1.5, an
 					// area of 9 gives 2.12 and clamps to 1.8, and an area of 1 gives 0.71 and
 					// rises to 0.8.
-					for (int i = 0; i < pair.Value.Count; i++) { row.Spots[i] = at2.InverseTransformPoint(pair.Value[i].At); row.Sizes[i] = Mathf.Clamp(Mathf.Sqrt(pair.Value[i].Area / typical), 0.8f, 1.8f); }
-					row.Along = at2.InverseTransformDirection(along);
-					row.Clock = ClockOf(at2);
+					for (int i = 0; i < pair.Value.Count; i++) { row.Spots[i] = shownAt.InverseTransformPoint(pair.Value[i].At); row.Sizes[i] = Mathf.Clamp(Mathf.Sqrt(pair.Value[i].Area / typical), 0.8f, 1.8f); }
+					row.Along = shownAt.InverseTransformDirection(along);
+					row.Clock = ClockOf(shownAt);
 					rows.Add(row);
 				}
 				Keystone.Kit.Log("Natural Light", "the lamps of " + found.Value + ": " + all.Count + " in " + glowing.Count + " meshes, found in " + Mathf.RoundToInt(1000f * (Time.realtimeSinceStartup - started)) + " ms");
@@ -268,12 +268,12 @@ namespace NaturalLight
 			// Up is the body's radius through the lamps' average position, and along is the stored
 			// direction laid flat against it, so every pool lies on the ground and points along
 			// the place.
-			var up = ((Vector3)centre - (Vector3)body.position).normalized;
+			var up = (centre - (Vector3)body.position).normalized;
 			var along = Vector3.ProjectOnPlane(row.At.TransformDirection(row.Along), up).normalized;
 			var across = Vector3.Cross(up, along);
 
 			// Each lamp's pool on the ground
-			var world = row.Rig.transform.worldToLocalMatrix;
+			var toRig = row.Rig.transform.worldToLocalMatrix;
 			var pointsL = new List<Vector3>();
 			var uv = new List<Vector2>();
 			var color = new List<Color>();
@@ -285,10 +285,10 @@ namespace NaturalLight
 				float size = row.Sizes[i]; // a lamp bigger than the rest gets a bigger pool
 				// Half sizes of 15 and 10 metres scaled by the lamp's size: a lamp of size 1.5
 				// gets a pool 45 metres long and 30 metres across.
-				var ouru = along * (15f * size);
-				var ourt = across * (10f * size);
+				var halfAlong = along * (PoolAlong * size);
+				var halfAcross = across * (PoolAcross * size);
 				// Every pool goes into the same lists, so one mesh holds all of the row's pools.
-				Pools.Lay(at - ouru - ourt, at - ouru + ourt, at + ouru + ourt, at + ouru - ourt, up, 4, world, height, pointsL, uv, color, tris, 1f);
+				Pools.Lay(at - halfAlong - halfAcross, at - halfAlong + halfAcross, at + halfAlong + halfAcross, at + halfAlong - halfAcross, up, 4, toRig, height, pointsL, uv, color, tris, 1f);
 			}
 
 			var additive = Pools.Round();
@@ -308,14 +308,14 @@ namespace NaturalLight
 				Bounds bounds = new Bounds();
 				for (int i = 0; i < count; i++)
 				{
-					var glowing = world.MultiplyPoint3x4(lamps[i]);
+					var lamp = toRig.MultiplyPoint3x4(lamps[i]);
 					// The bounds start at the first lamp rather than at the origin, so the origin
 					// is not wrapped in.
-					if (i == 0) bounds = new Bounds(glowing, Vector3.zero);
-					else bounds.Encapsulate(glowing);
+					if (i == 0) bounds = new Bounds(lamp, Vector3.zero);
+					else bounds.Encapsulate(lamp);
 					for (int corner = 0; corner < 4; corner++)
 					{
-						corners.Add(glowing); // all four at the lamp until Face spreads them
+						corners.Add(lamp); // all four at the lamp until Face spreads them
 						// The halo's alpha is 0.6 times the size, so sizes 0.8 to 1.8 give 0.48 to
 						// 1; any size above about 1.67 clamps to 1.
 						cornersColor.Add(new Color(1, 1, 1, Mathf.Clamp01(0.6f * row.Sizes[i])));
@@ -350,7 +350,7 @@ namespace NaturalLight
 				row.Lamps = new Vector3[count];
 				// The lamp middles in the rig's space, the same points the cards start at; Face
 				// turns the cards around them.
-				for (int i = 0; i < count; i++) row.Lamps[i] = world.MultiplyPoint3x4(lamps[i]);
+				for (int i = 0; i < count; i++) row.Lamps[i] = toRig.MultiplyPoint3x4(lamps[i]);
 				row.Glows = Pools.Show("Natural Light runway lamps' glow", row.Rig.transform, row.GlowMesh, material);
 			}
 		}
@@ -406,7 +406,7 @@ namespace NaturalLight
 					// The pools' tint is half the lamp colour times the light, which at full light
 					// is 0.5, 0.45, 0.37. The block is cleared between the two uses so that
 					// neither renderer gets the other's tint.
-					block.SetColor("_TintColor", new Color(Lamp.r * 0.5f * light, Lamp.g * 0.5f * light, Lamp.b * 0.5f * light, 0.5f));
+					block.SetColor("_TintColor", new Color(Lamp.r * PoolLight * light, Lamp.g * PoolLight * light, Lamp.b * PoolLight * light, 0.5f));
 					if (row.Pools != null) row.Pools.SetPropertyBlock(block);
 					block.Clear();
 					block.SetColor("_TintColor", new Color(Lamp.r * GlowLight * light, Lamp.g * GlowLight * light, Lamp.b * GlowLight * light, 0.5f));
@@ -433,7 +433,7 @@ namespace NaturalLight
 					if (row.Rig == null || row.On <= 0.002f || row.At == null) continue; // not built or not lit
 					for (int i = 0; i < row.Spots.Length; i++)
 					{
-						var at = (Vector3)row.At.TransformPoint(row.Spots[i]);
+						var at = row.At.TransformPoint(row.Spots[i]);
 						float away = (at - here).sqrMagnitude;
 						// 2430 is in square metres, so lamps within about 49.3 metres of the
 						// centre of mass.
@@ -507,39 +507,39 @@ namespace NaturalLight
 			foreach (var row in rows)
 			{
 				if (row.Glows == null || !row.Glows.enabled || row.GlowMesh == null || row.Lamps == null) continue;
-				var mf = row.Glows.transform;
-				var viewFrom = mf.worldToLocalMatrix;
+				var glows = row.Glows.transform;
+				var toGlows = glows.worldToLocalMatrix;
 				// Only the x scale is read, so the glow object's scale is treated as even on every
 				// axis.
-				float unscale = 1f / Mathf.Max(mf.lossyScale.x, 0.0001f); // local units per world unit
-				var right = viewFrom.MultiplyVector(camRight).normalized;
-				var canopyUp = viewFrom.MultiplyVector(camUp).normalized;
+				float unscale = 1f / Mathf.Max(glows.lossyScale.x, 0.0001f); // local units per world unit
+				var right = toGlows.MultiplyVector(camRight).normalized;
+				var up = toGlows.MultiplyVector(camUp).normalized;
 				var corners = row.GlowCorners;
-				var there = viewFrom.MultiplyPoint3x4(camFrom); // the camera in the rig's space
+				var there = toGlows.MultiplyPoint3x4(camFrom); // the camera in the rig's space
 				// A row whose camera moved less than 0.01 units in the row's space and whose axes
 				// barely turned keeps last frame's cards.
-				if ((there - row.FacedFrom).sqrMagnitude < 1e-4f && Vector3.Dot(right, row.FacedRight) > 0.999999f && Vector3.Dot(canopyUp, row.FacedUp) > 0.999999f) continue;
+				if ((there - row.FacedFrom).sqrMagnitude < 1e-4f && Vector3.Dot(right, row.FacedRight) > 0.999999f && Vector3.Dot(up, row.FacedUp) > 0.999999f) continue;
 				row.FacedFrom = there;
 				row.FacedRight = right;
-				row.FacedUp = canopyUp;
+				row.FacedUp = up;
 				for (int i = 0; i < row.Spots.Length; i++)
 				{
 					var lamp = row.Lamps[i];
-					var ours = there - lamp;
-					float far = ours.magnitude * Mathf.Max(mf.lossyScale.x, 0.0001f);
+					var toCamera = there - lamp;
+					float far = toCamera.magnitude * Mathf.Max(glows.lossyScale.x, 0.0001f);
 					// The half width is 2% of the world distance, kept between 2.4 and 16 metres,
 					// then times the lamp's size: at 500 m this gives 10, which with a size of 1.2
 					// becomes 12 m; at 100 m it rises to 2.4, and at 1000 m it is capped at 16.
 					float width = Mathf.Clamp(0.02f * far, 2.4f, 16f) * row.Sizes[i] * unscale;
 					// The shift is never more than half the distance, so the card always stays
 					// between the lamp and the camera.
-					var middle = lamp + ours.normalized * Mathf.Min(1.6f * width, 0.5f * ours.magnitude); // moved a little towards the camera
-					var ours2 = right * width;
-					var topUs = canopyUp * width;
-					corners[i * 4] = middle - ours2 - topUs;
-					corners[i * 4 + 1] = middle + ours2 - topUs;
-					corners[i * 4 + 2] = middle + ours2 + topUs;
-					corners[i * 4 + 3] = middle - ours2 + topUs;
+					var middle = lamp + toCamera.normalized * Mathf.Min(1.6f * width, 0.5f * toCamera.magnitude); // moved a little towards the camera
+					var side = right * width;
+					var top = up * width;
+					corners[i * 4] = middle - side - top;
+					corners[i * 4 + 1] = middle + side - top;
+					corners[i * 4 + 2] = middle + side + top;
+					corners[i * 4 + 3] = middle - side + top;
 				}
 				// Assigning the array writes the new corners into the mesh, and the same array is
 				// reused on the next call.
