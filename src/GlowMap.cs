@@ -155,7 +155,7 @@ namespace NaturalLight
 
             // Texture coordinates take the material's tiling and offset.
             Vector2 scale = mat.GetTextureScale("_Emissive"), off = mat.GetTextureOffset("_Emissive");
-            Matrix4x4 out2 = r.transform.localToWorldMatrix;
+            Matrix4x4 toWorld = r.transform.localToWorldMatrix;
             int W = pic.W, H = pic.H;
 
             for (int i = 0; i + 2 < tri.Length; i += 3)
@@ -184,9 +184,9 @@ namespace NaturalLight
                 float gd = g00 * g11 - g01 * g01;
                 if (Math.Abs(gd) < 1e-9f) continue;
 
-                Vector3 wa = out2.MultiplyPoint3x4(ver[A]);
-                Vector3 wb = out2.MultiplyPoint3x4(ver[B]);
-                Vector3 wc = out2.MultiplyPoint3x4(ver[C]);
+                Vector3 wa = toWorld.MultiplyPoint3x4(ver[A]);
+                Vector3 wb = toWorld.MultiplyPoint3x4(ver[B]);
+                Vector3 wc = toWorld.MultiplyPoint3x4(ver[C]);
                 // World-space normal, whose length is twice the area.
                 Vector3 nrm = Vector3.Cross(wb - wa, wc - wa);
                 float area = nrm.magnitude * 0.5f;
@@ -251,9 +251,9 @@ namespace NaturalLight
                     for (int dy = -1; dy <= 1 && near < 0; dy++)
                         for (int dz = -1; dz <= 1 && near < 0; dz++)
                         {
-                            List<int> city;
-                            if (!grid.TryGetValue(Key(gx + dx, gy + dy, gz + dz), out city)) continue;
-                            foreach (int i in city)
+                            List<int> bucket;
+                            if (!grid.TryGetValue(Key(gx + dx, gy + dy, gz + dz), out bucket)) continue;
+                            foreach (int i in bucket)
                                 if ((spot[i].At - bit.At).sqrMagnitude < apart * apart) { near = i; break; }
                         }
 
@@ -264,9 +264,9 @@ namespace NaturalLight
                     spot.Add(new Bit { At = bit.At, Facing = Vector3.zero, Area = 0f });
                     sum.Add(Vector3.zero);
                     long k = Key(gx, gy, gz);
-                    List<int> city;
-                    if (!grid.TryGetValue(k, out city)) grid[k] = city = new List<int>();
-                    city.Add(near);
+                    List<int> bucket;
+                    if (!grid.TryGetValue(k, out bucket)) grid[k] = bucket = new List<int>();
+                    bucket.Add(near);
                 }
                 Bit b = spot[near];
                 sum[near] += bit.At * s;
