@@ -142,11 +142,11 @@ namespace NaturalLight
                 {
                     float across = (x + 0.5f) / 64f, along = (y + 0.5f) / 128f;
                     // soft edges across, and along: a quick rise, then an exponential fall to nothing at the far end
-                    float tilt = Ramp(0f, 0.3f, across) * (1f - Ramp(0.7f, 1f, across));
+                    float acrossFade = Ramp(0f, 0.3f, across) * (1f - Ramp(0.7f, 1f, across));
                     // Across, only the middle 0.4 is at full strength; along, for example, at 0.5
                     // the value is exp(-1.3), about 0.27, and it reaches zero at the far end.
-                    float from = Ramp(0f, 0.06f, along) * Mathf.Exp(-2.6f * along) * (1f - Ramp(0.65f, 1f, along));
-                    byte v8 = (byte)Mathf.RoundToInt(255 * Mathf.Clamp01(tilt * from));
+                    float alongFade = Ramp(0f, 0.06f, along) * Mathf.Exp(-2.6f * along) * (1f - Ramp(0.65f, 1f, along));
+                    byte v8 = (byte)Mathf.RoundToInt(255 * Mathf.Clamp01(acrossFade * alongFade));
                     px[x + y * 64] = new Color32(v8, v8, v8, 255);
                 }
             t.SetPixels32(px);
@@ -187,9 +187,9 @@ namespace NaturalLight
 
                     // Each ray starts 6 m above the grid point and reaches 30 m down, and can only
                     // hit layer 15.
-                    if (Physics.Raycast(p + up * 6f, -up, out RaycastHit hpt, 30f, 1 << 15, QueryTriggerInteraction.Ignore))  // scenery only
+                    if (Physics.Raycast(p + up * 6f, -up, out RaycastHit ground, 30f, 1 << 15, QueryTriggerInteraction.Ignore))  // scenery only
                     {
-                        height[i + j * n] = Vector3.Dot(hpt.point, up);
+                        height[i + j * n] = Vector3.Dot(ground.point, up);
                         hit[i + j * n] = true;
                     }
                 }
