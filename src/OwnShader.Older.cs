@@ -36,10 +36,10 @@ namespace NaturalLight
 						: "there is no shader for " + what + " on " + SystemInfo.graphicsDeviceType + " yet";
 					return null;
 				}
-				AssetBundle bundle1 = AssetBundle.LoadFromFile(path);
-				if (bundle1 == null) { why = "the shader for " + what + " did not load"; return null; }
-				Shader[] all = bundle1.LoadAllAssets<Shader>();
-				bundle1.Unload(false);
+				AssetBundle loaded = AssetBundle.LoadFromFile(path);
+				if (loaded == null) { why = "the shader for " + what + " did not load"; return null; }
+				Shader[] all = loaded.LoadAllAssets<Shader>();
+				loaded.Unload(false);
 				foreach (Shader s in all) if (s != null && s.name == name && s.isSupported) return s;
 				why = "this graphics card cannot run the shader for " + what;
 			}

@@ -97,7 +97,7 @@ namespace NaturalLight
 					float u = (float)ix / cells, v = (float)iy / cells;
 					Vector3 x = Vector3.Lerp(Vector3.Lerp(nw, ne, u), Vector3.Lerp(sw, se, u), v);
 					p[ix + iy * g] = x;
-					if (Physics.Raycast(x + up * 6f, -up, out RaycastHit hh, 30f, 1 << 15, QueryTriggerInteraction.Ignore)) { h[ix + iy * g] = Vector3.Dot(hh.point, up); hit[ix + iy * g] = true; }
+					if (Physics.Raycast(x + up * 6f, -up, out RaycastHit ground, 30f, 1 << 15, QueryTriggerInteraction.Ignore)) { h[ix + iy * g] = Vector3.Dot(ground.point, up); hit[ix + iy * g] = true; }
 				}
 			if (float.IsNaN(level))
 			{
