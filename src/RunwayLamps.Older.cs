@@ -125,21 +125,21 @@ namespace NaturalLight
                 if (found.Count == 0) continue;
 
                 // How big a lamp is, to put a pool under it.
-                List<Vector3> outAt = new List<Vector3>();
-                List<float> outArea = new List<float>();
+                List<Vector3> all = new List<Vector3>();
+                List<float> areas = new List<float>();
                 foreach (KeyValuePair<Renderer, List<GlowMap.Bit>> f in found)
                     foreach (GlowMap.Bit b in f.Value)
                     {
-                        outAt.Add(b.At);
-                        outArea.Add(b.Area);
+                        all.Add(b.At);
+                        areas.Add(b.Area);
                     }
-                outArea.Sort();
-                float big = Mathf.Max(outArea[outArea.Count / 2], 1e-4f);
+                areas.Sort();
+                float typical = Mathf.Max(areas[areas.Count / 2], 1e-4f);
 
                 // Which way the lamps run, flat on the ground.
-                Vector3 outward = (outAt[0] - Daylight.Body.position).normalized;
-                Vector3 across = Vector3.ProjectOnPlane(Daylight.Body.transform.up, outward).normalized;
-                Vector3 along = GlowMap.Lengthwise(outAt, outward, across);
+                Vector3 outward = (all[0] - Daylight.Body.position).normalized;
+                Vector3 up = Vector3.ProjectOnPlane(Daylight.Body.transform.up, outward).normalized;
+                Vector3 along = GlowMap.Lengthwise(all, outward, up);
 
                 foreach (KeyValuePair<Renderer, List<GlowMap.Bit>> f in found)
                 {
@@ -154,14 +154,14 @@ namespace NaturalLight
                     for (int k = 0; k < f.Value.Count; k++)
                     {
                         row.Spots[k] = mesh.InverseTransformPoint(f.Value[k].At);
-                        row.Sizes[k] = Mathf.Clamp(Mathf.Sqrt(f.Value[k].Area / big), 0.8f, 1.8f);
+                        row.Sizes[k] = Mathf.Clamp(Mathf.Sqrt(f.Value[k].Area / typical), 0.8f, 1.8f);
                     }
                     row.Along = mesh.InverseTransformDirection(along);
                     row.Clock = ClockOf(mesh);
                     rows.Add(row);
                 }
 
-                Keystone.Kit.Log(Mark, "the lamps of " + place.Value + ": " + outAt.Count + " in " + found.Count + " meshes, found in " + Mathf.RoundToInt(1000f * (Time.realtimeSinceStartup - began)) + " ms");
+                Keystone.Kit.Log(Mark, "the lamps of " + place.Value + ": " + all.Count + " in " + found.Count + " meshes, found in " + Mathf.RoundToInt(1000f * (Time.realtimeSinceStartup - began)) + " ms");
             }
         }
 
