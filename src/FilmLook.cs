@@ -383,8 +383,8 @@ namespace NaturalLight
 
     bool LightEye()
     {
-      float off = Daylight.Eye != null ? (float)Daylight.Eye : 1f;
-      if (!Daylight.On || !Daylight.Near || off <= 0f) { InLight = 0f; return false; }   // not under a star, or the eye is turned off in the lighting's own settings
+      float setting = Daylight.Eye != null ? (float)Daylight.Eye : 1f;
+      if (!Daylight.On || !Daylight.Near || setting <= 0f) { InLight = 0f; return false; }   // not under a star, or the eye is turned off in the lighting's own settings
       // In the map view the eye and its state are cleared, but true is returned so the buffer
       // stays hooked.
       if (MapView.MapIsEnabled) { eye = 0f; InLight = 0f; view = float.NaN; brighterSince = float.NaN; return true; }
@@ -395,7 +395,7 @@ namespace NaturalLight
       float now = float.NaN;
       // The picture already carries this eye, so dividing by 2^eye gives what it was before. The
       // eye only opens here, up to the weather term and the maximum.
-      if (!float.IsNaN(view)) { now = view / Mathf.Pow(2f, eye); float back = Mathf.Max(0f, Mathf.Log(Middle / Mathf.Max(now, 1e-6f), 2f)) * 0.6f * off; want = Mathf.Min(Mathf.Min(0.6f * Daylight.Clouded * off, back), Daylight.Of(Daylight.EyeMost, 3.2f) * Mathf.Min(off, 1.25f)); }
+      if (!float.IsNaN(view)) { now = view / Mathf.Pow(2f, eye); float back = Mathf.Max(0f, Mathf.Log(Middle / Mathf.Max(now, 1e-6f), 2f)) * 0.6f * setting; want = Mathf.Min(Mathf.Min(0.6f * Daylight.Clouded * setting, back), Daylight.Of(Daylight.EyeMost, 3.2f) * Mathf.Min(setting, 1.25f)); }
       // Broken answers (the picture is not readable, NaN): the current reading is kept.
       if (float.IsNaN(want) || float.IsInfinity(want)) { want = float.IsNaN(eye) || float.IsInfinity(eye) ? 0f : eye; badReadings++; }
 
@@ -403,8 +403,8 @@ namespace NaturalLight
       // where it is.
       if (want < eye) { if (float.IsNaN(brighterSince)) { brighterSince = Time.unscaledTime; } if (Time.unscaledTime - brighterSince < 0.6f) { want = eye; } }
       else { brighterSince = float.NaN; }
-      float eye2 = want < eye ? Daylight.Of(Daylight.EyeCloses, 3f) : Daylight.Of(Daylight.EyeOpens, 0.45f);
-      eye = Mathf.MoveTowards(eye, want, eye2 * Mathf.Min(Time.unscaledDeltaTime, 0.1f));
+      float speed = want < eye ? Daylight.Of(Daylight.EyeCloses, 3f) : Daylight.Of(Daylight.EyeOpens, 0.45f);
+      eye = Mathf.MoveTowards(eye, want, speed * Mathf.Min(Time.unscaledDeltaTime, 0.1f));
       if (float.IsNaN(eye) || float.IsInfinity(eye)) { eye = 0f; badReadings++; }
       InLight = eye;
       lightEyeSaid = "The eye in the light" + (float.IsNaN(view) ? "."
@@ -441,10 +441,10 @@ namespace NaturalLight
       // With a film in use, the exposure goes through the grade, so the shader's own eye is zeroed
       // to avoid applying it twice.
       InLight = 0f;
-      float off = Daylight.Eye != null ? (float)Daylight.Eye : 1f;
+      float setting = Daylight.Eye != null ? (float)Daylight.Eye : 1f;
       Camera cam = Last();
-      if (off <= 0f) { found = float.NaN; view = float.NaN; }
-      if (off <= 0f && cleaner == null && lookedForCleaner) { if (metered != null) { Unhook(); } }
+      if (setting <= 0f) { found = float.NaN; view = float.NaN; }
+      if (setting <= 0f && cleaner == null && lookedForCleaner) { if (metered != null) { Unhook(); } }
       else if (cam != null && (cam != metered || cam.pixelWidth != wide || cam.pixelHeight != high || (clean != null) != (cleaner != null && cam.allowHDR))) { Hook(cam); }
 
       // Where the sun is in the picture, so that its own patch can be kept out of the glare.
@@ -459,18 +459,18 @@ namespace NaturalLight
       }
 
       float want = 0f;
-      if (!float.IsNaN(view) && off > 0f)
+      if (!float.IsNaN(view) && setting > 0f)
       {
-        float back = Mathf.Max(0f, Mathf.Log(Middle / Mathf.Max(view, 1e-6f), 2f)) * 0.6f * off;
+        float back = Mathf.Max(0f, Mathf.Log(Middle / Mathf.Max(view, 1e-6f), 2f)) * 0.6f * setting;
         float open = back;
         // Opening is held back so the top stays under its limit: a top of 1.4 outside allows
         // log2(0.35/1.4) = −2 stops, so shut is used.
         open = Mathf.Min(open, Mathf.Log((!HighLogic.LoadedSceneIsFlight ? 2.2f : InCockpit(metered) ? CockpitBears : 0.35f) / Mathf.Max(top, 1e-6f), 2f));
-        open = Mathf.Clamp(open, 0f, Daylight.Of(Daylight.EyeMost, 3.2f) * Mathf.Min(off, 1.25f));
+        open = Mathf.Clamp(open, 0f, Daylight.Of(Daylight.EyeMost, 3.2f) * Mathf.Min(setting, 1.25f));
         // Shutting takes 65% of the stops by which found is over Middle. Glare away from the sun
         // can shut more, in full once 4% of pixels glare.
-        float shut = found > Middle ? Mathf.Log(Middle / found, 2f) * 0.65f * off : 0f;
-        if (topAway > 2.4f) { shut = Mathf.Min(shut, Mathf.Log(2.4f / topAway, 2f) * Mathf.Min(off, 1f) * Mathf.Clamp01(glaring / 0.04f)); }
+        float shut = found > Middle ? Mathf.Log(Middle / found, 2f) * 0.65f * setting : 0f;
+        if (topAway > 2.4f) { shut = Mathf.Min(shut, Mathf.Log(2.4f / topAway, 2f) * Mathf.Min(setting, 1f) * Mathf.Clamp01(glaring / 0.04f)); }
         float lit = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.002f, 0.02f, middling));
         // A dark middle pixel allows at most 0.6 stops of shutting; a lit one (0.02 and above)
         // allows up to 2.5.
@@ -478,7 +478,7 @@ namespace NaturalLight
         want = open > 0f ? open : shut;
         // Whatever is chosen, the eye opens at least enough to make up the weather's lost light,
         // up to 3.2 stops.
-        want = Mathf.Max(want, Mathf.Min(Mathf.Min(0.6f * Daylight.Clouded * off, back), 3.2f * Mathf.Min(off, 1.25f)));
+        want = Mathf.Max(want, Mathf.Min(Mathf.Min(0.6f * Daylight.Clouded * setting, back), 3.2f * Mathf.Min(setting, 1.25f)));
       }
       if (float.IsNaN(want) || float.IsInfinity(want)) { want = float.IsNaN(eye) || float.IsInfinity(eye) ? 0f : eye; badReadings++; }
 
@@ -490,7 +490,7 @@ namespace NaturalLight
       Opened = eye;
       // A top of 0.56 with the eye fully on gives (0.14/0.56)^0.9 ≈ 0.29, so the stars dim to
       // about 29%.
-      Stars(!float.IsNaN(view) && off > 0f ? Mathf.Lerp(1f, Mathf.Pow(0.14f / Mathf.Max(top, 0.14f), 0.9f), Mathf.Clamp01(off)) : 1f);
+      Stars(!float.IsNaN(view) && setting > 0f ? Mathf.Lerp(1f, Mathf.Pow(0.14f / Mathf.Max(top, 0.14f), 0.9f), Mathf.Clamp01(setting)) : 1f);
       Grade g = Look(film, eye, Daylight.Air);
       Film.Ask("Natural Light", g);
       Report = "Film look by " + film.Name + (film.Wide ? "" : " (the game is not keeping more than white in its picture: switch \"hdr\" on in the TUFX profile for the film curve and the glow to have anything to work on)")
