@@ -195,8 +195,8 @@ namespace NaturalLight
         Camera inside = ic != null ? ic.GetComponent<Camera>() : null;
         if (inside != null && inside.isActiveAndEnabled) { return inside; }
       }
-      Camera iva = Names.CameraNamed("Camera 00", true);
-      if (iva != null) { return iva; }
+      Camera main = Names.CameraNamed("Camera 00", true);
+      if (main != null) { return main; }
       return null;
     }
 
@@ -272,8 +272,8 @@ namespace NaturalLight
       // If either reader cannot work later, the caller falls back to ReadPixels.
       if (!lower.Later || !upper.Later) { readLater = false; return false; }
       readLater = true;
-      if (lower.Take(out object got) && got is long id) { gotLower = id; Floats(lower.Bytes, w * h0, ref lowerDots); }
-      if (upper.Take(out got) && got is long id2) { gotUpper = id2; Floats(upper.Bytes, w * (h - h0), ref upperDots); }
+      if (lower.Take(out object got) && got is long lowerPair) { gotLower = lowerPair; Floats(lower.Bytes, w * h0, ref lowerDots); }
+      if (upper.Take(out got) && got is long upperPair) { gotUpper = upperPair; Floats(upper.Bytes, w * (h - h0), ref upperDots); }
       // Only halves from the same asking are joined, so the weighed picture is never half old and
       // half new.
       if (gotLower == gotUpper)
@@ -328,22 +328,22 @@ namespace NaturalLight
           float here = Mathf.Max(0f, 0.2126f * px.r + 0.7152f * px.g + 0.0722f * px.b);
           if (float.IsNaN(here) || float.IsInfinity(here)) { lights[x + y * w] = 0f; continue; }
           // Capped at 8, then raised to 2.2, so 0.5 becomes about 0.22.
-          float here2 = Mathf.Pow(Mathf.Min(here, 8f), 2.2f);
-          lights[x + y * w] = here2;
+          float light = Mathf.Pow(Mathf.Min(here, 8f), 2.2f);
+          lights[x + y * w] = light;
           float sx = ((x + 0.5f) / w - sunIn.x) * aspect, sy = (y + 0.5f) / h - sunIn.y;   // round pixels, even in a wide view
           // The sun's patch has a radius of an eighth of the picture height, round after the
           // aspect fix. A sun behind the camera (z ≤ 0) excludes nothing.
-          if (sunIn.z <= 0f || sx * sx + sy * sy > 1f / 64f) { away[a++] = here2; }
-          float far = (x + 0.5f) / w * 2f - 1f, far2 = (y + 0.5f) / h * 2f - 1f;
+          if (sunIn.z <= 0f || sx * sx + sy * sy > 1f / 64f) { away[a++] = light; }
+          float u = (x + 0.5f) / w * 2f - 1f, v = (y + 0.5f) / h * 2f - 1f;
           // The weight is 1 at the centre and falls to 0.45 at the edges and corners, so the
           // middle counts more than twice as much.
-          float path = 1f - 0.55f * Mathf.Min(1f, far * far + far2 * far2);
+          float centred = 1f - 0.55f * Mathf.Min(1f, u * u + v * v);
           // The square roots are averaged and the result squared, so a few very bright pixels pull
           // view up less than a plain mean would.
-          all += path; double sq = Math.Sqrt(here2); soFar += path * sq;
+          all += centred; double sq = Math.Sqrt(light); soFar += centred * sq;
           // Near-black pixels still count toward view but are left out of found and filled.
-          if (here2 < 2e-05f) { continue; }
-          sum += path * sq; weight += path;
+          if (light < 2e-05f) { continue; }
+          sum += centred * sq; weight += centred;
         }
       }
       filled = all > 0 ? (float)(weight / all) : 0f;
@@ -357,8 +357,8 @@ namespace NaturalLight
       double t = 0; for (int i = lights.Length - n; i < lights.Length; i++) { t += lights[i]; }
       top = (float)(t / n);
       // Away from the sun, the same top, on the same pixels' worth.
-      Array.Sort(away, 0, a); t = 0; int m2 = Mathf.Min(n, a); for (int i = a - m2; i < a; i++) { t += away[i]; }
-      topAway = m2 > 0 ? (float)(t / m2) : 0f;
+      Array.Sort(away, 0, a); t = 0; int nAway = Mathf.Min(n, a); for (int i = a - nAway; i < a; i++) { t += away[i]; }
+      topAway = nAway > 0 ? (float)(t / nAway) : 0f;
       // The glare: walking down from the top and counting is how few pixels that is.
       int over = 0; for (int i = a - 1; i >= 0 && away[i] > 2.4f; i--) { over++; }
       glaring = a > 0 ? (float)over / a : 0f;
