@@ -166,8 +166,7 @@ namespace NaturalLight
                 g.contrast = 0.1f * clouding;
                 g.colour = 0.1f * clouding;
                 g.warmth = 0.04f * clouding;
-                float f = Mathf.Clamp01(clouding) * air;
-                g.dark = Color.Lerp(Color.white, new Color(0.965f, 0.99f, 1.05f), f);
+                g.dark = Color.Lerp(Color.white, new Color(0.965f, 0.99f, 1.05f), Mathf.Clamp01(clouding) * air);
                 g.bright = Color.Lerp(Color.white, new Color(1.045f, 1f, 0.94f), Mathf.Clamp01(clouding) * (0.4f + 0.6f * air));
                 g.glowTint = new Color(1f, 0.965f, 0.91f);
             }

@@ -518,8 +518,7 @@ namespace NaturalLight
         g.contrast = 0.1f * punch;
         g.colour = 0.1f * punch;
         g.warmth = 0.04f * punch;
-        float open = Mathf.Clamp01(punch) * air;
-        g.dark = Color.Lerp(Color.white, new Color(0.965f, 0.99f, 1.05f), open);
+        g.dark = Color.Lerp(Color.white, new Color(0.965f, 0.99f, 1.05f), Mathf.Clamp01(punch) * air);
         g.bright = Color.Lerp(Color.white, new Color(1.045f, 1f, 0.94f), Mathf.Clamp01(punch) * (0.4f + 0.6f * air));
         g.glowTint = new Color(1f, 0.965f, 0.91f);
       }
