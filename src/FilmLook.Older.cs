@@ -154,7 +154,7 @@ namespace NaturalLight
 
         internal static Grade Look(IFilm film, float eye, float air)
         {
-            float clouding = Daylight.Punch != null ? (float)Daylight.Punch : 1f;
+            float punch = Daylight.Punch != null ? (float)Daylight.Punch : 1f;
             float light = Daylight.Glow != null ? (float)Daylight.Glow : 1f;
             float spread = Daylight.Creases != null ? (float)Daylight.Creases : 1f;
             float darkening = Daylight.Marks != null ? (float)Daylight.Marks : 1f;
@@ -163,21 +163,21 @@ namespace NaturalLight
             {
                 g.curve = 2;
                 g.exposure = (film.Wide ? 0.2f : 0f) + eye;
-                g.contrast = 0.1f * clouding;
-                g.colour = 0.1f * clouding;
-                g.warmth = 0.04f * clouding;
-                g.dark = Color.Lerp(Color.white, new Color(0.965f, 0.99f, 1.05f), Mathf.Clamp01(clouding) * air);
-                g.bright = Color.Lerp(Color.white, new Color(1.045f, 1f, 0.94f), Mathf.Clamp01(clouding) * (0.4f + 0.6f * air));
+                g.contrast = 0.1f * punch;
+                g.colour = 0.1f * punch;
+                g.warmth = 0.04f * punch;
+                g.dark = Color.Lerp(Color.white, new Color(0.965f, 0.99f, 1.05f), Mathf.Clamp01(punch) * air);
+                g.bright = Color.Lerp(Color.white, new Color(1.045f, 1f, 0.94f), Mathf.Clamp01(punch) * (0.4f + 0.6f * air));
                 g.glowTint = new Color(1f, 0.965f, 0.91f);
             }
             else
             {
                 g.curve = 1;
                 g.exposure = (film.Wide ? 0.2f + trim : 0f) + eye;
-                g.contrast = 0.19f * clouding;
-                g.colour = colourAt1 * Mathf.Clamp01(clouding) + 0.12f * Mathf.Max(0f, clouding - 1f);
-                g.warmth = 0.01f * clouding;
-                g.bright = Color.Lerp(Color.white, new Color(1.01f, 1f, 0.988f), Mathf.Clamp01(clouding) * (0.4f + 0.6f * air));
+                g.contrast = 0.19f * punch;
+                g.colour = colourAt1 * Mathf.Clamp01(punch) + 0.12f * Mathf.Max(0f, punch - 1f);
+                g.warmth = 0.01f * punch;
+                g.bright = Color.Lerp(Color.white, new Color(1.01f, 1f, 0.988f), Mathf.Clamp01(punch) * (0.4f + 0.6f * air));
                 g.glowTint = new Color(1f, 0.985f, 0.96f);
             }
             g.glow = 0.85f * light;
