@@ -76,7 +76,7 @@ namespace NaturalLight
         /// <summary>
         /// Renderer count over all pieces, used only in Report.
         /// </summary>
-        private int drawnPieces;
+        private int drawnRenderers;
         private int plainTried;
         private Camera eye;
         /// <summary>
@@ -182,18 +182,18 @@ namespace NaturalLight
                 if (lamp != null && at % 3 == turn)
                 {
                     // Three rays toward the sun, a little apart, against the parts.
-                    int up = 0;
+                    int blocked = 0;
                     for (int i = 0; i < 3; i++)
                     {
                         // Sideways offsets of −0.12, 0 and +0.12 m, at right angles to both the
                         // sun direction and world forward.
-                        Vector3 line = Vector3.Cross(sun, Vector3.forward) * ((i - 1) * 0.12f);
+                        Vector3 side = Vector3.Cross(sun, Vector3.forward) * ((i - 1) * 0.12f);
                         // Each ray starts a quarter metre toward the sun, reaches 160 m, hits only
                         // the parts layer and ignores triggers.
-                        if (Physics.Raycast(place + line + sun * 0.25f, sun, 160f, 1 << PartsLayer, QueryTriggerInteraction.Ignore)) { up++; }
+                        if (Physics.Raycast(place + side + sun * 0.25f, sun, 160f, 1 << PartsLayer, QueryTriggerInteraction.Ignore)) { blocked++; }
                     }
                     // 0, 1/3, 2/3 or 1 of the rays blocked.
-                    one.Shade = up / 3f;
+                    one.Shade = blocked / 3f;
                 }
                 // Example: floor light 0.9, Dark 0.4 and two rays blocked give 0.9 × (1 − 0.5 ×
                 // 0.667) = 0.6; full shadow would give 0.45, and any result is held between 0.32
@@ -364,8 +364,8 @@ namespace NaturalLight
                 }
                 pieces.Add(one);
             }
-            drawnPieces = 0;
-            foreach (Piece one in pieces) { drawnPieces += one.Its.Count; }
+            drawnRenderers = 0;
+            foreach (Piece one in pieces) { drawnRenderers += one.Its.Count; }
             // The light is searched for only while none is held, and once found it is kept.
             if (lamp == null)
             {
@@ -387,7 +387,7 @@ namespace NaturalLight
                 if (painted.HasProperty("_ShadowIntensity")) { Dark = Mathf.Clamp01(painted.GetFloat("_ShadowIntensity")); }
                 floor = one.bounds.center.y; break;
             }
-            Report = pieces.Count > 0 ? "The ground crew and their trucks (" + pieces.Count + " of them, in " + drawnPieces + " pieces) take the light of the floor they are on" + (lamp != null ? ", and the rocket's shadow." : ".") : "";
+            Report = pieces.Count > 0 ? "The ground crew and their trucks (" + pieces.Count + " of them, in " + drawnRenderers + " pieces) take the light of the floor they are on" + (lamp != null ? ", and the rocket's shadow." : ".") : "";
         }
 
         /// <summary>Sorts the building into the lightmapped floors, the things over them that are
