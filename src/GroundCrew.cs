@@ -509,7 +509,7 @@ namespace NaturalLight
                 foreach (Renderer one in vanished) { if (one != null) { one.forceRenderingOff = false; } }
                 eye.targetTexture = null;
             }
-            Color32[] made = Grab(drawn), painted = Grab(paint);
+            Color32[] lit = Grab(drawn), painted = Grab(paint);
             wide = across; deep = high; light = new float[across * high];
             List<float> seen = new List<float>();
             for (int at = 0; at < light.Length; at++)
@@ -519,7 +519,7 @@ namespace NaturalLight
                 // Cells with almost no paint are marked −1 and left out of every later average.
                 if (on < 0.03f) { light[at] = -1f; continue; }     // no floor here
                 // Example: paint 0.8 and lit 0.4 give 0.5.
-                light[at] = (made[at].r * 0.3f + made[at].g * 0.59f + made[at].b * 0.11f) / 255f / on;   // the floor's light over its paint
+                light[at] = (lit[at].r * 0.3f + lit[at].g * 0.59f + lit[at].b * 0.11f) / 255f / on;   // the floor's light over its paint
                 seen.Add(light[at]);
             }
             // With too few floor cells and shaders left to try, the current one is dropped and
@@ -528,11 +528,11 @@ namespace NaturalLight
             if (seen.Count < 40)
             {
                 // How much of each buffer had anything in it, to tell what went wrong.
-                int something = 0, painted_away = 0;
+                int drawnIn = 0, paintedIn = 0;
                 // Counts the cells with any colour in each drawing, for the message in why.
-                for (int at = 0; at < light.Length; at++) { if (made[at].r + made[at].g + made[at].b > 6) { something++; } if (painted[at].r + painted[at].g + painted[at].b > 6) { painted_away++; } }
+                for (int at = 0; at < light.Length; at++) { if (lit[at].r + lit[at].g + lit[at].b > 6) { drawnIn++; } if (painted[at].r + painted[at].g + painted[at].b > 6) { paintedIn++; } }
                 light = null;
-                why = "only " + seen.Count + " spots of floor seen in " + across + " x " + high + " over " + ground + " from " + eye.transform.position.ToString("F1") + " (drawn in " + something + ", painted in " + painted_away + ", with " + plain.name + ")";
+                why = "only " + seen.Count + " spots of floor seen in " + across + " x " + high + " over " + ground + " from " + eye.transform.position.ToString("F1") + " (drawn in " + drawnIn + ", painted in " + paintedIn + ", with " + plain.name + ")";
                 return;
             }
             why = "";
@@ -543,44 +543,44 @@ namespace NaturalLight
 
             // Averaged over five spots each way, leaving out the spots with no floor, and taken
             // against the brighter part of the floor.
-            float[] fell = new float[light.Length];
+            float[] sums = new float[light.Length];
             int[] counts = new int[light.Length];
-            for (int at = 0; at < high; at++)
+            for (int z = 0; z < high; z++)
             {
-                for (int the = 0; the < across; the++)
+                for (int x = 0; x < across; x++)
                 {
-                    // Horizontal pass over columns the − 2 to the + 2, skipping no-floor cells.
+                    // Horizontal pass over columns x − 2 to x + 2, skipping no-floor cells.
                     float sum = 0; int got = 0;
-                    for (int i = Mathf.Max(0, the - 2); i <= Mathf.Min(across - 1, the + 2); i++)
+                    for (int i = Mathf.Max(0, x - 2); i <= Mathf.Min(across - 1, x + 2); i++)
                     {
-                        float one = light[i + at * across];
-                        if (one < 0) { continue; }
-                        sum += one; got++;
+                        float cell = light[i + z * across];
+                        if (cell < 0) { continue; }
+                        sum += cell; got++;
                     }
                     // Sums and counts are kept apart so the vertical pass can average over real
                     // floor cells only.
-                    fell[the + at * across] = sum; counts[the + at * across] = got;
+                    sums[x + z * across] = sum; counts[x + z * across] = got;
                 }
             }
-            float[] made2 = new float[across * high];
-            for (int at = 0; at < high; at++)
+            float[] smoothed = new float[across * high];
+            for (int z = 0; z < high; z++)
             {
-                for (int the = 0; the < across; the++)
+                for (int x = 0; x < across; x++)
                 {
-                    float got = 0; int feather = 0;
+                    float sum = 0; int n = 0;
                     // Together with the first pass this averages the floor cells in a 5 × 5
                     // window, cut short at the grid's edges.
-                    for (int i = Mathf.Max(0, at - 2); i <= Mathf.Min(high - 1, at + 2); i++)
+                    for (int i = Mathf.Max(0, z - 2); i <= Mathf.Min(high - 1, z + 2); i++)
                     {
-                        got += fell[the + i * across];
-                        feather += counts[the + i * across];
+                        sum += sums[x + i * across];
+                        n += counts[x + i * across];
                     }
                     // Example: a window averaging 0.35 with top 0.5 gives 0.7; a window with no
                     // floor at all gives 1.
-                    made2[the + at * across] = feather > 0 ? Mathf.Clamp(got / feather / top, 0, 2f) : 1f;
+                    smoothed[x + z * across] = n > 0 ? Mathf.Clamp(sum / n / top, 0, 2f) : 1f;
                 }
             }
-            light = made2;
+            light = smoothed;
         }
 
         /// <summary>
