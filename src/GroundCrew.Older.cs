@@ -23,7 +23,7 @@ public sealed class GroundCrew : MonoBehaviour {
     readonly List<Renderer> pools = new List<Renderer>();
     readonly List<Renderer> floors = new List<Renderer>();
     readonly List<MaterialPropertyBlock> kept = new List<MaterialPropertyBlock>();
-    int drawnPieces;
+    int drawnRenderers;
     static readonly MaterialPropertyBlock block = new MaterialPropertyBlock();
     static readonly int colour = Shader.PropertyToID("_Color");
     static readonly int cutoff = Shader.PropertyToID("_Cutoff");
@@ -67,7 +67,7 @@ public sealed class GroundCrew : MonoBehaviour {
             lookAt = now + (light == null || looks < 3 ? 2.5f : 90f);
             looks++;
         }
-        Vector3 down = lamp != null ? -lamp.transform.forward : Vector3.zero;
+        Vector3 sun = lamp != null ? -lamp.transform.forward : Vector3.zero;
         turn = (turn + 1) % 3;
         float eased = 1 - Mathf.Exp(-Time.unscaledDeltaTime * 8f);
         for (int i = 0; i < pieces.Count; i++) {
@@ -79,7 +79,7 @@ public sealed class GroundCrew : MonoBehaviour {
             // tested each frame.
             if (lamp != null && i % 3 == turn) {
                 int blocked = 0;
-                for (int k = 0; k < 3; k++) if (Physics.Raycast(at + Vector3.Cross(down, Vector3.forward) * ((k - 1) * .12f) + down * .25f, down, 160, 1 << PartsLayer, QueryTriggerInteraction.Ignore)) blocked++;
+                for (int k = 0; k < 3; k++) if (Physics.Raycast(at + Vector3.Cross(sun, Vector3.forward) * ((k - 1) * .12f) + sun * .25f, sun, 160, 1 << PartsLayer, QueryTriggerInteraction.Ignore)) blocked++;
                 p.Shade = blocked / 3f;
             }
             float want = Mathf.Clamp(Under(at) * (1 - (dark + .1f) * p.Shade), Least, Most);
@@ -133,8 +133,8 @@ public sealed class GroundCrew : MonoBehaviour {
             if (p.Its.Count == 1 || (bounds.size.x < 5 && bounds.size.z < 5)) pieces.Add(p);
             else for (int i = 0; i < p.Its.Count; i++) pieces.Add(new Piece { At = p.Its[i], Its = { p.Its[i] }, Was = { p.Was[i] } });
         }
-        drawnPieces = 0;
-        foreach (var p in pieces) drawnPieces += p.Its.Count;
+        drawnRenderers = 0;
+        foreach (var p in pieces) drawnRenderers += p.Its.Count;
         if (lamp == null)
             foreach (var l in FindObjectsOfType<Light>())
                 if (l.type == LightType.Directional && l.shadows != LightShadows.None && l.isActiveAndEnabled && (l.cullingMask & 1) != 0 && (l.cullingMask & (1 << CrewLayer)) != 0) { lamp = l; break; }
@@ -146,7 +146,7 @@ public sealed class GroundCrew : MonoBehaviour {
             break;
         }
         Report = pieces.Count > 0
-            ? "The ground crew and their trucks (" + pieces.Count + " of them, in " + drawnPieces + " pieces) take the light of the floor they are on"
+            ? "The ground crew and their trucks (" + pieces.Count + " of them, in " + drawnRenderers + " pieces) take the light of the floor they are on"
               + (lamp != null ? ", and the rocket's shadow." : ".")
             : "";
     }
@@ -233,15 +233,15 @@ public sealed class GroundCrew : MonoBehaviour {
             eye.targetTexture = null;
         }
 
-        var far = Grab(drawn);
-        var near = Grab(paint);
+        var lit = Grab(drawn);
+        var painted = Grab(paint);
         wide = across; deep = down;
         light = new float[across * down];
         var levels = new List<float>();
         for (int i = 0; i < light.Length; i++) {
-            float was = (near[i].r * 0.3f + near[i].g * 0.59f + near[i].b * 0.11f) / 255f;
+            float was = (painted[i].r * 0.3f + painted[i].g * 0.59f + painted[i].b * 0.11f) / 255f;
             if (was < 0.03f) { light[i] = -1; continue; }
-            light[i] = (far[i].r * 0.3f + far[i].g * 0.59f + far[i].b * 0.11f) / 255f / was;
+            light[i] = (lit[i].r * 0.3f + lit[i].g * 0.59f + lit[i].b * 0.11f) / 255f / was;
             levels.Add(light[i]);
         }
         if (levels.Count < 40 && plainTried < Plain.Length) {
@@ -249,11 +249,11 @@ public sealed class GroundCrew : MonoBehaviour {
             plain = null; light = null; why = "looking for a shader that draws the paint"; lookAt = 0; return;
         }
         if (levels.Count < 40) {
-            int had = 0, had2 = 0;
-            for (int i = 0; i < light.Length; i++) { if (far[i].r + far[i].g + far[i].b > 6) had++; if (near[i].r + near[i].g + near[i].b > 6) had2++; }
+            int drawnIn = 0, paintedIn = 0;
+            for (int i = 0; i < light.Length; i++) { if (lit[i].r + lit[i].g + lit[i].b > 6) drawnIn++; if (painted[i].r + painted[i].g + painted[i].b > 6) paintedIn++; }
             light = null;
             why = "only " + levels.Count + " spots of floor seen in " + across + " x " + down + " over " + ground + " from " + eye.transform.position.ToString("F1")
-                  + " (drawn in " + had + ", painted in " + had2 + ", with " + plain.name + ")";
+                  + " (drawn in " + drawnIn + ", painted in " + paintedIn + ", with " + plain.name + ")";
             return;
         }
 
@@ -262,26 +262,26 @@ public sealed class GroundCrew : MonoBehaviour {
         // over five spots each way.
         levels.Sort();
         float scale = Mathf.Max(levels[(int)(levels.Count * 0.70f)], 0.001f);
-        var clear = new float[across * down];
-        var how = new int[across * down];
+        var sums = new float[across * down];
+        var counts = new int[across * down];
         for (int row = 0; row < down; row++)
             for (int col = 0; col < across; col++) {
                 float sum = 0; int n = 0;
                 for (int x = Mathf.Max(0, col - 2); x <= Mathf.Min(across - 1, col + 2); x++) {
-                    float at = light[x + row * across];
-                    if (at >= 0) { sum += at; n++; }
+                    float cell = light[x + row * across];
+                    if (cell >= 0) { sum += cell; n++; }
                 }
-                clear[col + row * across] = sum;
-                how[col + row * across] = n;
+                sums[col + row * across] = sum;
+                counts[col + row * across] = n;
             }
-        var spread = new float[across * down];
+        var smoothed = new float[across * down];
         for (int row = 0; row < down; row++)
             for (int col = 0; col < across; col++) {
                 float sum = 0; int n = 0;
-                for (int y = Mathf.Max(0, row - 2); y <= Mathf.Min(down - 1, row + 2); y++) { sum += clear[col + y * across]; n += how[col + y * across]; }
-                spread[col + row * across] = n > 0 ? Mathf.Clamp(sum / n / scale, 0, 2) : 1;
+                for (int y = Mathf.Max(0, row - 2); y <= Mathf.Min(down - 1, row + 2); y++) { sum += sums[col + y * across]; n += counts[col + y * across]; }
+                smoothed[col + row * across] = n > 0 ? Mathf.Clamp(sum / n / scale, 0, 2) : 1;
             }
-        light = spread;
+        light = smoothed;
     }
 
     Color32[] Grab(RenderTexture from) {
