@@ -170,7 +170,7 @@ public sealed class GroundCrew : MonoBehaviour {
         }
         if (!any || box.size.x > 600 || box.size.z > 600 || box.size.x < 2 || box.size.z < 2) { floors.Clear(); return; }
         ground = Rect.MinMaxRect(box.min.x - 1, box.min.z - 1, box.max.x + 1, box.max.z + 1);
-        var low = new Bounds(new Vector3(ground.center.x, floor + Most - 0.75f, ground.center.y), new Vector3(ground.width, 3.9f, ground.height));
+        var low = new Bounds(new Vector3(ground.center.x, floor + 1.2f - 0.75f, ground.center.y), new Vector3(ground.width, 3.9f, ground.height));
         foreach (var r in all) {
             if (r.gameObject.layer != BuildingLayer || !r.enabled || r.sharedMaterial == null || floors.Contains(r)) continue;
             if (!r.bounds.Intersects(low)) continue;
@@ -189,8 +189,8 @@ public sealed class GroundCrew : MonoBehaviour {
         int down = ground.height > ground.width ? Across : Mathf.Max(8, Mathf.RoundToInt(Across * ground.height / ground.width));
         if (drawn == null || drawn.width != across || drawn.height != down) {
             if (drawn != null) { drawn.Release(); paint.Release(); Destroy(read); }
-            drawn = new RenderTexture(across, down, CrewLayer, RenderTextureFormat.ARGB32, RenderTextureReadWrite.Linear) { name = "Natural Light floor, drawn" };
-            paint = new RenderTexture(across, down, CrewLayer, RenderTextureFormat.ARGB32, RenderTextureReadWrite.Linear) { name = "Natural Light floor, paint" };
+            drawn = new RenderTexture(across, down, 16, RenderTextureFormat.ARGB32, RenderTextureReadWrite.Linear) { name = "Natural Light floor, drawn" };
+            paint = new RenderTexture(across, down, 16, RenderTextureFormat.ARGB32, RenderTextureReadWrite.Linear) { name = "Natural Light floor, paint" };
             read = new Texture2D(across, down, TextureFormat.RGBA32, false, true);
         }
         if (eye == null) {
