@@ -244,42 +244,41 @@ namespace NaturalLight
                     if (engine == null || engine.part == null || !engine.EngineIgnited || engine.flameout || engine.finalThrust < 0.5f
                         || engine.thrustTransforms == null || engine.thrustTransforms.Count == 0) continue;
                     Vector3 at = Vector3.zero, along = Vector3.zero;
-                    int hit = 0;
+                    int nozzles = 0;
                     foreach (var t in engine.thrustTransforms)
                     {
                         if (t == null) continue;
-                        at += t.position; along += t.forward; hit++;
+                        at += t.position; along += t.forward; nozzles++;
                     }
-                    if (hit == 0) continue;
+                    if (nozzles == 0) continue;
                     // Nozzles at x = -1 and x = 1 give a flame centred at x = 0; the forward
                     // vectors are summed, then normalized.
-                    at /= hit; along = along.normalized;
-                    Color tint = TintOf(engine, out float at2);
+                    at /= nozzles; along = along.normalized;
+                    Color tint = TintOf(engine, out float bright);
                     // Weighted power, for example 200 thrust on solid fuel gives 250.
-                    float by = engine.finalThrust * at2;
+                    float power = engine.finalThrust * bright;
                     // within six metres two engines are one flame
                     Group group = null;
                     // Joins the first group whose current centre is within 6 m (36 is 6 squared);
                     // centres move as engines merge in.
                     foreach (var g in groups)
                     {
-                        var q = g.At - at;
-                        if (q.sqrMagnitude < 36f)
+                        if ((g.At - at).sqrMagnitude < 36f)
                         { group = g; break; }
                     }
                     if (group == null)
-                        groups.Add(new Group { At = at, Along = along, Power = by, Tint = tint,
+                        groups.Add(new Group { At = at, Along = along, Power = power, Tint = tint,
                             Side = Vector3.Dot(at - root.position, root.right) + 0.37f * Vector3.Dot(at - root.position, root.forward),
                             Ride = engine.part.transform.Find("model") });
                     else
                     {
                         // Thrust-weighted merge: a group of 300 meeting an engine of 100 gives w =
                         // 0.25, so centre, axis and tint move a quarter of the way.
-                        float w = by / (group.Power + by);
+                        float w = power / (group.Power + power);
                         group.At = Vector3.Lerp(group.At, at, w);
                         group.Along = Vector3.Slerp(group.Along, along, w);
                         group.Tint = Color.Lerp(group.Tint, tint, w);
-                        group.Power += by;
+                        group.Power += power;
                     }
                 }
                 // Groups whose powers differ by more than 8% of the larger sort strongest first;
@@ -361,22 +360,22 @@ namespace NaturalLight
                 // Ring radius grows with ground distance and flame size, clamped to 3.5 to 28 m.
                 float ring = Mathf.Clamp(0.45f * dist + 0.3f * bell, 3.5f, 28f);
                 // The ground glow is shifted 30% toward a fixed warm orange.
-                var nap = Color.Lerp(g.Tint, new Color(1f, 0.6f, 0.34f), 0.3f);
+                var groundTint = Color.Lerp(g.Tint, new Color(1f, 0.6f, 0.34f), 0.3f);
                 for (int j = 0; j < Along; j++)
                 {
-                    var stay = soft[o + Along + j];
+                    var groundLamp = soft[o + Along + j];
                     if (nearby <= 0.003f)
-                    { if (stay != null && stay.enabled) stay.enabled = false;continue; }
-                    if (stay == null) stay = soft[o + Along + j] = Lamp("Natural Light engine flame " + i + " off the ground " + j, false);
-                    stay.enabled = true;
+                    { if (groundLamp != null && groundLamp.enabled) groundLamp.enabled = false;continue; }
+                    if (groundLamp == null) groundLamp = soft[o + Along + j] = Lamp("Natural Light engine flame " + i + " off the ground " + j, false);
+                    groundLamp.enabled = true;
                     // Lamps sit at 40, 160 and 280 degrees, lifted 0.7 m off the surface and
                     // placed in world space each frame without parenting.
                     float off = (j * 120f + 40f) * Mathf.Deg2Rad;
-                    stay.transform.position = spot + (slope * Mathf.Cos(off) + beside * Mathf.Sin(off)) * ring + sloped * 0.7f;
-                    stay.color = nap;
-                    stay.range = Mathf.Clamp(0.5f * reach, 22f, 100f);
+                    groundLamp.transform.position = spot + (slope * Mathf.Cos(off) + beside * Mathf.Sin(off)) * ring + sloped * 0.7f;
+                    groundLamp.color = groundTint;
+                    groundLamp.range = Mathf.Clamp(0.5f * reach, 22f, 100f);
                     // Each lamp's noise offset comes from its index, so the three flicker apart.
-                    stay.intensity = shown[i] * 0.34f * nearby * (0.8f + 0.4f * Mathf.PerlinNoise(now * 6.5f, 1.9f + 5.1f * (o + j)));
+                    groundLamp.intensity = shown[i] * 0.34f * nearby * (0.8f + 0.4f * Mathf.PerlinNoise(now * 6.5f, 1.9f + 5.1f * (o + j)));
                 }
                 // Same basis trick around the flame axis for the side ring.
                 var forw = Vector3.ProjectOnPlane(up, g.Along);
@@ -384,21 +383,21 @@ namespace NaturalLight
                 forw.Normalize();
                 var side = Vector3.Cross(g.Along, forw);
                 // Ring radius 1 to 5 m, growing with bell size.
-                float side0 = Mathf.Clamp(0.6f + 0.1f * bell, 1f, 5f);
+                float sideRing = Mathf.Clamp(0.6f + 0.1f * bell, 1f, 5f);
                 for (int j = 0; j < Along; j++)
                 {
-                    var lit2 = soft[o + j];
-                    if (lit2 == null) lit2 = soft[o + j] = Lamp("Natural Light engine flame " + i + " side " + j, false);
-                    lit2.enabled = true;
-                    Hang(lit2, g.Ride);
+                    var sideLamp = soft[o + j];
+                    if (sideLamp == null) sideLamp = soft[o + j] = Lamp("Natural Light engine flame " + i + " side " + j, false);
+                    sideLamp.enabled = true;
+                    Hang(sideLamp, g.Ride);
                     float off = (j * 120f + 15f) * Mathf.Deg2Rad;
                     // Set along the axis at 0.35 * bell, kept 0.5 m short of the ground but at
                     // least 0.3 m out, with the ring at 15, 135 and 255 degrees. These lamps
                     // switch off only through the fade branch above.
-                    lit2.transform.position = g.At + g.Along * Mathf.Min(0.35f * bell, Mathf.Max(0.3f, dist - 0.5f)) + (forw * Mathf.Cos(off) + side * Mathf.Sin(off)) * side0;
-                    lit2.color = g.Tint;
-                    lit2.range = reach;
-                    lit2.intensity = shown[i] * 0.3f * (0.86f + 0.28f * Mathf.PerlinNoise(now * 13f, 7.7f + 3.3f * (o + j)));
+                    sideLamp.transform.position = g.At + g.Along * Mathf.Min(0.35f * bell, Mathf.Max(0.3f, dist - 0.5f)) + (forw * Mathf.Cos(off) + side * Mathf.Sin(off)) * sideRing;
+                    sideLamp.color = g.Tint;
+                    sideLamp.range = reach;
+                    sideLamp.intensity = shown[i] * 0.3f * (0.86f + 0.28f * Mathf.PerlinNoise(now * 13f, 7.7f + 3.3f * (o + j)));
                 }
             }
             // Empty when no slot is lit this frame.
