@@ -71,14 +71,14 @@ namespace NaturalLight
 		// thrust.
 		static Color TintOf(ModuleEngines engine, out float bright)
 		{
-			bool solid = false, cold = false, mono = false, turbo = false, jet = false, fuel = false;
+			bool solid = false, cold = false, mono = false, oxidizer = false, jet = false, fuel = false;
 			foreach (Propellant p in engine.propellants)
 			{
 				string n = p.name;
 				if (n == "SolidFuel") solid = true;
 				else if (n == "XenonGas") cold = true;
 				else if (n == "MonoPropellant") mono = true;
-				else if (n == "Oxidizer") turbo = true;
+				else if (n == "Oxidizer") oxidizer = true;
 				else if (n == "IntakeAir") jet = true;
 				else if (n == "LiquidFuel") fuel = true;
 			}
@@ -87,7 +87,7 @@ namespace NaturalLight
 			if (cold) { bright = 0.5f; return new Color(0.45f, 0.8f, 1f); }
 			if (mono) { bright = 0.6f; return new Color(1f, 0.92f, 0.78f); }
 			if (jet) { bright = 0.45f; return new Color(1f, 0.62f, 0.32f); }
-			if (fuel && !turbo) { bright = 0.7f; return new Color(1f, 0.5f, 0.25f); }
+			if (fuel && !oxidizer) { bright = 0.7f; return new Color(1f, 0.5f, 0.25f); }
 			return new Color(1f, 0.7f, 0.4f);
 		}
 
@@ -220,15 +220,15 @@ namespace NaturalLight
 				}
 				if (lamps[slot] == null)
 					lamps[slot] = Lamp("Natural Light engine flame " + slot, slot == 0);
-				float reach = Mathf.Clamp(1.5f + 0.55f * Mathf.Sqrt(group.Power), 3f, 40f);
-				float ground = Mathf.Clamp(30f + 9f * Mathf.Sqrt(group.Power), 40f, 600f);
+				float bell = Mathf.Clamp(1.5f + 0.55f * Mathf.Sqrt(group.Power), 3f, 40f);
+				float reach = Mathf.Clamp(30f + 9f * Mathf.Sqrt(group.Power), 40f, 600f);
 				// Where the exhaust meets the ground, if it does: the lamps off the ground
 				// are placed around it.
 				float under = float.PositiveInfinity;
 				Vector3 floor = Vector3.zero;
 				Vector3 normal = -group.Along;
 				RaycastHit hit;
-				if (Physics.Raycast(group.At - group.Along * 0.5f, group.Along, out hit, ground + 0.5f, 1 << 15))
+				if (Physics.Raycast(group.At - group.Along * 0.5f, group.Along, out hit, reach + 0.5f, 1 << 15))
 				{
 					under = Mathf.Max(0f, hit.distance - 0.5f);
 					floor = hit.point;
@@ -236,12 +236,12 @@ namespace NaturalLight
 				}
 				Light lamp = lamps[slot];
 				lamp.enabled = true;
-				lamp.transform.position = group.At + group.Along * Mathf.Min(0.8f + 0.12f * reach, Mathf.Max(0.15f, under - 0.4f));
+				lamp.transform.position = group.At + group.Along * Mathf.Min(0.8f + 0.12f * bell, Mathf.Max(0.15f, under - 0.4f));
 				lamp.color = group.Tint;
-				lamp.range = ground;
+				lamp.range = reach;
 				lamp.intensity = shown[slot] * jitter;
-				Flames.Add(new Flame { At = lamp.transform.position, Light = group.Tint.linear * (shown[slot] * jitter), Reach = ground });
-				report += (report.Length > 0 ? ", " : "") + Mathf.RoundToInt(group.Power) + " kN reaching " + Mathf.RoundToInt(ground) + " m" + (under < ground ? ", the ground " + under.ToString("F0") + " m under it" : "");
+				Flames.Add(new Flame { At = lamp.transform.position, Light = group.Tint.linear * (shown[slot] * jitter), Reach = reach });
+				report += (report.Length > 0 ? ", " : "") + Mathf.RoundToInt(group.Power) + " kN reaching " + Mathf.RoundToInt(reach) + " m" + (under < reach ? ", the ground " + under.ToString("F0") + " m under it" : "");
 				if (slot >= Full)
 					continue;
 				// Softer lamps for the first two: three around the exhaust, and, near the
@@ -252,7 +252,7 @@ namespace NaturalLight
 					across = Vector3.ProjectOnPlane(Vector3.right, group.Along);
 				across.Normalize();
 				Vector3 around = Vector3.Cross(group.Along, across);
-				float cross = Mathf.Clamp(0.6f + 0.1f * reach, 1f, 5f);
+				float cross = Mathf.Clamp(0.6f + 0.1f * bell, 1f, 5f);
 				for (int i = 0; i < Along; i++)
 				{
 					Light side = soft[at + i];
@@ -260,19 +260,19 @@ namespace NaturalLight
 						side = soft[at + i] = Lamp("Natural Light engine flame " + slot + " side " + i, false);
 					side.enabled = true;
 					float angle = (i * 120f + 15f) * Mathf.Deg2Rad;
-					side.transform.position = group.At + group.Along * Mathf.Min(0.35f * reach, Mathf.Max(0.3f, under - 0.5f)) + (across * Mathf.Cos(angle) + around * Mathf.Sin(angle)) * cross;
+					side.transform.position = group.At + group.Along * Mathf.Min(0.35f * bell, Mathf.Max(0.3f, under - 0.5f)) + (across * Mathf.Cos(angle) + around * Mathf.Sin(angle)) * cross;
 					side.color = group.Tint;
-					side.range = ground;
+					side.range = reach;
 					side.intensity = shown[slot] * 0.3f * (0.86f + 0.28f * Mathf.PerlinNoise(Time.time * 13f, 7.7f + 3.3f * (at + i)));
 				}
-				float spread = Mathf.Min(2.2f * reach + 12f, ground);
+				float spread = Mathf.Min(2.2f * bell + 12f, reach);
 				float touching = under < spread ? Mathf.Pow(1f - under / spread, 1.5f) : 0f;
 				Vector3 heading = Vector3.ProjectOnPlane(up, normal);
 				if (heading.sqrMagnitude < 1e-4f)
 					heading = Vector3.ProjectOnPlane(Vector3.right, normal);
 				heading.Normalize();
 				Vector3 sideways = Vector3.Cross(normal, heading);
-				float patch = Mathf.Clamp(0.45f * under + 0.3f * reach, 3.5f, 28f);
+				float patch = Mathf.Clamp(0.45f * under + 0.3f * bell, 3.5f, 28f);
 				Color soot = Color.Lerp(group.Tint, new Color(1f, 0.6f, 0.34f), 0.3f);
 				for (int i = 0; i < Round; i++)
 				{
@@ -285,7 +285,7 @@ namespace NaturalLight
 					float angle = (i * 120f + 40f) * Mathf.Deg2Rad;
 					patchLamp.transform.position = floor + (heading * Mathf.Cos(angle) + sideways * Mathf.Sin(angle)) * patch + normal * 0.7f;
 					patchLamp.color = soot;
-					patchLamp.range = Mathf.Clamp(0.5f * ground, 22f, 100f);
+					patchLamp.range = Mathf.Clamp(0.5f * reach, 22f, 100f);
 					patchLamp.intensity = shown[slot] * 0.34f * touching * (0.8f + 0.4f * Mathf.PerlinNoise(Time.time * 6.5f, 1.9f + 5.1f * (at + i)));
 				}
 			}
