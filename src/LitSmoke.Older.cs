@@ -109,12 +109,12 @@ namespace NaturalLight {
         foreach (Floodlights.Shining s in Floodlights.Lit) {
           light += Floodlights.LampColour.linear * (0.12f * s.On * dark * (1f - Mathf.Clamp01(((s.At - at).magnitude - 40f) / 80f)));
         }
-        Color at1 = new Color(Shown(light.r), Shown(light.g), Shown(light.b));
-        Color own = new Color(p.Its.r * at1.r, p.Its.g * at1.g, p.Its.b * at1.b, p.Its.a);
+        Color grey = new Color(Shown(light.r), Shown(light.g), Shown(light.b));
+        Color own = new Color(p.Its.r * grey.r, p.Its.g * grey.g, p.Its.b * grey.b, p.Its.a);
         p.Shows.GetPropertyBlock(block);
         block.SetColor(tint, own);
         p.Shows.SetPropertyBlock(block);
-        if (count == 0) shown = at1;
+        if (count == 0) shown = grey;
         count++;
       }
       Report = count > 0

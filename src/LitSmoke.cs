@@ -118,7 +118,7 @@ namespace NaturalLight
             // Nothing to do while the smoke lighting is switched off, the
             // scene is not near, or the map is open. Any puffs that were
             // tinted are handed back as they were.
-            if (!Daylight.On || Daylight.Smoke == null || !(bool)Daylight.Smoke
+            if (!Daylight.On || Daylight.Smoke == null || !Daylight.Smoke
                 || !Daylight.Near || MapView.MapIsEnabled)
             {
                 if (puffs.Count > 0) Back();
@@ -153,7 +153,7 @@ namespace NaturalLight
                 // Hidden or inactive puffs keep whatever block they last had and are not counted.
                 if (p.Shows == null || !p.Shows.enabled || !p.Shows.gameObject.activeInHierarchy) continue;
                 Vector3 at = p.Shows.transform.position;
-                Color fine = sky;
+                Color light = sky;
                 // The lamps of the ships about you, for any puff near
                 // enough to be lit by one.
                 foreach (var f in EngineLamps.Flames)
@@ -161,16 +161,16 @@ namespace NaturalLight
                     // Falls from 1 at the flame to 0 at its Reach, which is taken as at least one
                     // metre. Halfway out, 0.5 squared times 0.2 adds five per cent of the flame's
                     // light, before dark.
-                    float reach = 1f - Mathf.Clamp01((f.At - at).magnitude
+                    float close = 1f - Mathf.Clamp01((f.At - at).magnitude
                         / Mathf.Max(f.Reach, 1f));
-                    fine += f.Light * (0.2f * reach * reach * dark);
+                    light += f.Light * (0.2f * close * close * dark);
                 }
                 // A floodlight's too, fading out between forty and a
                 // hundred and twenty metres.
                 foreach (var g in Floodlights.Lit)
-                    fine += Floodlights.LampColour.linear
+                    light += Floodlights.LampColour.linear
                         * (0.12f * g.On * dark * (1f - Mathf.Clamp01(((g.At - at).magnitude - 40f) / 80f)));
-                var grey = new Color(Shown(fine.r), Shown(fine.g), Shown(fine.b));
+                var grey = new Color(Shown(light.r), Shown(light.g), Shown(light.b));
                 // Its own colour through the grey falling on it, its own
                 // alpha kept.
                 var colour = new Color(p.Its.r * grey.r, p.Its.g * grey.g, p.Its.b * grey.b, p.Its.a);
