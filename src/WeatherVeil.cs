@@ -222,13 +222,13 @@ namespace NaturalLight
         {
             // Daylight.Veil is checked for null and then used as a bool, so both must hold for the
             // veil to run.
-            bool enabled = Daylight.On && Daylight.Veil != null && Daylight.Veil && Daylight.Near
+            bool wanted = Daylight.On && Daylight.Veil != null && Daylight.Veil && Daylight.Near
                 && !MapView.MapIsEnabled && !broken;
             Camera cam = (FlightCamera.fetch != null) ? FlightCamera.fetch.mainCamera : null;
             CelestialBody body = FlightGlobals.currentMainBody;
 
             // The look, a few times a second -- terrain queries are not free.
-            if (enabled && cam != null && body != null && body.atmosphere
+            if (wanted && cam != null && body != null && body.atmosphere
                 && Time.realtimeSinceStartup - lookedAt > 0.25f)
             {
                 // Stamped before the look, so a throwing look is not retried within the quarter
@@ -249,12 +249,12 @@ namespace NaturalLight
             }
 
             // No veil well above the top of the hazy air.
-            bool near =
+            bool low =
                 cam != null && body != null &&
                 body.GetAltitude(cam.transform.position) < (top + 8.0f * soft) + 2000.0f;
             // The veil is wanted only near the hazy air: with the default top 1500 m and soft 150
             // m over ground at 0, that is below 1500 + 1200 + 2000 = 4700 m.
-            float goal = enabled && near && body.atmosphere && sigma > 0.00002f ? 1.0f : 0.0f;
+            float goal = wanted && low && body.atmosphere && sigma > 0.00002f ? 1.0f : 0.0f;
             // At most 0.5 per second with the step capped at 0.1 s, so a full fade takes two
             // seconds and a hitch cannot jump it.
             shown = Mathf.MoveTowards(shown, goal, 0.5f * Mathf.Min(Time.unscaledDeltaTime, 0.1f));
@@ -265,13 +265,13 @@ namespace NaturalLight
             if (shader == null || shown <= 0.001f || cam == null || body == null)
             {
                 Shader.SetGlobalVector(idHandAir, Vector4.zero);
-                if (this.near.Cam != null || far.Cam != null)
+                if (near.Cam != null || far.Cam != null)
                 {
-                    Detach(this.near);
+                    Detach(near);
                     Detach(far);
                 }
                 // A failed shader load is reported only while the veil would otherwise be shown.
-                Report = enabled && goal > 0.0f && shader == null && why.Length > 0
+                Report = wanted && goal > 0.0f && shader == null && why.Length > 0
                     ? "No veil of weather: " + why + "." : "";
                 return;
             }
@@ -294,32 +294,32 @@ namespace NaturalLight
                     1.0f - Mathf.Exp(-Mathf.Min(Time.unscaledDeltaTime, 0.1f) / 2.0f));
 
             // Under a cloud deck, its own light stands in for the sky's.
-            float rule = Mathf.SmoothStep(0.0f, 1.0f,
+            float overcast = Mathf.SmoothStep(0.0f, 1.0f,
                 Mathf.InverseLerp(0.5f, 0.95f, coverOverShown));
-            // A high sun under an open sky keeps the sky's light; perch falls to 0 as the eased
+            // A high sun under an open sky keeps the sky's light; clear falls to 0 as the eased
             // overcast nears 0.95 or the sun sets.
-            float perch = (1.0f - rule) * Mathf.Clamp01(Daylight.SunUp * 10.0f + 0.5f);
+            float clear = (1.0f - overcast) * Mathf.Clamp01(Daylight.SunUp * 10.0f + 0.5f);
             Color deckOwn;
-            float under;
-            bool above = Deck(out deckOwn, out under);
+            float deckCover;
+            bool above = Deck(out deckOwn, out deckCover);
             // Only a fresh deck reading counts, and dust above 0.5 cancels the deck light
             // entirely.
-            float flooring = above
-                ? Mathf.Clamp01(under) * (1.0f - perch) * (1.0f - Mathf.Clamp01(dust * 2.0f)) : 0.0f;
-            if (flooring > 0.0f)
+            float deckShare = above
+                ? Mathf.Clamp01(deckCover) * (1.0f - clear) * (1.0f - Mathf.Clamp01(dust * 2.0f)) : 0.0f;
+            if (deckShare > 0.0f)
             {
                 Color g = Daylight.GroundNow.linear;
                 float grey = Mathf.Clamp01((g.r + g.g + g.b) / 3.0f);
                 // Deck light is scaled between half and full by the ground's mean brightness, then
-                // blended in by flooring.
-                own = Color.Lerp(own, deckOwn * (0.5f * (1.0f + grey)), flooring);
+                // blended in by deckShare.
+                own = Color.Lerp(own, deckOwn * (0.5f * (1.0f + grey)), deckShare);
             }
             if (FlashInAir > 0.0f && Daylight.Flash(out Color fBright, out _, out _))
                 own += fBright * FlashInAir;
 
             // Negative channels are clamped before conversion to gamma space; this gamma colour
             // goes both to the globals and to each material.
-            Color writing = new Color(
+            Color ownGamma = new Color(
                 Mathf.LinearToGammaSpace(Mathf.Max(0.0f, own.r)),
                 Mathf.LinearToGammaSpace(Mathf.Max(0.0f, own.g)),
                 Mathf.LinearToGammaSpace(Mathf.Max(0.0f, own.b)));
@@ -345,23 +345,23 @@ namespace NaturalLight
             // reads them.
             Shader.SetGlobalVector(idHandAir, new Vector4(
                 sigma * shown, top - (float)height, soft, 0.0f));
-            Shader.SetGlobalVector(idHandColour, new Vector4(writing.r, writing.g, writing.b, 0.0f));
+            Shader.SetGlobalVector(idHandColour, new Vector4(ownGamma.r, ownGamma.g, ownGamma.b, 0.0f));
             Shader.SetGlobalVector(idHandSun, new Vector4(toSun.x, toSun.y, toSun.z, forward));
             Shader.SetGlobalVector(idHandSunColour, new Vector4(sun.r, sun.g, sun.b, backUp));
 
             // Whether the sea's own veil was drawn within the last few frames.
-            int stride = Mathf.RoundToInt(Shader.GetGlobalFloat(idSeaVeils));
+            int seaFrame = Mathf.RoundToInt(Shader.GetGlobalFloat(idSeaVeils));
             // The sea's veil writes its frame number as a global; within three frames of the
             // current frame, the near camera leaves the sea to it.
-            bool seaHere = stride > 0 && !(Mathf.Abs(Time.frameCount % 1000000 - stride) > 3);
+            bool seaHere = seaFrame > 0 && !(Mathf.Abs(Time.frameCount % 1000000 - seaFrame) > 3);
             seaHigh = (body.ocean && height > 0.0) ? (float)height : 0.0f;
             seaRadius = (float)body.Radius;
             Camera nearCam = Named("Camera 00");
             Camera farCam = Named("Camera 01");
             // With no far camera, the near camera draws the sky too and takes the laid sheet
             // instead of a command buffer.
-            Draw(this.near, nearCam, farCam == null, farCam == null, seaHere, up, toSun, height, writing, sun, forward);
-            Draw(far, farCam, true, false, false, up, toSun, height, writing, sun, forward);
+            Draw(near, nearCam, farCam == null, farCam == null, seaHere, up, toSun, height, ownGamma, sun, forward);
+            Draw(far, farCam, true, false, false, up, toSun, height, ownGamma, sun, forward);
 
             // Inverts the sigma formula in Look: seeing 1000 m gives sigma 0.003912 - 0.0001304,
             // and 3.912 / 0.003912 reads back 1000 m; seeing at 30000 m or more makes sigma 0 and
@@ -471,11 +471,11 @@ namespace NaturalLight
 
             // The sheet goes on layer 15 if the camera renders it, else on the lowest layer the
             // camera renders, else layer 0.
-            int add = (cam.cullingMask & (1 << 15)) != 0 ? 15 : 0;
-            if ((cam.cullingMask & (1 << add)) == 0)
+            int layer = (cam.cullingMask & (1 << 15)) != 0 ? 15 : 0;
+            if ((cam.cullingMask & (1 << layer)) == 0)
                 for (int i = 0; i < 32; i++)
-                    if ((cam.cullingMask & (1 << i)) != 0) { add = i; break; }
-            laying.layer = add;
+                    if ((cam.cullingMask & (1 << i)) != 0) { layer = i; break; }
+            laying.layer = layer;
             Transform t = cam.transform;
             laying.transform.SetPositionAndRotation(t.position + t.forward * 100.0f, t.rotation);
         }
@@ -583,8 +583,7 @@ namespace NaturalLight
                 top = floor + 1500.0f;
                 soft = 150.0f;
             }
-            // Stored for LaidQueue-independent use in LateUpdate's haze depth, apart from the
-            // local used above.
+            // Stored for LateUpdate's haze depth, apart from the local used above.
             this.floor = floor;
             if (dust > 0.01f)
                 dustColour = Daylight.DustColour(Daylight.GroundNow);
