@@ -215,7 +215,7 @@ namespace NaturalLight {
       // how thick the air between here and the ground is, and why — looked up four times a second,
       // not every frame: the dust and cloud in the air move over kilometres. Only over a body with
       // an atmosphere.
-      bool aloft = camera != null && home != null && home.GetAltitude(camera.transform.position) < top + 8f * soft + 2000f;
+      bool low = camera != null && home != null && home.GetAltitude(camera.transform.position) < top + 8f * soft + 2000f;
       if (wanted && camera != null && home != null && home.atmosphere && Time.realtimeSinceStartup - lookedAt > 0.25f) {
         lookedAt = Time.realtimeSinceStartup;
         try { Look(home, camera.transform.position); }
@@ -223,7 +223,7 @@ namespace NaturalLight {
       }
       // how much of the veil there is to draw just now: fading in and out over two seconds, because
       // the weather beside you changed or you climbed out of it — not switched either way
-      float target = (wanted && aloft && home.atmosphere && sigma > 0.00002f) ? 1f : 0f;
+      float target = (wanted && low && home.atmosphere && sigma > 0.00002f) ? 1f : 0f;
       shown = Mathf.MoveTowards(shown, target, 0.5f * Mathf.Min(Time.unscaledDeltaTime, 0.1f));
 
       // the shader is loaded the first time a veil is wanted
@@ -245,7 +245,7 @@ namespace NaturalLight {
         ? ((Vector3)(Planetarium.fetch.Sun.position - look)).normalized
         : up;
       Color own = Daylight.Around * (1.25f + 0.8f * snow);       // the sky's own, which a veil is made of; snow is whiter and brighter than the sky behind it
-      Color ownLinear = new Color(
+      Color ownGamma = new Color(
         Mathf.LinearToGammaSpace(Mathf.Max(0f, own.r)),
         Mathf.LinearToGammaSpace(Mathf.Max(0f, own.g)),
         Mathf.LinearToGammaSpace(Mathf.Max(0f, own.b)));
@@ -255,8 +255,8 @@ namespace NaturalLight {
       if (dust > 0.01f) sunOut = Color.Lerp(sunOut, sunOut * dustColour, Mathf.Clamp01(dust * 1.5f));
       float forward = Mathf.Lerp(Mathf.Lerp(0.8f, 0.6f, snow), 0.55f, Mathf.Clamp01(dust * 2f));
 
-      Draw(near, Named("Camera 00"), false, up, toSun, alt, ownLinear, sunOut, forward);
-      Draw(far, Named("Camera 01"), true, up, toSun, alt, ownLinear, sunOut, forward);
+      Draw(near, Named("Camera 00"), false, up, toSun, alt, ownGamma, sunOut, forward);
+      Draw(far, Named("Camera 01"), true, up, toSun, alt, ownGamma, sunOut, forward);
       // how far the ground is seen through the weather that is here
       // (3.912/v metres, the same 0.0001304 the extinction is built from)
       Report = "Weather in the air: seeing "
