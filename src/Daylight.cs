@@ -243,9 +243,9 @@ namespace NaturalLight
         /// Hands the shafts toggle and the value "False" to Keystone's Faster. It is called only
         /// inside a try in Setup, so a failure here leaves the page unchanged.
         /// </summary>
-        private static void Faster(Keystone.Mod mod)
+        private static void Faster(Keystone.Mod page)
         {
-            mod.Faster(Shafts, "False");
+            page.Faster(Shafts, "False");
         }
 
         /// <summary>
