@@ -1192,7 +1192,7 @@ namespace NaturalLight
             float under = skyClear * Mathf.Min(1f, cloudSky) + fromSun * (1f - cloudSun) * spread + fromSun * cloudSun;
             // The sun's passing part is taken out in gamma and 1.13 is undone. With no cloud (both
             // factors 1), under equals clearAll and the sky's light comes back as it went in.
-            float skyLeft = Mathf.Pow(Mathf.Max(0f, Mathf.Pow(under, 0.45454544f) - sunPart * cloudSun), 2.2f) / 1.13f;
+            float skyLeft = Mathf.Pow(Mathf.Max(0f, Mathf.Pow(under, 1f / 2.2f) - sunPart * cloudSun), 2.2f) / 1.13f;
             cloudShare = clearAll > 1e-6f ? Mathf.Clamp01(under / clearAll) : 1f;
             clearLightWas = clearAll;
             lightWas = under;
