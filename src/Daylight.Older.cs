@@ -15,7 +15,7 @@ namespace NaturalLight
     [KSPAddon(KSPAddon.Startup.AllGameScenes, false)]
     public sealed class Daylight : MonoBehaviour
     {
-        const string B = "Natural Light";
+        const string Name = "Natural Light";
         public const string Version = "0.10.4";
 
         static Keystone.Mod mod;
@@ -132,9 +132,9 @@ namespace NaturalLight
         // The mod's page of settings, registered once.
         public static void Setup()
         {
-            if (mod == null || Kit.Find(B) != mod)
+            if (mod == null || Kit.Find(Name) != mod)
             {
-                mod = Kit.Register(B, Version,
+                mod = Kit.Register(Name, Version,
                     "Light as it really falls: from the sky and the ground in their own colours, from the other worlds in the sky, from a low sun that stays golden, from the flame of an engine and from floodlights at the launch sites by night, instead of from the sun and one flat grey alone.");
                 on = mod.Toggle("on", "Natural light", true,
                     "Off: the game's own light again, all of it: one flat grey for whatever the sun does not reach, and no light from engines or at launch sites.");
@@ -301,7 +301,7 @@ namespace NaturalLight
             }
             catch (Exception e)
             {
-                Kit.Log(B, "could not read the colour of " + body.bodyName + "'s ground (" + e.Message + "): taking it as grey");
+                Kit.Log(Name, "could not read the colour of " + body.bodyName + "'s ground (" + e.Message + "): taking it as grey");
             }
             globes[body.bodyName] = made;
             return made;
@@ -901,7 +901,7 @@ namespace NaturalLight
                 cabin.Clear();
                 foreach (Light l in UnityEngine.Object.FindObjectsOfType<Light>())
                     if (l != null && l.type != LightType.Directional && (l.cullingMask & 1114112) != 0
-                        && (l.cullingMask & 32768) == 0 && !l.name.StartsWith(B))
+                        && (l.cullingMask & 32768) == 0 && !l.name.StartsWith(Name))
                         cabin.Add(l);
             }
             foreach (Light l in cabin)
