@@ -326,10 +326,10 @@ namespace NaturalLight
                     float w = 1f / (1f + 0.6f * (j * j + i * i));
                     if (trust)
                     {
-                        bool there = false;
-                        try { there = body.TerrainAltitude(lat, lon, true) < 0; }
+                        bool wet = false;
+                        try { wet = body.TerrainAltitude(lat, lon, true) < 0; }
                         catch (Exception) { }
-                        if (there != overWater) w *= 0.02f;
+                        if (wet != overWater) w *= 0.02f;
                     }
                     double u = (90 - lon) / 360.0; u -= Math.Floor(u);
                     double v = (lat + 90) / 180.0;
