@@ -824,13 +824,13 @@ namespace NaturalLight
                 double below = -Vector3.Dot(way, up);
                 if (below > horizon + 0.01) continue;
                 float risen = Mathf.Clamp01((float)((horizon + 0.01 - below) / 0.02));
-                Vector3d lit = sun.position - other.position;
+                Vector3d sunFromOther = sun.position - other.position;
                 Vector3d back = -toOther;
-                double cos = Vector3d.Dot(lit.normalized, back.normalized);
+                double cos = Vector3d.Dot(sunFromOther.normalized, back.normalized);
                 double phase = Math.Acos(Math.Max(-1.0, Math.Min(1.0, cos)));
-                double shown = ((Math.PI - phase) * Math.Cos(phase) + Math.Sin(phase)) / Math.PI;
-                double nearer = sunFar / lit.magnitude * (sunFar / lit.magnitude);
-                float light = (float)(0.52693 * size * shown * nearer) * strength * open * risen;
+                double lit = ((Math.PI - phase) * Math.Cos(phase) + Math.Sin(phase)) / Math.PI;
+                double nearer = sunFar / sunFromOther.magnitude * (sunFar / sunFromOther.magnitude);
+                float light = (float)(0.52693 * size * lit * nearer) * strength * open * risen;
                 Color face = FaceOf(other);
                 float peak = Mathf.Max(face.r, Mathf.Max(face.g, face.b));
                 if (peak <= 1e-5f) continue;
