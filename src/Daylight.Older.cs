@@ -442,8 +442,8 @@ namespace NaturalLight
 
             // The share of the view the ground below takes, and how far across
             // the ground the horizon reaches, in degrees.
-            float overhead = (float)(radius / (radius + height) * (radius / (radius + height)));
-            double reach = Math.Acos(radius / (radius + height)) * 180.0 / Math.PI;
+            float planetFills = (float)(radius / (radius + height) * (radius / (radius + height)));
+            double horizon = Math.Acos(radius / (radius + height)) * 180.0 / Math.PI;
 
             var made = new UnityEngine.Rendering.SphericalHarmonicsL2();
 
@@ -451,23 +451,23 @@ namespace NaturalLight
             // air, and twice as much in the space centre.
             float floor = (float)dark * (HighLogic.LoadedSceneIsFlight ? 1f : 2f);
             float seesNight = body.atmosphere ? Mathf.InverseLerp(0f, -0.2f, sunUp) : 0;
-            Color downwards = Color.Lerp(new Color(floor, floor, floor), new Color(0.72f * floor, 0.9f * floor, 1.18f * floor), seesNight);
-            made.AddAmbientLight(downwards.linear);
+            Color leastLight = Color.Lerp(new Color(floor, floor, floor), new Color(0.72f * floor, 0.9f * floor, 1.18f * floor), seesNight);
+            made.AddAmbientLight(leastLight.linear);
 
             // Rays from the craft, to find what is round it: in flight, near the
             // ground only.
             float nextTo = rays != null && (bool)rays && HighLogic.LoadedSceneIsFlight
                 ? Mathf.Clamp01(1f - (float)above / 1200f) : 0f;
-            float openOver = 1f, reachOver = 0;
-            Vector3 aheadOver = Vector3.ProjectOnPlane(body.transform.up, up);
-            aheadOver = aheadOver.sqrMagnitude > 1e-6f ? aheadOver.normalized
+            float skyOpen = 1f, groundHidden = 0;
+            Vector3 north = Vector3.ProjectOnPlane(body.transform.up, up);
+            north = north.sqrMagnitude > 1e-6f ? north.normalized
                         : Vector3.Cross(up, Vector3.right).normalized;
             if (nextTo > 0)
             {
-                Surroundings.Cast((Vector3)place, up, aheadOver, toSun, sunUp, 8, groundNow.linear);
-                Surroundings.Open(out openOver, openSides, out reachOver);
-                openOver = Mathf.Lerp(1, openOver, nextTo);
-                reachOver *= nextTo;
+                Surroundings.Cast((Vector3)place, up, north, toSun, sunUp, 8, groundNow.linear);
+                Surroundings.Open(out skyOpen, openSides, out groundHidden);
+                skyOpen = Mathf.Lerp(1, skyOpen, nextTo);
+                groundHidden *= nextTo;
                 for (int i = 0; i < 4; i++) openSides[i] = Mathf.Lerp(1, openSides[i], nextTo);
             }
             else
@@ -478,7 +478,7 @@ namespace NaturalLight
 
             // What the clouds take of the sun and of the sky, where a weather
             // mod says so, and the colour of the sky over the place.
-            float skyLight = 0f, skyDry = 0f;
+            float skyLight = 0f, airBelow = 0f;
             Color skySides = Color.black, skyTone = Color.black;
             float cloudSun = 1f, cloudSky = 1f, greyCloud = 0f, dustCloud = 0f;
             sunDimmedElsewhere = false;
@@ -489,35 +489,35 @@ namespace NaturalLight
                 skyTone = Color.Lerp(SkyOf(body), new Color(0.8f, 0.82f, 0.85f), greyCloud);
                 if (dustCloud > 0.01f)
                     skyTone = Color.Lerp(skyTone, DustColour(groundNow), Mathf.Clamp01(dustCloud * 1.5f));
-                float above0 = 1 - Mathf.Exp(-3f * (float)(body.GetPressure(0) / 101.325));
-                float above1 = height < body.atmosphereDepth ? 1 - Mathf.Exp(-3f * (float)(body.GetPressure(height) / 101.325)) : 0;
-                skyDry = Mathf.Clamp01(above0 - above1);
+                float airAtGround = 1 - Mathf.Exp(-3f * (float)(body.GetPressure(0) / 101.325));
+                float airHere = height < body.atmosphereDepth ? 1 - Mathf.Exp(-3f * (float)(body.GetPressure(height) / 101.325)) : 0;
+                airBelow = Mathf.Clamp01(airAtGround - airHere);
             }
 
             // The sun through the air: dimmer and redder the longer its way
             // through it; and the sky's own light from above, round the sides
             // and, with a low sun, its warm side.
-            Color toward = Color.white;
+            Color passes = Color.white;
             float warmSide = 0f;
             if (body.atmosphere && height < body.atmosphereDepth)
             {
                 float pressure = (float)(body.GetPressure(height) / 101.325);
                 float thickness = 1 - Mathf.Exp(-3f * pressure);
-                float air = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(-0.22f, 0.18f, sunUp));
+                float day = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(-0.22f, 0.18f, sunUp));
                 float elevation = Mathf.Asin(Mathf.Clamp(sunUp, -1f, 1f)) * Mathf.Rad2Deg;
-                float path = 1 / (Mathf.Max(sunUp, 0) + 0.50572f * Mathf.Pow(Mathf.Max(elevation, -1f) + 6.07995f, -1.6364f));
+                float airMass = 1 / (Mathf.Max(sunUp, 0) + 0.50572f * Mathf.Pow(Mathf.Max(elevation, -1f) + 6.07995f, -1.6364f));
                 Color optics = new Color(0.04f + 0.26f * skyTone.r * skyTone.r * skyTone.r,
                                          0.04f + 0.26f * skyTone.g * skyTone.g * skyTone.g,
                                          0.04f + 0.26f * skyTone.b * skyTone.b * skyTone.b);
-                float turbidity = path * pressure;
-                toward = new Color(Mathf.Exp(-optics.r * turbidity), Mathf.Exp(-optics.g * turbidity), Mathf.Exp(-optics.b * turbidity));
+                float path = airMass * pressure;
+                passes = new Color(Mathf.Exp(-optics.r * path), Mathf.Exp(-optics.g * path), Mathf.Exp(-optics.b * path));
 
-                skyLight = 0.04f * (float)sky * thickness * air * (0.28f + 0.72f * Mathf.Clamp01(sunUp / 0.8f)) * gain;
+                skyLight = 0.04f * (float)sky * thickness * day * (0.28f + 0.72f * Mathf.Clamp01(sunUp / 0.8f)) * gain;
                 skyLight *= 1f + 0.5f * FilmLook.Working;
                 skyLight = UnderCloud(skyLight, sunUp, cloudSun, cloudSky);
                 Color skyColour = AsBright(Color.Lerp(Color.white, skyTone, skyKeep));
-                made.AddDirectionalLight(up, skyColour, skyLight * 1.13f * openOver);
-                Sides(ref made, up, aheadOver, 0f, skyColour, skyLight * 0.565f, openSides);
+                made.AddDirectionalLight(up, skyColour, skyLight * 1.13f * skyOpen);
+                Sides(ref made, up, north, 0f, skyColour, skyLight * 0.565f, openSides);
                 skySides = skyColour * (skyLight * 1.41f);
 
                 Vector3 level = toSun - up * sunUp;
@@ -530,35 +530,35 @@ namespace NaturalLight
                     float glow = Mathf.Exp(-(elevation - 1f) * (elevation - 1f) / 110f) * Mathf.InverseLerp(-14f, -5f, elevation);
                     warmSide = 0.034f * (float)sky * thickness * glow * (1f - greyCloud);
                     made.AddDirectionalLight(warmWay, warm.linear, warmSide);
-                    made.AddDirectionalLight(toSun, Color.Lerp(skyTone, Color.white, 0.6f).linear, 0.012f * (float)sky * thickness * air * cloudSun);
+                    made.AddDirectionalLight(toSun, Color.Lerp(skyTone, Color.white, 0.6f).linear, 0.012f * (float)sky * thickness * day * cloudSun);
                 }
             }
-            SunThrough(toward, true);
+            SunThrough(passes, true);
             if (!body.atmosphere || height >= body.atmosphereDepth) Clouded = 0f;
 
             string worldsSaid = Worlds(ref made, body, star, place, up, sunUp, height, skyLight);
 
             // The ground below: as lit as the sun has it, in its own colour.
-            float groundLit = Mathf.Lerp(Mathf.Max(0f, sunUp), Mathf.Clamp01(0.5f + 0.5f * sunUp), 1f - overhead);
-            groundLit *= Mathf.Lerp(1f, cloudShare, overhead);
+            float groundLit = Mathf.Lerp(Mathf.Max(0f, sunUp), Mathf.Clamp01(0.5f + 0.5f * sunUp), 1f - planetFills);
+            groundLit *= Mathf.Lerp(1f, cloudShare, planetFills);
             groundLit = Mathf.Max(groundLit, skyLight * 1.5f);
             if (Time.realtimeSinceStartup - groundAt > 0.5f)
             {
                 groundAt = Time.realtimeSinceStartup;
-                double across = Math.Min(reach, 2.5 * above / radius * 180.0 / Math.PI);
-                groundNow = GroundColour(body, latitude, longitude, across, above < 15000, overWater);
+                double reach = Math.Min(horizon, 2.5 * above / radius * 180.0 / Math.PI);
+                groundNow = GroundColour(body, latitude, longitude, reach, above < 15000, overWater);
                 GroundNow = groundNow;
             }
             Color groundTone = Color.Lerp(Color.white * (0.2126f * groundNow.r + 0.7152f * groundNow.g + 0.0722f * groundNow.b), groundNow, groundKeep);
-            float groundLight = 0.5f * (float)ground * groundLit * overhead * (1f + 0.7f * FilmLook.Working);
-            Color sunTint = Color.Lerp(Color.white, reachingClear, overhead * overhead);
-            Color fromBelow = (groundTone * sunTint).linear + Color.Lerp(skyTone, Color.white, 0.5f).linear * (0.16f * skyDry);
-            float uncovered = 1f - reachOver;
+            float groundLight = 0.5f * (float)ground * groundLit * planetFills * (1f + 0.7f * FilmLook.Working);
+            Color sunTint = Color.Lerp(Color.white, reachingClear, planetFills * planetFills);
+            Color fromBelow = (groundTone * sunTint).linear + Color.Lerp(skyTone, Color.white, 0.5f).linear * (0.16f * airBelow);
+            float uncovered = 1f - groundHidden;
             made.AddDirectionalLight(-up, fromBelow, groundLight * uncovered);
-            Band(ref made, up, -0.35f, fromBelow, groundLight * 0.3f * overhead * uncovered);
+            Band(ref made, up, -0.35f, fromBelow, groundLight * 0.3f * planetFills * uncovered);
             made.AddAmbientLight(fromBelow * (groundLight * 0.05f * uncovered));
             if (nextTo > 0)
-                Surroundings.Bounce(ref made, up, aheadOver, reaching.linear * (0.5f * (1f + 0.7f * FilmLook.Working)), skySides, nextTo * (float)ground * (float)thrown);
+                Surroundings.Bounce(ref made, up, north, reaching.linear * (0.5f * (1f + 0.7f * FilmLook.Working)), skySides, nextTo * (float)ground * (float)thrown);
             probe = made;
             have = true;
 
