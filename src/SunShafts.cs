@@ -84,10 +84,10 @@ namespace NaturalLight
                 Vector3 toSun = (Planetarium.fetch.Sun.position - Daylight.Here).normalized;
                 onScreen = cam.WorldToViewportPoint(cam.transform.position + toSun * 1000f);
                 float facing = Vector3.Dot(cam.transform.forward, toSun);
-                float dead   = onScreen.z > 0f ? Mathf.Clamp01(1.6f - Mathf.Max(Mathf.Abs(onScreen.x - 0.5f),
+                float inView = onScreen.z > 0f ? Mathf.Clamp01(1.6f - Mathf.Max(Mathf.Abs(onScreen.x - 0.5f),
                                                                                 Mathf.Abs(onScreen.y - 0.5f)) * 1.6f) : 0f;
                 float day    = Mathf.InverseLerp(-0.06f, 0f, Daylight.SunUp);   // shafts are of the sun, not of the night
-                wanted = Mathf.Clamp01(facing * 2f) * dead * day * Mathf.Sqrt(Mathf.Clamp01(Daylight.Air));
+                wanted = Mathf.Clamp01(facing * 2f) * inView * day * Mathf.Sqrt(Mathf.Clamp01(Daylight.Air));
             }
 
             // Stronger as the sun gets low, scaled by the setting.
